@@ -478,7 +478,7 @@ namespace DORLERO
         /// "js" + "app.js". The subfolder is created only on a real run and only when it is
         /// non-empty.
         /// </summary>
-        private string OutDSN (string outfolder, string outfile, bool testrun)
+        private string OutDSN (string outfolder, string outfile = "", bool testrun = false)
         {
             string folder = string.Empty;
             string subfolder = string.Empty;

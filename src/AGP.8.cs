@@ -622,7 +622,7 @@ namespace DORLERO
                 {
                     var wrklang = langs[i];
                     var id = langids[i];
-                    tmp = AGPVars.doublequote(wrklang);
+                    tmp = AGPVars.doublequote(wrklang, 0);
                     string filename = tmp;
                     string lid = Project.Language.GetFileId(filename);
                     // With remote data the language file is also written under its own name to the
@@ -830,7 +830,7 @@ namespace DORLERO
                                 var str = common.LoadFile(tmp);
                                 // The only replacement is the project id, in lower case.
                                 str = str.Replace("{PROJ.ProjID}", Project.ProjID.ToLowerInvariant());
-                                SaveDataToFile(dest, str);
+                                SaveDataToFile(dest, str, false);
                             }
                         }
                     }

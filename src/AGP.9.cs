@@ -1080,7 +1080,7 @@ namespace DORLERO
             {
                 // Makes each table the current item so CheckCond evaluates table-level conditions
                 // against it.
-                Project.DB.SetTableItem(tbl);
+                Project.DB.SetTableItem(tbl.TblName);
                 for (int i = 1; i <= tbl.ControlList.Count(); i++)
                 {
                     AGControlItem itm = tbl.ControlList.Item(i);

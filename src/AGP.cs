@@ -14,11 +14,6 @@ namespace DORLERO
 	[ClassInterface(ClassInterfaceType.AutoDual)]
 	public partial class AGP
 	{
-		private Object sHost;
-		private string sPort;
-		private string sDefaultExt;
-		public int lhWnd;
-
 		//Properties
 		public AGPProject Project
 		{

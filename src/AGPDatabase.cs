@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
@@ -188,5 +189,142 @@ namespace DORLERO
 	[System.Serializable()]
 	public class AGPLinkDatabase : AGPDatabase_base
 	{
+	}
+}
+namespace DORLERO
+{
+	/// <summary>
+	/// The project's database: its connection settings and its tables. The table members mirror
+	/// AGPTable's field members; names are matched case-insensitively.
+	/// </summary>
+	[System.Serializable()]
+	public class AGPDatabase : AGPDatabase_base
+	{
+		[JsonProperty(PropertyName = "Tables")]
+		[XmlElement("Table")]
+		[System.Runtime.InteropServices.ComVisible(false)]
+		public List<AGPTable> _Tables = new List<AGPTable>();
+
+		private int m_CurrentTblSeq = 0;
+
+		[XmlIgnore]
+		[JsonIgnore]
+		public int TableCount
+		{
+			get { return _Tables.Count; }
+		}
+
+		private AGPTable FindTable(string Name)
+		{
+			return _Tables.Find(t => t.TblName == Name) ?? _Tables.Find(t => t.TblName.ToLowerInvariant() == Name.ToLowerInvariant());
+		}
+
+		public bool TableExist(object Index)
+		{
+			if (Index is string) {
+				return FindTable((string)Index) != null;
+			} else if (Index is short || Index is int) {
+				int TmpIdx = Convert.ToInt32(Index);
+				return TmpIdx >= 1 && TmpIdx <= TableCount;
+			} else
+				return false;
+		}
+
+		[XmlIgnore]
+		[JsonIgnore]
+		public AGPTable CurrentTableItem
+		{
+			get
+			{
+				if (m_CurrentTblSeq <= 0 || m_CurrentTblSeq > TableCount) m_CurrentTblSeq = 1;
+				return _Tables.Find(t => t.TblSeq == m_CurrentTblSeq);
+			}
+		}
+
+		/// <summary>
+		/// A string is a table name, a short or int a 1-based position; the table found becomes
+		/// the current one.
+		/// </summary>
+		public AGPTable TableItem(object Index)
+		{
+			AGPTable tbl = null;
+			if (Index is string)
+				tbl = FindTable((string)Index);
+			else if ((Index is short || Index is int) && Convert.ToInt32(Index) >= 1 && Convert.ToInt32(Index) <= TableCount)
+				tbl = _Tables.ElementAt(Convert.ToInt32(Index) - 1);
+			if (tbl != null) m_CurrentTblSeq = tbl.TblSeq;
+			return tbl;
+		}
+
+		public void SetTableItem(object Index)
+		{
+			TableItem(Index);
+		}
+
+		public AGPTable TableSeq(int Index)
+		{
+			AGPTable tbl = _Tables.Find(t => t.TblSeq == Index);
+			if (tbl != null) m_CurrentTblSeq = tbl.TblSeq;
+			return tbl;
+		}
+
+		public void SetTableSeq(int Index)
+		{
+			TableSeq(Index);
+		}
+
+		public bool AddTable(string Name)
+		{
+			if (string.IsNullOrEmpty(Name) || TableExist(Name)) return false;
+			AGPTable tbl = new AGPTable();
+			tbl.TblName = Name;
+			tbl.TblSeq = TableCount + 1;
+			_Tables.Add(tbl);
+			m_CurrentTblSeq = tbl.TblSeq;
+			return true;
+		}
+
+		/// <summary>
+		/// A table may be renamed to another case of its own name, but not to another table's.
+		/// </summary>
+		public bool ChangeTable(string OldName, string NewName)
+		{
+			if (string.IsNullOrEmpty(OldName) || string.IsNullOrEmpty(NewName))
+				return false;
+			else if (OldName == NewName)
+				return true;
+			else if (TableExist(OldName) && (OldName.ToLowerInvariant() == NewName.ToLowerInvariant() || !TableExist(NewName))) {
+				AGPTable tbl = TableItem(OldName);
+				tbl.TblName = NewName;
+				return true;
+			} else
+				return false;
+		}
+
+		public bool DeleteTable(string Index)
+		{
+			if (string.IsNullOrEmpty(Index) || !TableExist(Index)) return false;
+			AGPTable tbl = TableItem(Index);
+			int deletedSeq = tbl.TblSeq;
+			foreach (AGPTable TmpTbl in _Tables) {
+				if (TmpTbl.TblSeq >= deletedSeq) TmpTbl.TblSeq--;
+			}
+			return _Tables.Remove(tbl);
+		}
+
+		public int LoadDb(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
+		{
+			return 1;
+		}
+
+		public int LoadCustomView(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sSQL)
+		{
+			return 1;
+		}
+
+		public int LoadewDB(string sHost, string sDbName, string sDbType, string sUID, string sPwd, string sPort, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
+		{
+			return 1;
+		}
 	}
 }

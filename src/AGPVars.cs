@@ -315,6 +315,18 @@ namespace DORLERO
 			return val;
 		}
 
+		// Field classes returned by GetFieldType
+		internal enum eDBFldType
+		{
+			Integer = 1,
+			DateTime = 2,
+			String = 3,
+			Boolean = 4,
+			GUID = 5,
+			Binary = 6,
+			Float = 7
+		}
+
 		// Return field classification for field types
 		internal static int GetFieldType( int ftype )
 		{

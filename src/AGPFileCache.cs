@@ -1,0 +1,8 @@
+namespace DORLERO
+{
+	internal class AGPFileCache
+	{
+		internal void Clear() { }
+		internal void AddFileCache(string sFile, string sController) { }
+	}
+}
