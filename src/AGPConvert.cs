@@ -14,6 +14,12 @@ namespace DORLERO
 	{
 		ewsqlx2.ewSQLQuery ewsqlqry = AGPVars.EWSQLQUERY;
 
+		// The data queries run on the project's database.
+		internal AGPConvert()
+		{
+			ewsqlqry.ConnectionString = AGPVars.PROJ.DB.OdbcConnectionString();
+		}
+
         internal void ClearFolders(List<string> Folders)
         {
             int c = 0;

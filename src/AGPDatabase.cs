@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Odbc;
 using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;				// Newtonsoft.Json
@@ -312,19 +314,272 @@ namespace DORLERO
 			return _Tables.Remove(tbl);
 		}
 
+		/// <summary>
+		/// The ODBC connection string of a database: SQLite and Access files through their ODBC
+		/// drivers, every other type through the connection string given (for ODBC the "dsn=" string
+		/// LoadDB builds).
+		/// </summary>
+		internal static string OdbcConnectionString(string sDbType, string sPhyPath, string sConnStr)
+		{
+			bool bWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+			switch ((sDbType ?? string.Empty).ToUpperInvariant()) {
+				case "SQLITE":
+					return "Driver=" + (bWindows ? "{SQLite3 ODBC Driver}" : "SQLite3") + ";Database=" + sPhyPath;
+				case "ACCESS":
+					return "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + sPhyPath;
+				default:
+					return sConnStr;
+			}
+		}
+
+		internal string OdbcConnectionString()
+		{
+			return OdbcConnectionString(DBType, DBPhyPath, DBConnstr);
+		}
+
+		/// <summary>
+		/// Keeps the connection a load was given, so that the database can be opened again.
+		/// </summary>
+		private void SetConnection(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding)
+		{
+			if (string.IsNullOrEmpty(DBName)) DBName = string.IsNullOrEmpty(sDbName) ? common.GetFileNameWithoutExtension(sPhyPath) : sDbName;
+			if (string.IsNullOrEmpty(DBType)) DBType = sDbType;
+			DBPath = sPath;
+			DBPhyPath = sPhyPath;
+			DBUseServerMapPath = bUseServerMapPath;
+			DBConnstr = sConnStr;
+			DBSchema = sSchema;
+			DBHost = sHost;
+			DBPort = sPort;
+			DBUID = sUID;
+			DBPwd = sPwd;
+			DBSID = sSID;
+			DBConnectionMethod = sMethod;
+			DBURL = sUrl;
+			DBEncoding = sEncoding;
+			string sQuote = AGPVars.QuoteChr(sDbType, sMethod);
+			DBQuoteS = DBQuoteE = (sQuote == "NA") ? string.Empty : sQuote;
+		}
+
+		/// <summary>
+		/// Loads the database's tables and views, returning 0 or 1 with the reason in ProjErr. The
+		/// last two arguments choose the tables: "","" all; name,"" that one; name,projName that one
+		/// stored under projName as a link table; "@","@" the connection only; "#","#" the tables
+		/// of DBLinkTableList stored under its values.
+		/// </summary>
 		public int LoadDb(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
 		{
-			return 1;
+			string sType = (sDbType ?? string.Empty).ToUpperInvariant();
+			if (sType == "MYSQL" || sType == "POSTGRESQL" || sType == "ORACLE")
+				return LoadewDB(sHost, sDbName, sDbType, sUID, sPwd, sPort, sSID, sMethod, sUrl, sEncoding, sTableName, sProjTableName);
+			if ((sType == "SQLITE" || sType == "ACCESS") && !System.IO.File.Exists(sPhyPath)) {
+				AGPVars.PROJ.ProjErr = "Database file '" + sPhyPath + "' not found.";
+				return 1;
+			}
+			bool bLinkTable = !string.IsNullOrEmpty(sProjTableName) && sProjTableName != "#" && sProjTableName != "@";
+			try {
+				using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {
+					Conn.Open();
+					// Loading a link table into the project's database keeps that database's connection
+					if (!bLinkTable) {
+						SetConnection(sDbName, sDbType, sPath, sPhyPath, bUseServerMapPath, sConnStr, sSchema, sHost, sPort, sUID, sPwd, sSID, sMethod, sUrl, sEncoding);
+						DBDBMSName = Conn.Driver.ToLowerInvariant().Contains("sqlite") ? "SQLite" : (sType == "ACCESS" ? sType : Conn.Driver);
+						DBDBMSVer = Conn.ServerVersion;
+						DBProviderName = Conn.Driver;
+						AGPVars.CurrentDBMSType = AGPVars.DBMSType(DBDBMSName);
+					}
+					if (sTableName == "@") return 0;
+					// With dynamic loading only the table list is read; LoadTable reads the fields later
+					bool bFields = DBLoadSchema || !string.IsNullOrEmpty(sTableName) || !AGPVars.PROJ.DynamicLoadDB;
+					foreach (string[] Item in ListTables(Conn, sSchema)) {
+						string sName = Item[0], sStoreName = sName;
+						if (sTableName == "#") {
+							if (!DBLinkTableList.ContainsKey(sName)) continue;
+							sStoreName = DBLinkTableList[sName];
+						}
+						else if (!string.IsNullOrEmpty(sTableName)) {
+							if (sName.ToLowerInvariant() != sTableName.ToLowerInvariant()) continue;
+							if (bLinkTable) sStoreName = sProjTableName;
+						}
+						if (!TableExist(sStoreName)) AddTable(sStoreName);
+						AGPTable Tbl = TableItem(sStoreName);
+						Tbl.TblSchema = sSchema;
+						Tbl.TblSQL = Item[2];
+						if (sStoreName != sName || bLinkTable) {
+							Tbl.TblType = "LINKTABLE";
+							Tbl.LinkTableName = sName;
+							Tbl.LinkTableType = Item[1];
+						}
+						else
+							Tbl.TblType = Item[1];
+						if (bFields) {
+							string sTable = AGPVars.QuotedName(sName, QuoteOrDouble(), QuoteOrDouble());
+							if (!string.IsNullOrEmpty(sSchema)) sTable = AGPVars.QuotedName(sSchema, QuoteOrDouble(), QuoteOrDouble()) + "." + sTable;
+							Tbl.Load_ewDB(LoadTableSchema(Conn, "SELECT * FROM " + sTable + " WHERE 0=1", Item[1]));
+						}
+						else {
+							Tbl.TblLoaded = false;
+							Tbl._TblGen = false;
+						}
+					}
+				}
+				return 0;
+			}
+			catch (Exception e) {
+				AGPVars.PROJ.ProjErr = e.Message;
+				return 1;
+			}
 		}
 
+		private string QuoteOrDouble()
+		{
+			return string.IsNullOrEmpty(DBQuoteS) ? "\"" : DBQuoteS;
+		}
+
+		/// <summary>
+		/// Name, type (TABLE or VIEW) and, for SQLite views, the view's SQL of the tables in the
+		/// database's catalog: sqlite_master for SQLite, INFORMATION_SCHEMA.TABLES elsewhere.
+		/// </summary>
+		private List<string[]> ListTables(OdbcConnection Conn, string sSchema)
+		{
+			List<string[]> Tables = new List<string[]>();
+			OdbcCommand Cmd = Conn.CreateCommand();
+			if (Conn.Driver.ToLowerInvariant().Contains("sqlite")) {
+				Cmd.CommandText = "SELECT name, type, sql FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite_%' ORDER BY name";
+			}
+			else {
+				Cmd.CommandText = "SELECT TABLE_NAME, TABLE_TYPE, '' FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE IN ('BASE TABLE', 'VIEW')";
+				if (!string.IsNullOrEmpty(sSchema)) {
+					Cmd.CommandText += " AND TABLE_SCHEMA = ?";
+					Cmd.Parameters.AddWithValue("schema", sSchema);
+				}
+				Cmd.CommandText += " ORDER BY TABLE_NAME";
+			}
+			using (OdbcDataReader Reader = Cmd.ExecuteReader()) {
+				while (Reader.Read()) {
+					string sType = Convert.ToString(Reader.GetValue(1)).ToUpperInvariant() == "VIEW" ? "VIEW" : "TABLE";
+					string sSQL = Convert.ToString(Reader.GetValue(2));
+					// A view keeps its SELECT, without the CREATE VIEW ... AS in front of it
+					int iAs = (sType == "VIEW") ? System.Text.RegularExpressions.Regex.Match(sSQL, @"\sAS\s", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Index : 0;
+					Tables.Add(new string[] { Convert.ToString(Reader.GetValue(0)), sType, (iAs > 0) ? sSQL.Substring(iAs + 4).Trim() : string.Empty });
+				}
+			}
+			return Tables;
+		}
+
+		/// <summary>
+		/// The columns of a query as ewSQL table data, read from the query's schema.
+		/// </summary>
+		private ewsqlx2.ewSQLTable LoadTableSchema(OdbcConnection Conn, string sSQL, string sTableType)
+		{
+			ewsqlx2.ewSQLTable Table = new ewsqlx2.ewSQLTable();
+			Table.TableType = sTableType;
+			OdbcCommand Cmd = new OdbcCommand(sSQL, Conn);
+			using (OdbcDataReader Reader = Cmd.ExecuteReader(CommandBehavior.KeyInfo | CommandBehavior.SchemaOnly)) {
+				DataTable Schema = Reader.GetSchemaTable();
+				for (int i = 0; i < Schema.Rows.Count; i++) {
+					DataRow Row = Schema.Rows[i];
+					ewsqlx2.ewSQLField Fld = new ewsqlx2.ewSQLField();
+					Fld.Name = Convert.ToString(Row["ColumnName"]);
+					Fld.TypeName = Reader.GetDataTypeName(i);
+					Fld.NativeType = Convert.ToInt32(Row["ProviderType"]);
+					Fld.Size = Convert.ToInt32(Row["ColumnSize"]);
+					Fld.Type = AdoType((Type)Row["DataType"], (OdbcType)Fld.NativeType, Fld.TypeName, Fld.Size);
+					Fld.Nullable = !(Row["AllowDBNull"] is bool) || (bool)Row["AllowDBNull"];
+					Fld.IsKey = Row["IsKey"] is bool && (bool)Row["IsKey"];
+					Fld.AutoIncrement = Row["IsAutoIncrement"] is bool && (bool)Row["IsAutoIncrement"];
+					Fld.Unique = Row["IsUnique"] is bool && (bool)Row["IsUnique"];
+					int iClass = AGPVars.GetFieldType(Fld.Type);
+					if (iClass == (int)AGPVars.eDBFldType.String || iClass == (int)AGPVars.eDBFldType.DateTime || iClass == (int)AGPVars.eDBFldType.GUID)
+						Fld.QuoteS = Fld.QuoteE = "'";
+					Table.Fields.Add(Fld);
+				}
+			}
+			return Table;
+		}
+
+		/// <summary>
+		/// The ADO type code of a column, e.g. Int32 gives 3 and a long text gives 203.
+		/// </summary>
+		private static int AdoType(Type DataType, OdbcType ProviderType, string sTypeName, int iSize)
+		{
+			if (DataType == typeof(byte[]) || sTypeName.ToUpperInvariant().Contains("BLOB")) return 205;
+			if (DataType == typeof(DateTime)) return (ProviderType == OdbcType.Date) ? 133 : (ProviderType == OdbcType.Time) ? 134 : 135;
+			if (DataType == typeof(string)) return (iSize > 4000) ? 203 : 202;
+			switch (Type.GetTypeCode(DataType)) {
+				case TypeCode.Boolean: return 11;
+				case TypeCode.Byte: return 17;
+				case TypeCode.SByte: return 16;
+				case TypeCode.Int16: return 2;
+				case TypeCode.Int32: return 3;
+				case TypeCode.Int64: return 20;
+				case TypeCode.Single: return 4;
+				case TypeCode.Double: return 5;
+				case TypeCode.Decimal: return 131;
+			}
+			if (DataType == typeof(Guid)) return 72;
+			if (DataType == typeof(TimeSpan)) return 134;
+			return 0;
+		}
+
+		/// <summary>
+		/// Loads the result columns of sSQL as one table, sTableName, of type CUSTOMVIEW.
+		/// </summary>
 		public int LoadCustomView(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sSQL)
 		{
-			return 1;
+			if ((sDbType ?? string.Empty).ToUpperInvariant() == "SQLITE" && !System.IO.File.Exists(sPhyPath)) {
+				AGPVars.PROJ.ProjErr = "Database file '" + sPhyPath + "' not found.";
+				return 1;
+			}
+			try {
+				using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {
+					Conn.Open();
+					ewsqlx2.ewSQLTable Table = LoadTableSchema(Conn, sSQL, "CUSTOMVIEW");
+					if (!TableExist(sTableName)) AddTable(sTableName);
+					AGPTable Tbl = TableItem(sTableName);
+					Tbl.TblType = "CUSTOMVIEW";
+					Tbl.TblCustomSQL = sSQL;
+					Tbl.Load_ewDB(Table);
+				}
+				return 0;
+			}
+			catch (Exception e) {
+				AGPVars.PROJ.ProjErr = e.Message;
+				return 1;
+			}
 		}
 
+		/// <summary>
+		/// Loads a server database through ewSQL, whose tables come in as ewSQL table data.
+		/// </summary>
 		public int LoadewDB(string sHost, string sDbName, string sDbType, string sUID, string sPwd, string sPort, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
 		{
-			return 1;
+			try {
+				ewsqlx2.ewSQL SQLx = AGPVars.EWSQL;
+				SQLx.ServerType = sDbType;
+				SQLx.RegPath = "Software\\" + common.ProperPathName(AGPVars.ProductName) + "\\" + AGPVars.ProductVersion + "\\Settings";
+				string sQuote = AGPVars.QuoteChr(sDbType, sMethod);
+				int iPort = 0;
+				int.TryParse(sPort, out iPort);
+				SQLx.LoadDb(sHost, sDbName, sUID, sPwd, iPort, sMethod, sUrl, sEncoding, (sQuote == "NA") ? string.Empty : sQuote);
+				SetConnection(sDbName, sDbType, string.Empty, string.Empty, false, string.Empty, string.Empty, sHost, sPort, sUID, sPwd, sSID, sMethod, sUrl, sEncoding);
+				DBDBMSName = sDbType;
+				AGPVars.CurrentDBMSType = AGPVars.DBMSType(DBDBMSName);
+				foreach (ewsqlx2.ewSQLTable Table in SQLx.Tables) {
+					if (!string.IsNullOrEmpty(sTableName) && Table.Name.ToLowerInvariant() != sTableName.ToLowerInvariant()) continue;
+					string sStoreName = string.IsNullOrEmpty(sProjTableName) ? Table.Name : sProjTableName;
+					if (!TableExist(sStoreName)) AddTable(sStoreName);
+					AGPTable Tbl = TableItem(sStoreName);
+					Tbl.TblType = Table.TableType;
+					Tbl.Load_ewDB(Table);
+				}
+				SQLx.UnLoadDb();
+				return 0;
+			}
+			catch (Exception e) {
+				AGPVars.PROJ.ProjErr = e.Message;
+				return 1;
+			}
 		}
 	}
 }

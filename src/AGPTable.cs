@@ -1207,7 +1207,7 @@ namespace DORLERO
 				return this.TblInfiniteScroll ? "1" : "0";
 			}
 			set {
-				this.TblInfiniteScroll = value == "1";
+				this.IncludeFiles = value == "1";
 			}
 		}
 

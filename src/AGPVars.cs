@@ -398,8 +398,8 @@ namespace DORLERO
 		internal static string QuotedName( string Name, string QuoteS, string QuoteE )
 		{
 			// Only the closing quote is escaped, by doubling it. For example, ("a]b", "[", "]")
-			// gives "[a]]b]".
-			return QuoteS + Name.Replace( QuoteE, QuoteE + QuoteE ) + QuoteE;
+			// gives "[a]]b]". Without quote characters the name is returned as it is.
+			return QuoteS + ( string.IsNullOrEmpty( QuoteE ) ? Name : Name.Replace( QuoteE, QuoteE + QuoteE ) ) + QuoteE;
 		}
 
 		/// <summary>

@@ -16,9 +16,12 @@ namespace ewsqlx2
 		public List<ewSQLTable> Tables = new List<ewSQLTable>();
 		public string DatabaseNames { get { return string.Empty; } }
 
+		/// <summary>
+		/// Refuses every licence, so no database is ever loaded.
+		/// </summary>
 		public void LoadDb(string Host, string Database, string UID, string Pwd, int Port, string Method, string Url, string Encoding, string Quote)
 		{
-			throw new NotImplementedException();
+			throw new Exception("ewSQL: the licence is not valid.");
 		}
 
 		public void UnLoadDb()
@@ -61,17 +64,88 @@ namespace ewsqlx2
 		public string QuoteE = string.Empty;
 	}
 
+	/// <summary>
+	/// Runs SQL over ODBC. Open reads all rows into memory, so First can start over.
+	/// </summary>
 	public class ewSQLQuery
 	{
+		private OdbcConnection m_Conn = null;
+		private List<string> m_Names = new List<string>();
+		private List<object[]> m_Rows = new List<object[]>();
+		private int m_Row = 0;
+
 		public string ConnectionString { get; set; }
 		public string SQL { get; set; }
-		public bool Eof { get { return true; } }
-		public int FieldCount { get { return 0; } }
-		public void Open() { }
-		public void First() { }
-		public void Next() { }
-		public string GetName(int Index) { return string.Empty; }
-		public object GetValue(int Index) { return null; }
-		public void Close() { }
+		public bool Eof { get { return m_Row >= m_Rows.Count; } }
+		public int FieldCount { get { return m_Names.Count; } }
+
+		/// <summary>
+		/// Connects, runs SQL and reads the result. Errors throw with the driver's message.
+		/// </summary>
+		public void Open()
+		{
+			Close();
+			try
+			{
+				m_Conn = new OdbcConnection(ConnectionString);
+				m_Conn.Open();
+				using (OdbcCommand cmd = new OdbcCommand(SQL, m_Conn))
+				using (OdbcDataReader reader = cmd.ExecuteReader())
+				{
+					for (int i = 0; i < reader.FieldCount; i++)
+						m_Names.Add(reader.GetName(i));
+					while (reader.Read())
+					{
+						object[] values = new object[reader.FieldCount];
+						reader.GetValues(values);
+						m_Rows.Add(values);
+					}
+				}
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
+		}
+
+		public void First()
+		{
+			m_Row = 0;
+		}
+
+		public void Next()
+		{
+			if (m_Row < m_Rows.Count)
+				m_Row++;
+		}
+
+		public string GetName(int Index)
+		{
+			return m_Names[Index];
+		}
+
+		/// <summary>
+		/// The value in the current row, DBNull.Value for NULL.
+		/// </summary>
+		public object GetValue(int Index)
+		{
+			return m_Rows[m_Row][Index];
+		}
+
+		/// <summary>
+		/// Releases the connection and the rows.
+		/// </summary>
+		public void Close()
+		{
+			if (m_Conn != null)
+			{
+				m_Conn.Dispose();
+				m_Conn = null;
+			}
+			m_Names.Clear();
+			m_Rows.Clear();
+			m_Row = 0;
+		}
 	}
 }

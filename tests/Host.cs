@@ -1,4 +1,5 @@
 using System;
+using System.Data.Odbc;
 using System.IO;
 using Microsoft.Win32;
 using DORLERO;
@@ -49,6 +50,48 @@ static class Host
 		// AGP's finalizer clears the shared project, so no engine may be finalized while
 		// another is in use.
 		GC.SuppressFinalize(agp);
+		return agp;
+	}
+
+	/// <summary>
+	/// Runs the statements on a SQLite file, which the driver creates when missing.
+	/// </summary>
+	internal static void Sqlite(string file, params string[] statements)
+	{
+		using (OdbcConnection conn = new OdbcConnection("Driver=SQLite3;Database=" + file)) {
+			conn.Open();
+			foreach (string sql in statements)
+				new OdbcCommand(sql, conn).ExecuteNonQuery();
+		}
+	}
+
+	/// <summary>
+	/// A shop database: two tables with keys (one auto-increment), text, number and date
+	/// columns, some rows and a view.
+	/// </summary>
+	internal static string ShopDb()
+	{
+		string file = Path.Combine(TempDir(), "shop.db");
+		Sqlite(file,
+			"CREATE TABLE orders (id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL, qty INTEGER, price REAL, created DATETIME)",
+			"CREATE TABLE items (oid INTEGER, line INTEGER, sku VARCHAR(20), PRIMARY KEY (oid, line))",
+			"CREATE VIEW v_orders AS SELECT id, name FROM orders",
+			"INSERT INTO orders (name, qty, price, created) VALUES ('Ann', 2, 1.5, '2024-03-05 14:07:09')",
+			"INSERT INTO orders (name, qty, price, created) VALUES ('Bob', 0, 3, '2024-03-06 09:00:00')",
+			"INSERT INTO items VALUES (1, 1, 'A-1')");
+		return file;
+	}
+
+	/// <summary>
+	/// An engine with a project whose database is the SQLite file, loaded as the host does.
+	/// </summary>
+	internal static AGP Loaded(string file, bool dynamic = false)
+	{
+		AGP agp = Start();
+		agp.AddProj("Shop");
+		agp.Project.DynamicLoadDB = dynamic;
+		agp.LoadDB("", "SQLITE", "", file, false, "", "", "", "", "", "", "", "", "", "");
+		Assert.Equal(string.Empty, agp.ProjErr);
 		return agp;
 	}
 
