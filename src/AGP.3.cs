@@ -668,6 +668,7 @@ namespace DORLERO
                             }
                             else
                             {
+                                dt.TblLoaded = true;
                                 CopyTableSchema(ref dt, SchemaTbl, true);
 
                                 foreach (AGPField SchemaFld in SchemaTbl._Fields)

@@ -1,0 +1,71 @@
+using DORLERO;
+using ewsqlx2;
+using Xunit;
+
+public class ServerDatabaseTests
+{
+	[Fact]
+	public void ServerDatabasesAreRefusedByTheEwSqlLicence()
+	{
+		AGP agp = Host.Start();
+		agp.AddProj("Shop");
+		Assert.Equal(string.Empty, agp.LoadDatabaseNames("MYSQL", "localhost", "3306", "root", "", "", "", "", ""));
+		Assert.Contains("licence", agp.ProjErr);
+		agp.LoadDBMySQL("shop", "MYSQL", "localhost", "3306", "root", "", "", "", "", "");
+		Assert.Contains("licence", agp.ProjErr);
+		Assert.Equal(0, agp.DBCnt);
+		agp.LoadDB("shop", "POSTGRESQL", "", "", false, "", "", "localhost", "5432", "u", "p", "", "", "", "");
+		Assert.Contains("licence", agp.ProjErr);
+		Assert.Equal(0, agp.DBCnt);
+		agp.LoadDBMySQL("", "MYSQL", "localhost", "3306", "root", "", "", "", "", "");
+		Assert.Equal("Invalid DBName specified.", agp.ProjErr);
+	}
+
+	private static ewSQLField Field(string name, int type, bool key = false, bool auto = false, bool nullable = true)
+	{
+		ewSQLField f = new ewSQLField();
+		f.Name = name;
+		f.Type = type;
+		f.IsKey = key;
+		f.AutoIncrement = auto;
+		f.Nullable = nullable;
+		return f;
+	}
+
+	[Fact]
+	public void EwSqlTablesLoadIntoTheProjectBehindTheCheck()
+	{
+		AGP agp = Host.Start();
+		agp.AddProj("Shop");
+		ewSQLTable t = new ewSQLTable();
+		t.Name = "orders";
+		t.TableType = "TABLE";
+		t.Fields.Add(Field("id", 3, true, true, false));
+		t.Fields.Add(Field("line", 3, true, false, false));
+		t.Fields.Add(Field("name", 200));
+		t.Fields.Add(Field("created", 135));
+		agp.Project.DB.AddTable("orders");
+		AGPTable orders = agp.Project.DB.TableItem("orders");
+		orders.Load_ewDB(t);
+		Assert.Equal(4, orders.FieldCount);
+		Assert.Equal("id\r\nline", orders.TblKey);
+		Assert.True(orders.TblLoaded && orders.TblGen);
+		Assert.True(orders.FieldItem("id").FldAutoIncrement);
+		Assert.True(orders.FieldItem("line").FldReq);
+		Assert.Equal(135, orders.FieldItem("created").FldType);
+		Assert.Equal("LIKE", orders.FieldItem("name").FldSrchOpr);
+		Assert.Equal("orders", orders.TblCaption);
+
+		ewSQLTable cv = new ewSQLTable();
+		cv.Name = "recent";
+		cv.TableType = "CUSTOMVIEW";
+		cv.Fields.Add(Field("customer", 200));
+		agp.Project.DB.AddTable("recent");
+		AGPTable recent = agp.Project.DB.TableItem("recent");
+		recent.TblCustomSQL = "SELECT o.name AS customer FROM orders o";
+		recent.Load_ewDB(cv);
+		Assert.Equal("orders", recent.FieldItem("customer").FldSourceTable);
+		Assert.Equal("name", recent.FieldItem("customer").FldSourceField);
+		Assert.True(recent.FieldItem("customer").FldAlias);
+	}
+}
