@@ -489,7 +489,8 @@ namespace DORLERO
                 string sProjName = common.GetFileNameWithoutExtension(projFile);
                 string sProjExt = common.GetFileExtension(projFile);
                 string sProjDir = common.GetFilePath(projFile);
-                string sBkupDir = AGPVars.BackupFolder;
+                // The repository path goes to LibGit2Sharp's native code with the system's separator.
+                string sBkupDir = AGPVars.BackupFolder.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 string sRelPath = GetGitRelPath(projFile);
                 // When the project file already sits in a direct subfolder of the backup folder,
                 // that folder name is used as the repo path in place of the hashed name.
@@ -513,7 +514,7 @@ namespace DORLERO
                 using (var repo = new Repository(sBkupDir))
                 {
                     Project._ProjectCommits.Clear();
-                    foreach (var c in repo.Commits.QueryBy(sGitRepoPath).Select(x => x.Commit).Take(cnt))
+                    foreach (var c in repo.Commits.QueryBy(sGitRepoPath, new CommitFilter { SortBy = CommitSortStrategies.Topological }).Select(x => x.Commit).Take(cnt))
                     {
                         AGProjectCommit objCommit = new AGProjectCommit();
                         objCommit.CommitId = c.Id.ToString();
@@ -561,7 +562,7 @@ namespace DORLERO
                 string sProjName = common.GetFileNameWithoutExtension(projFile);
                 string sProjExt = common.GetFileExtension(projFile);
                 string sProjDir = common.GetFilePath(projFile);
-                string sBkupDir = AGPVars.BackupFolder;
+                string sBkupDir = AGPVars.BackupFolder.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 string sRelPath = GetGitRelPath(projFile);
                 if (IsSubDir(sBkupDir, sProjDir))
                 {
@@ -595,7 +596,7 @@ namespace DORLERO
                         Commit cmt = null;
                         // Only commits that touch this project file are searched. An id from
                         // another file's history is not found and returns false.
-                        foreach (var c in repo.Commits.QueryBy(sGitRepoPath).Select(x => x.Commit))
+                        foreach (var c in repo.Commits.QueryBy(sGitRepoPath, new CommitFilter { SortBy = CommitSortStrategies.Topological }).Select(x => x.Commit))
                         {
                             if (c.Id.ToString() == commitId)
                             {
@@ -641,7 +642,7 @@ namespace DORLERO
                 string sStatus = "Saving project version";
                 AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
                 AGPVars.STATUS.DispStatus("Please wait...");
-                string sBkupDir = AGPVars.BackupFolder;
+                string sBkupDir = AGPVars.BackupFolder.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 common.ForceFolder(sBkupDir);
                 string sProjName = common.GetFileNameWithoutExtension(projFile);
                 string sProjExt = common.GetFileExtension(projFile);
