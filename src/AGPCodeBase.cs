@@ -18,6 +18,7 @@ namespace DORLERO
 			internal string Source = string.Empty;
 		}
 		private List<AGCode> m_Codes = new List<AGCode>();
+		private bool m_Loaded = false;
 
 		/// <summary>
 		/// Replaces the loaded code with the file's; a file that fails to load leaves none.
@@ -25,6 +26,7 @@ namespace DORLERO
 		public bool Load(string sFile)
 		{
 			m_Codes.Clear();
+			m_Loaded = true;
 			try {
 				XmlDocument xd = new XmlDocument();
 				xd.XmlResolver = null;
@@ -45,10 +47,12 @@ namespace DORLERO
 		}
 
 		/// <summary>
-		/// Type, code type and name are matched case-insensitively.
+		/// Type, code type and name are matched case-insensitively. Until a code base is loaded,
+		/// the default one of the settings is.
 		/// </summary>
 		private AGCode CodeItem(string sScriptType, string sCodeType, string sName)
 		{
+			if (!m_Loaded) Load(common.LoadRegDefault("CodeBase"));
 			return m_Codes.Find(c => string.Equals(c.ScriptType, sScriptType, StringComparison.OrdinalIgnoreCase)
 				&& string.Equals(c.CodeType, sCodeType, StringComparison.OrdinalIgnoreCase)
 				&& string.Equals(c.Name, sName, StringComparison.OrdinalIgnoreCase));

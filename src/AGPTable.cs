@@ -1207,7 +1207,7 @@ namespace DORLERO
 				return this.TblInfiniteScroll ? "1" : "0";
 			}
 			set {
-				this.IncludeFiles = value == "1";
+				this.TblInfiniteScroll = value == "1";
 			}
 		}
 
