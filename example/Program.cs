@@ -32,6 +32,12 @@ class Program
 		Directory.CreateDirectory(Path.GetDirectoryName(template));
 		if (File.Exists(template)) File.Delete(template);
 		ZipFile.CreateFromDirectory(Path.Combine(data, "template"), template);
+		// The zip takes the date of the template's newest file, so that an unchanged template
+		// is not taken for a changed one by the next run
+		DateTime newest = DateTime.MinValue;
+		foreach (string file in Directory.GetFiles(Path.Combine(data, "template"), "*", SearchOption.AllDirectories))
+			if (File.GetLastWriteTime(file) > newest) newest = File.GetLastWriteTime(file);
+		File.SetLastWriteTime(template, newest);
 
 		AGP agp = new AGP();
 		string name = Path.GetFileNameWithoutExtension(db);
