@@ -192,9 +192,7 @@ namespace DORLERO
 	public class AGPLinkDatabase : AGPDatabase_base
 	{
 	}
-}
-namespace DORLERO
-{
+
 	/// <summary>
 	/// The project's database: its connection settings and its tables. The table members mirror
 	/// AGPTable's field members; names are matched case-insensitively.

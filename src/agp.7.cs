@@ -514,6 +514,8 @@ namespace DORLERO
                 using (var repo = new Repository(sBkupDir))
                 {
                     Project._ProjectCommits.Clear();
+                    // The history is walked in topological order; walked by time, two versions
+                    // saved within one second make LibGit2Sharp fail.
                     foreach (var c in repo.Commits.QueryBy(sGitRepoPath, new CommitFilter { SortBy = CommitSortStrategies.Topological }).Select(x => x.Commit).Take(cnt))
                     {
                         AGProjectCommit objCommit = new AGProjectCommit();
