@@ -128,7 +128,6 @@ public class SyncTests
 		Assert.True(link.FieldExist("city"));
 
 		Host.Sqlite(sales, "ALTER TABLE customers ADD COLUMN zip TEXT");
-		Thread.Sleep(1100);
 		agp.SyncLinkTable("sales_customers");
 		Assert.True(link.FieldExist("zip"));
 
