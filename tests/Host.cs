@@ -85,14 +85,28 @@ static class Host
 	/// <summary>
 	/// An engine with a project whose database is the SQLite file, loaded as the host does.
 	/// </summary>
-	internal static AGP Loaded(string file, bool dynamic = false)
+	internal static AGP Loaded(string file, bool dynamic = false, string project = "Shop")
 	{
 		AGP agp = Start();
-		agp.AddProj("Shop");
+		agp.AddProj(project);
 		agp.Project.DynamicLoadDB = dynamic;
 		agp.LoadDB("", "SQLITE", "", file, false, "", "", "", "", "", "", "", "", "", "");
 		Assert.Equal(string.Empty, agp.ProjErr);
 		return agp;
+	}
+
+	/// <summary>
+	/// A column as ewSQL describes it.
+	/// </summary>
+	internal static ewsqlx2.ewSQLField Column(string name, int type, bool nullable = true, bool key = false, bool auto = false)
+	{
+		ewsqlx2.ewSQLField f = new ewsqlx2.ewSQLField();
+		f.Name = name;
+		f.Type = type;
+		f.Nullable = nullable;
+		f.IsKey = key;
+		f.AutoIncrement = auto;
+		return f;
 	}
 
 	/// <summary>

@@ -447,17 +447,6 @@ public class ProjectFileTests
 		Assert.Equal("dark", s.AppSettingDefaultValue);
 	}
 
-	static ewsqlx2.ewSQLField Column(string name, int type, bool nullable = true, bool key = false, bool auto = false)
-	{
-		ewsqlx2.ewSQLField f = new ewsqlx2.ewSQLField();
-		f.Name = name;
-		f.Type = type;
-		f.Nullable = nullable;
-		f.IsKey = key;
-		f.AutoIncrement = auto;
-		return f;
-	}
-
 	[Fact]
 	public void FieldsLoadedFromTheDatabaseTakeTheirFactsAndTheDefaultsOfTheirType()
 	{
@@ -468,17 +457,17 @@ public class ProjectFileTests
 			ewsqlx2.ewSQLTable tbl = new ewsqlx2.ewSQLTable();
 			tbl.Name = "orders";
 			tbl.TableType = "TABLE";
-			tbl.Fields.Add(Column("id", 3, false, true, true));
-			ewsqlx2.ewSQLField name = Column("customer_name", 202);
+			tbl.Fields.Add(Host.Column("id", 3, false, true, true));
+			ewsqlx2.ewSQLField name = Host.Column("customer_name", 202);
 			name.Size = 50;
 			name.TypeName = "VARCHAR";
 			name.QuoteS = "'";
 			name.QuoteE = "'";
 			tbl.Fields.Add(name);
-			tbl.Fields.Add(Column("note", 203, false));
-			tbl.Fields.Add(Column("paid", 11));
-			tbl.Fields.Add(Column("photo", 205));
-			tbl.Fields.Add(Column("shape", 136));
+			tbl.Fields.Add(Host.Column("note", 203, false));
+			tbl.Fields.Add(Host.Column("paid", 11));
+			tbl.Fields.Add(Host.Column("photo", 205));
+			tbl.Fields.Add(Host.Column("shape", 136));
 			agp.Project.DB.AddTable("orders");
 			AGPTable t = agp.Project.DB.TableItem("orders");
 			t.Load_ewDB(tbl);

@@ -21,17 +21,6 @@ public class ServerDatabaseTests
 		Assert.Equal("Invalid DBName specified.", agp.ProjErr);
 	}
 
-	private static ewSQLField Field(string name, int type, bool key = false, bool auto = false, bool nullable = true)
-	{
-		ewSQLField f = new ewSQLField();
-		f.Name = name;
-		f.Type = type;
-		f.IsKey = key;
-		f.AutoIncrement = auto;
-		f.Nullable = nullable;
-		return f;
-	}
-
 	[Fact]
 	public void EwSqlTablesLoadIntoTheProjectBehindTheCheck()
 	{
@@ -40,10 +29,10 @@ public class ServerDatabaseTests
 		ewSQLTable t = new ewSQLTable();
 		t.Name = "orders";
 		t.TableType = "TABLE";
-		t.Fields.Add(Field("id", 3, true, true, false));
-		t.Fields.Add(Field("line", 3, true, false, false));
-		t.Fields.Add(Field("name", 200));
-		t.Fields.Add(Field("created", 135));
+		t.Fields.Add(Host.Column("id", 3, false, true, true));
+		t.Fields.Add(Host.Column("line", 3, false, true));
+		t.Fields.Add(Host.Column("name", 200));
+		t.Fields.Add(Host.Column("created", 135));
 		agp.Project.DB.AddTable("orders");
 		AGPTable orders = agp.Project.DB.TableItem("orders");
 		orders.Load_ewDB(t);
@@ -59,7 +48,7 @@ public class ServerDatabaseTests
 		ewSQLTable cv = new ewSQLTable();
 		cv.Name = "recent";
 		cv.TableType = "CUSTOMVIEW";
-		cv.Fields.Add(Field("customer", 200));
+		cv.Fields.Add(Host.Column("customer", 200));
 		agp.Project.DB.AddTable("recent");
 		AGPTable recent = agp.Project.DB.TableItem("recent");
 		recent.TblCustomSQL = "SELECT o.name AS customer FROM orders o";

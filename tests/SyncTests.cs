@@ -15,10 +15,7 @@ public class SyncTests
 	public void CheckAndSynchronizeAChangedDatabase()
 	{
 		string file = Host.ShopDb();
-		AGP agp = Host.Loaded(file);
-		agp.AddProj("SyncShop");
-		agp.UnLoadDB();
-		agp.LoadDB("", "SQLITE", "", file, false, "", "", "", "", "", "", "", "", "", "");
+		AGP agp = Host.Loaded(file, false, "SyncShop");
 		AGPTable orders = agp.Project.DB.TableItem("orders");
 		orders.FieldItem("name").FldCaption = "Customer";
 		Assert.Equal(0, agp.CheckDB());
@@ -61,10 +58,7 @@ public class SyncTests
 	public void SyncTableFollowsATypeChangeAndSyncsItsReportAndCustomView()
 	{
 		string file = Host.ShopDb();
-		AGP agp = Host.Loaded(file);
-		agp.AddProj("SyncTable");
-		agp.UnLoadDB();
-		agp.LoadDB("", "SQLITE", "", file, false, "", "", "", "", "", "", "", "", "", "");
+		AGP agp = Host.Loaded(file, false, "SyncTable");
 		Assert.True(agp.LoadReport("rpt", "items"));
 		agp.LoadCustomView("cv", "SELECT * FROM items", false);
 		Host.Sqlite(file,
