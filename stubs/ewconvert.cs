@@ -39,7 +39,8 @@ namespace ewconvert.EWConverter
 	}
 }
 
-// The engine imports this namespace; nothing in it is called.
+// The engine imports this namespace; nothing in it is called, but the compiler sees a namespace
+// only through a type in it.
 namespace ewConvert
 {
 	internal static class Namespace
