@@ -32,13 +32,22 @@ namespace DORLERO
 			}
 		}
 
+		/// <summary>
+		/// The settings of the sections named sSection, in any case.
+		/// </summary>
+		private List<XmlNode> SectionSettings(string sSection)
+		{
+			List<XmlNode> Nodes = new List<XmlNode>();
+			foreach (XmlNode Node in Doc.SelectNodes("ew-setting/section/setting")) {
+				if (common.GetNodeAtt(Node.ParentNode, "name").ToLowerInvariant() == sSection.ToLowerInvariant())
+					Nodes.Add(Node);
+			}
+			return Nodes;
+		}
+
 		private XmlNode SettingNode(string sSection, string sId)
 		{
-			foreach (XmlNode Node in Doc.SelectNodes("ew-setting/section/setting")) {
-				if (common.GetNodeAtt(Node.ParentNode, "name").ToLowerInvariant() == sSection.ToLowerInvariant() && common.GetNodeAtt(Node, "id") == sId)
-					return Node;
-			}
-			return null;
+			return SectionSettings(sSection).Find(n => common.GetNodeAtt(n, "id") == sId);
 		}
 
 		internal string LoadSettingType(string sSection, string sId)
@@ -57,7 +66,7 @@ namespace DORLERO
 		/// </summary>
 		internal void Load(ref List<AGPProject.AGProperty> Properties)
 		{
-			foreach (XmlNode Node in Doc.SelectNodes("ew-setting/section[@name='Project']/setting")) {
+			foreach (XmlNode Node in SectionSettings("Project")) {
 				string sId = common.GetNodeAtt(Node, "id");
 				if (typeof(AGPProject).GetProperty(sId) != null || Properties.Exists(p => p.Id == sId)) continue;
 				AGPProject.AGProperty prop = new AGPProject.AGProperty();
