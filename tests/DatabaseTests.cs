@@ -58,8 +58,10 @@ public class DatabaseTests
 	public void LoadDBReadsOdbcDataSourcesAndConnectionStrings()
 	{
 		string file = Host.ShopDb();
-		string ini = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".odbc.ini");
+		// unixODBC reads user data sources from the file ODBCINI names, not from $HOME
+		string ini = Path.Combine(Path.GetDirectoryName(file), "odbc.ini");
 		File.WriteAllText(ini, "[shopdsn]\nDriver=SQLite3\nDatabase=" + file + "\n");
+		Environment.SetEnvironmentVariable("ODBCINI", ini);
 		AGP agp = Host.Start();
 		agp.AddProj("Shop");
 		agp.LoadDB("shopdsn", "ODBC", "", "", false, "", "", "", "", "", "", "", "", "", "");
