@@ -387,10 +387,10 @@ namespace DORLERO
 				string sTable = sArray[0].Trim();
 				// Only one character is stripped from each end, so this assumes single-character
 				// quote strings.
-				if (sTable.StartsWith(Project.DB.DBQuoteS) && sTable.EndsWith(Project.DB.DBQuoteE))
+				if (!String.IsNullOrEmpty(Project.DB.DBQuoteS) && sTable.StartsWith(Project.DB.DBQuoteS) && sTable.EndsWith(Project.DB.DBQuoteE))
 					sTable = sTable.Substring(1, sTable.Length - 2);
 				string sField = sArray[1].Trim();
-				if (sField.StartsWith(Project.DB.DBQuoteS) && sField.EndsWith(Project.DB.DBQuoteE))
+				if (!String.IsNullOrEmpty(Project.DB.DBQuoteS) && sField.StartsWith(Project.DB.DBQuoteS) && sField.EndsWith(Project.DB.DBQuoteE))
 					sField = sField.Substring(1, sField.Length - 2);
 				// The link is only set when both the table and the field exist in the project.
 				if (Project.DB.TableExist(sTable) && Project.DB.TableItem(sTable).FieldExist(sField)) {

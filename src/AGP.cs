@@ -801,7 +801,7 @@ namespace DORLERO
 			}
 			else
 			{
-				sTable = AGPVars.QuotedName(tab.TblName, sQS, sQE);
+				sTable = AGPVars.QuotedName(tab.TblType == "LINKTABLE" ? tab.LinkTableName : tab.TblName, sQS, sQE);
 				if (!string.IsNullOrEmpty(tab.TblSchema)) sTable = AGPVars.QuotedName(tab.TblSchema, sQS, sQE) + "." + sTable;
 			}
 
@@ -965,6 +965,7 @@ namespace DORLERO
 			else
 			{
 				AGPTable tab = Project.DB.TableItem(sTableName);
+				bool bPlaceholder = (tab == null);
 				if (tab == null)
 				{
 					// A table not yet known is added as a placeholder with both flags false, then
@@ -995,8 +996,15 @@ namespace DORLERO
 					
 					int lErr = Project.DB.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath, Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID, Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, sTableName, string.Empty);
 					AGPVars.STATUS.CloseStatus();
+					// A name the database doesn't have loads nothing; its placeholder is removed again
+					if (lErr == 0 && !tab.TblLoaded)
+					{
+						lErr = 1;
+						Project.ProjErr = "Table '" + sTableName + "' not found.";
+					}
 					if (lErr != 0)
 					{
+						if (bPlaceholder) Project.DB.DeleteTable(tab.TblName);
 						if (string.IsNullOrEmpty(Project.ProjErr)) Project.ProjErr = "Load Database failed.";
 					}
 					else

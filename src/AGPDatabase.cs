@@ -314,8 +314,8 @@ namespace DORLERO
 
 		/// <summary>
 		/// The ODBC connection string of a database: SQLite and Access files through their ODBC
-		/// drivers, every other type through the connection string given (for ODBC the "dsn=" string
-		/// LoadDB builds).
+		/// drivers, server databases none (they are read through ewSQL only), every other type
+		/// through the connection string given (for ODBC the "dsn=" string LoadDB builds).
 		/// </summary>
 		internal static string OdbcConnectionString(string sDbType, string sPhyPath, string sConnStr)
 		{
@@ -325,6 +325,10 @@ namespace DORLERO
 					return "Driver=" + (bWindows ? "{SQLite3 ODBC Driver}" : "SQLite3") + ";Database=" + sPhyPath;
 				case "ACCESS":
 					return "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + sPhyPath;
+				case "MYSQL":
+				case "POSTGRESQL":
+				case "ORACLE":
+					return string.Empty;
 				default:
 					return sConnStr;
 			}
@@ -375,6 +379,7 @@ namespace DORLERO
 				return 1;
 			}
 			bool bLinkTable = !string.IsNullOrEmpty(sProjTableName) && sProjTableName != "#" && sProjTableName != "@";
+			int iTables = TableCount;
 			try {
 				using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {
 					Conn.Open();
@@ -424,6 +429,8 @@ namespace DORLERO
 				return 0;
 			}
 			catch (Exception e) {
+				// A failed load leaves the table list as it was
+				_Tables.RemoveRange(iTables, TableCount - iTables);
 				AGPVars.PROJ.ProjErr = e.Message;
 				return 1;
 			}
@@ -466,15 +473,19 @@ namespace DORLERO
 		}
 
 		/// <summary>
-		/// The columns of a query as ewSQL table data, read from the query's schema.
+		/// The columns of a query as ewSQL table data, read from the query's schema. A custom
+		/// view's statement is run and its first row read: SQLite's driver checks the SQL only when
+		/// it runs, and types an expression column only by its value.
 		/// </summary>
 		private ewsqlx2.ewSQLTable LoadTableSchema(OdbcConnection Conn, string sSQL, string sTableType)
 		{
 			ewsqlx2.ewSQLTable Table = new ewsqlx2.ewSQLTable();
 			Table.TableType = sTableType;
 			OdbcCommand Cmd = new OdbcCommand(sSQL, Conn);
-			using (OdbcDataReader Reader = Cmd.ExecuteReader(CommandBehavior.KeyInfo | CommandBehavior.SchemaOnly)) {
+			bool bRun = (sTableType == "CUSTOMVIEW");
+			using (OdbcDataReader Reader = Cmd.ExecuteReader(bRun ? CommandBehavior.KeyInfo : CommandBehavior.KeyInfo | CommandBehavior.SchemaOnly)) {
 				DataTable Schema = Reader.GetSchemaTable();
+				bool bRow = bRun && Reader.Read();
 				for (int i = 0; i < Schema.Rows.Count; i++) {
 					DataRow Row = Schema.Rows[i];
 					ewsqlx2.ewSQLField Fld = new ewsqlx2.ewSQLField();
@@ -482,18 +493,26 @@ namespace DORLERO
 					Fld.TypeName = Reader.GetDataTypeName(i);
 					Fld.NativeType = Convert.ToInt32(Row["ProviderType"]);
 					Fld.Size = Convert.ToInt32(Row["ColumnSize"]);
-					Fld.Type = AdoType((Type)Row["DataType"], (OdbcType)Fld.NativeType, Fld.TypeName, Fld.Size);
+					Fld.Type = AdoType(bRow ? Reader.GetFieldType(i) : (Type)Row["DataType"], (OdbcType)Fld.NativeType, Fld.TypeName, Fld.Size);
 					Fld.Nullable = !(Row["AllowDBNull"] is bool) || (bool)Row["AllowDBNull"];
 					Fld.IsKey = Row["IsKey"] is bool && (bool)Row["IsKey"];
 					Fld.AutoIncrement = Row["IsAutoIncrement"] is bool && (bool)Row["IsAutoIncrement"];
 					Fld.Unique = Row["IsUnique"] is bool && (bool)Row["IsUnique"];
-					int iClass = AGPVars.GetFieldType(Fld.Type);
-					if (iClass == (int)AGPVars.eDBFldType.String || iClass == (int)AGPVars.eDBFldType.DateTime || iClass == (int)AGPVars.eDBFldType.GUID)
-						Fld.QuoteS = Fld.QuoteE = "'";
+					SetQuotes(Fld);
 					Table.Fields.Add(Fld);
 				}
 			}
 			return Table;
+		}
+
+		/// <summary>
+		/// String, date and GUID values are quoted with "'".
+		/// </summary>
+		private static void SetQuotes(ewsqlx2.ewSQLField Fld)
+		{
+			int iClass = AGPVars.GetFieldType(Fld.Type);
+			if (iClass == (int)AGPVars.eDBFldType.String || iClass == (int)AGPVars.eDBFldType.DateTime || iClass == (int)AGPVars.eDBFldType.GUID)
+				Fld.QuoteS = Fld.QuoteE = "'";
 		}
 
 		/// <summary>
@@ -525,20 +544,26 @@ namespace DORLERO
 		/// </summary>
 		public int LoadCustomView(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sSQL)
 		{
-			if ((sDbType ?? string.Empty).ToUpperInvariant() == "SQLITE" && !System.IO.File.Exists(sPhyPath)) {
+			string sType = (sDbType ?? string.Empty).ToUpperInvariant();
+			if (sType == "SQLITE" && !System.IO.File.Exists(sPhyPath)) {
 				AGPVars.PROJ.ProjErr = "Database file '" + sPhyPath + "' not found.";
 				return 1;
 			}
 			try {
-				using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {
-					Conn.Open();
-					ewsqlx2.ewSQLTable Table = LoadTableSchema(Conn, sSQL, "CUSTOMVIEW");
-					if (!TableExist(sTableName)) AddTable(sTableName);
-					AGPTable Tbl = TableItem(sTableName);
-					Tbl.TblType = "CUSTOMVIEW";
-					Tbl.TblCustomSQL = sSQL;
-					Tbl.Load_ewDB(Table);
-				}
+				ewsqlx2.ewSQLTable Table;
+				// Server databases are read through ewSQL, as LoadDb reads them
+				if (sType == "MYSQL" || sType == "POSTGRESQL" || sType == "ORACLE")
+					Table = LoadewCustomView(sHost, sDbName, sDbType, sUID, sPwd, sPort, sMethod, sUrl, sEncoding, sSQL);
+				else
+					using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {
+						Conn.Open();
+						Table = LoadTableSchema(Conn, sSQL, "CUSTOMVIEW");
+					}
+				if (!TableExist(sTableName)) AddTable(sTableName);
+				AGPTable Tbl = TableItem(sTableName);
+				Tbl.TblType = "CUSTOMVIEW";
+				Tbl.TblCustomSQL = sSQL;
+				Tbl.Load_ewDB(Table);
 				return 0;
 			}
 			catch (Exception e) {
@@ -553,13 +578,7 @@ namespace DORLERO
 		public int LoadewDB(string sHost, string sDbName, string sDbType, string sUID, string sPwd, string sPort, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
 		{
 			try {
-				ewsqlx2.ewSQL SQLx = AGPVars.EWSQL;
-				SQLx.ServerType = sDbType;
-				SQLx.RegPath = "Software\\" + common.ProperPathName(AGPVars.ProductName) + "\\" + AGPVars.ProductVersion + "\\Settings";
-				string sQuote = AGPVars.QuoteChr(sDbType, sMethod);
-				int iPort = 0;
-				int.TryParse(sPort, out iPort);
-				SQLx.LoadDb(sHost, sDbName, sUID, sPwd, iPort, sMethod, sUrl, sEncoding, (sQuote == "NA") ? string.Empty : sQuote);
+				ewsqlx2.ewSQL SQLx = OpenewDB(sHost, sDbName, sDbType, sUID, sPwd, sPort, sMethod, sUrl, sEncoding);
 				SetConnection(sDbName, sDbType, string.Empty, string.Empty, false, string.Empty, string.Empty, sHost, sPort, sUID, sPwd, sSID, sMethod, sUrl, sEncoding);
 				DBDBMSName = sDbType;
 				AGPVars.CurrentDBMSType = AGPVars.DBMSType(DBDBMSName);
@@ -578,6 +597,51 @@ namespace DORLERO
 				AGPVars.PROJ.ProjErr = e.Message;
 				return 1;
 			}
+		}
+
+		/// <summary>
+		/// Connects ewSQL to a server database; ewSQL checks its licence here.
+		/// </summary>
+		private ewsqlx2.ewSQL OpenewDB(string sHost, string sDbName, string sDbType, string sUID, string sPwd, string sPort, string sMethod, string sUrl, string sEncoding)
+		{
+			ewsqlx2.ewSQL SQLx = AGPVars.EWSQL;
+			SQLx.ServerType = sDbType;
+			SQLx.RegPath = "Software\\" + common.ProperPathName(AGPVars.ProductName) + "\\" + AGPVars.ProductVersion + "\\Settings";
+			string sQuote = AGPVars.QuoteChr(sDbType, sMethod);
+			int iPort = 0;
+			int.TryParse(sPort, out iPort);
+			SQLx.LoadDb(sHost, sDbName, sUID, sPwd, iPort, sMethod, sUrl, sEncoding, (sQuote == "NA") ? string.Empty : sQuote);
+			return SQLx;
+		}
+
+		/// <summary>
+		/// The result columns of a statement run by ewSQL's query on a server database, each typed
+		/// by its value in the first row.
+		/// </summary>
+		private ewsqlx2.ewSQLTable LoadewCustomView(string sHost, string sDbName, string sDbType, string sUID, string sPwd, string sPort, string sMethod, string sUrl, string sEncoding, string sSQL)
+		{
+			ewsqlx2.ewSQL SQLx = OpenewDB(sHost, sDbName, sDbType, sUID, sPwd, sPort, sMethod, sUrl, sEncoding);
+			ewsqlx2.ewSQLQuery Query = AGPVars.EWSQLQUERY;
+			ewsqlx2.ewSQLTable Table = new ewsqlx2.ewSQLTable();
+			Table.TableType = "CUSTOMVIEW";
+			try {
+				Query.SQL = sSQL;
+				Query.Open();
+				Query.First();
+				for (int i = 0; i < Query.FieldCount; i++) {
+					ewsqlx2.ewSQLField Fld = new ewsqlx2.ewSQLField();
+					Fld.Name = Query.GetName(i);
+					object Value = Query.Eof ? DBNull.Value : Query.GetValue(i);
+					Fld.Type = AdoType((Value is DBNull) ? typeof(string) : Value.GetType(), OdbcType.NVarChar, string.Empty, 0);
+					SetQuotes(Fld);
+					Table.Fields.Add(Fld);
+				}
+			}
+			finally {
+				Query.Close();
+				SQLx.UnLoadDb();
+			}
+			return Table;
 		}
 	}
 }

@@ -52,6 +52,12 @@ public class DatabaseTests
 		agp.LoadDB("", "FOO", "", "", false, "Driver=NoSuchDriver", "", "", "", "", "", "", "", "", "");
 		Assert.NotEqual(string.Empty, agp.ProjErr);
 		Assert.Equal(0, agp.DBCnt);
+		// Mono's ODBC provider can't read BIGINT: the load fails after table "a" was read
+		string file = Path.Combine(Host.TempDir(), "big.db");
+		Host.Sqlite(file, "CREATE TABLE a (id INTEGER)", "CREATE TABLE b (id BIGINT)");
+		agp.LoadDB("", "SQLITE", "", file, false, "", "", "", "", "", "", "", "", "", "");
+		Assert.NotEqual(string.Empty, agp.ProjErr);
+		Assert.Equal(0, agp.Project.DB.TableCount);
 	}
 
 	[Fact]
@@ -93,6 +99,9 @@ public class DatabaseTests
 		Assert.Equal(0, orders.FieldCount);
 		agp.UnLoadTable("orders");
 		Assert.Equal("Table 'orders' not loaded.", agp.ProjErr);
+		agp.LoadTable("nosuch");
+		Assert.Equal("Table 'nosuch' not found.", agp.ProjErr);
+		Assert.False(agp.Project.DB.TableExist("nosuch"));
 	}
 
 	[Fact]
@@ -103,6 +112,7 @@ public class DatabaseTests
 		Assert.True(agp.LoadCustomField("orders", "total", "qty*price"));
 		AGPField total = orders.FieldItem("total");
 		Assert.True(total.FldIsCustom);
+		Assert.Equal(5, total.FldType);
 		Assert.Equal("qty*price", total.FldSQL);
 		Assert.Equal(12L, total.FldAttribute & 12L);
 		Assert.False(agp.LoadCustomField("orders", "total", "qty"));
@@ -141,12 +151,19 @@ public class DatabaseTests
 		AGPTable big = agp.Project.DB.TableItem("big");
 		Assert.Equal("CUSTOMVIEW", big.TblType);
 		Assert.Equal(3, big.FieldCount);
+		Assert.Equal(5, big.FieldItem("total").FldType);
 		AGPField customer = big.FieldItem("customer");
 		Assert.Equal("orders", customer.FldSourceTable);
 		Assert.Equal("name", customer.FldSourceField);
 		Assert.Equal("Customer", customer.FldCaption);
 		agp.LoadCustomView("big", "SELECT 1", false);
 		Assert.Equal("Table/View big already exists.", agp.ProjErr);
+		agp.LoadCustomView("bad", "SELEC name FRM orders", false);
+		Assert.Contains("syntax error", agp.ProjErr);
+		Assert.False(agp.Project.DB.TableExist("bad"));
+		// No quote characters for SQLite: names are taken as they stand
+		agp.LoadCustomView("named", "SELECT orders.name, o.price * 2 AS p FROM orders, orders o", false);
+		Assert.Equal("orders", agp.Project.DB.TableItem("named").FieldItem("name").FldSourceTable);
 
 		Host.Sqlite(file, "CREATE VIEW v_big AS SELECT o.id, o.name AS customer, qty*price AS total FROM orders o WHERE qty > 0");
 		Assert.True(agp.ChangeCustomViewToView("big", "v_big"));

@@ -22,6 +22,20 @@ public class ServerDatabaseTests
 	}
 
 	[Fact]
+	public void AServerProjectIsNotReadAroundEwSql()
+	{
+		// A server project opened without sync, with a connection string ODBC could open
+		AGP agp = Host.Loaded(Host.ShopDb());
+		agp.Project.DB.DBType = "MYSQL";
+		agp.Project.DB.DBConnstr = "Driver=SQLite3;Database=" + agp.Project.DB.DBPhyPath;
+		agp.LoadCustomView("cv", "SELECT name FROM orders", false);
+		Assert.Contains("licence", agp.ProjErr);
+		Assert.False(agp.Project.DB.TableExist("cv"));
+		Assert.True(new AGPConvert().TableIsEmpty(agp.Project.DB.TableItem("orders")));
+		Assert.StartsWith("Load SQL failed.", agp.ProjErr);
+	}
+
+	[Fact]
 	public void EwSqlTablesLoadIntoTheProjectBehindTheCheck()
 	{
 		AGP agp = Host.Start();

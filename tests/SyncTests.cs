@@ -114,6 +114,7 @@ public class SyncTests
 		Assert.Equal("customers", link.LinkTableName);
 		Assert.Equal(2, link.FieldCount);
 		Assert.Equal("id", link.TblKey);
+		Assert.True(agp.LoadCustomField("sales_customers", "label", "name || '!'"));
 		Assert.Equal(0, agp.CheckTable("sales_customers"));
 
 		Host.Sqlite(sales, "ALTER TABLE customers ADD COLUMN city TEXT");
