@@ -486,12 +486,12 @@ namespace DORLERO
                 AGPControl tCtrl = Project.ControlItem(ctrl_index);
                 // Copy, folder, system and function controls produce no script. A result of 2 from
                 // CtrlCreateScript aborts the whole generation, and 1 adds the control's session
-                // count.
+                // count, or 1 for a control without sessions.
                 if (tCtrl.CtrlType.ToLowerInvariant() != "copy" && tCtrl.CtrlType.ToLowerInvariant() != "folder" && tCtrl.CtrlType.ToLowerInvariant() != "system" && tCtrl.CtrlType.ToLowerInvariant() != "function")
                 {
                     int res = CtrlCreateScript(ref tCtrl);
                     if (res == 1)
-                        script_cnt_all = script_cnt_all + tCtrl.SessionList.Count;
+                        script_cnt_all = script_cnt_all + Math.Max(tCtrl.SessionList.Count, 1);
                     else if (res == 2)
                         return string.Empty;
                 }
@@ -501,8 +501,8 @@ namespace DORLERO
 
             #region OUTPUT CONTROLS SCRIPT
 
-            // Template loading and cache files are only worked on when at least one script session
-            // exists.
+            // Template loading and cache files are only worked on when at least one control
+            // changed, with or without sessions.
             if (script_cnt_all > 0)
             {
 
@@ -605,6 +605,7 @@ namespace DORLERO
 
             #region ADD BATCHES TO CONTROLS SCRIPT
             bool bRegen = true;
+            int iBatchHeader = objNodeJsBatchScript.Count;
             for (int rInt = 1; rInt <= Project.ControlCount; rInt++)
             {
                 AGPControl tCtrl = Project.ControlItem(rInt);
@@ -636,7 +637,7 @@ namespace DORLERO
                             objNodeJsBatchScript.Add("// Set up CTRL objects\r\n");
                             objNodeJsBatchScript.Add("global.CTRL = getCtrlObj(\"" + AGPVars.JsEncode2(tCtrl.CtrlID) + "\");\r\n");
                             objNodeJsBatchScript.Add("console.log(\"Generating " + AGPVars.JsEncode2(outfilenam) + "...\");\r\n");
-                            objNodeJsBatchScript.Add("fs.writeFileSync('" + AGPVars.JsEncode(batch_file) + "', " + temp_ext + "());\r\n");
+                            objNodeJsBatchScript.Add("fs.writeFileSync('" + AGPVars.JsEncode(batch_file.Replace('\\', Path.DirectorySeparatorChar)) + "', " + temp_ext + "());\r\n");
                         }
                     }
                     else
@@ -664,6 +665,10 @@ namespace DORLERO
 
                 sFile = common.ProperFolderName(Project.GenCache.CacheFolder) + ScriptFileName();
                 SaveDataToFile(sFile, string.Join(string.Empty, objNodeJsScript.ToArray()), false);
+                // The batch script is saved beside it while a batch control is to be made.
+                string sBatchFile = common.ProperFolderName(Project.GenCache.CacheFolder) + ScriptFileName("batch");
+                if (objNodeJsBatchScript.Count > iBatchHeader) SaveDataToFile(sBatchFile, string.Join(string.Empty, objNodeJsBatchScript.ToArray()), false);
+                else File.Delete(sBatchFile);
             }
 
             #endregion OUTPUT GENERATE SCRIPT
@@ -771,6 +776,7 @@ namespace DORLERO
 
         public void RunCacheScript()
         {
+            RunTempScript("batch");
             RunTempScript("");
         }
 

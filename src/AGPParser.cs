@@ -30,6 +30,8 @@ namespace DORLERO
 		private List<AGBlock> m_Blocks = new List<AGBlock>();
 		private AGBlock m_Block = new AGBlock();
 		private int m_BlockID = 0;
+		// The includes ("file/session") being walked, so that one including itself stops.
+		private HashSet<string> m_Including = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		internal int Count { get { return m_Blocks.Count; } }
 
@@ -148,9 +150,16 @@ namespace DORLERO
 					AGPVars.PROJ.ProjErr = "Incorrect include \"" + sTrim + "\". Use <!--##include file/session##-->.";
 					return false;
 				}
+				string sInclude = m.Groups[1].Value + "/" + m.Groups[2].Value;
+				if (m_Including.Contains(sInclude)) {
+					AGPVars.PROJ.ProjErr = "Session \"" + m.Groups[2].Value + "\" of template file \"" + m.Groups[1].Value + "\" includes itself.";
+					return false;
+				}
 				string sText = GetSession(m.Groups[1].Value, m.Groups[2].Value);
 				if (!string.IsNullOrEmpty(AGPVars.PROJ.ProjErr)) return false;
 				AGPParser Inc = new AGPParser();
+				Inc.m_Including.UnionWith(m_Including);
+				Inc.m_Including.Add(sInclude);
 				Inc.Parse(sText);
 				if (!string.IsNullOrEmpty(AGPVars.PROJ.ProjErr)) return false;
 				foreach (AGBlock IncBlock in Inc.m_Blocks) {

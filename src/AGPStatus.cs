@@ -62,11 +62,12 @@ namespace DORLERO
 		}
 
 		/// <summary>
-		/// Appends to the log; errors are shown in red.
+		/// Appends to the log, showing the window if hidden; errors are shown in red.
 		/// </summary>
 		internal void SendMessage(string sMessage, bool bError = false)
 		{
 			CreateForm();
+			if (!m_Form.Visible) m_Form.Show();
 			m_Log.SelectionStart = m_Log.TextLength;
 			m_Log.SelectionColor = bError ? Color.Red : m_Log.ForeColor;
 			m_Log.AppendText(sMessage);

@@ -201,7 +201,7 @@ namespace DORLERO
                     string curLF = sArrJls[i];
                     curLF = AGPVars.doublequote(curLF, 0);
                     string curId = Project.Language.GetFileId(curLF);
-                    sLanguageJson += "\"" + AGPVars.JsEncode2(curId) + "\": { \"file\": \"" + AGPVars.JsEncode2(curLF.Replace(".xml",".json")) + "\", \"description\": \"" + AGPVars.JsEncode2(Project.Language.GetFileDesc(curLF)) + "\" }";
+                    sLanguageJson += "\"" + AGPVars.JsEncode2(curId) + "\": { \"file\": \"" + AGPVars.JsEncode2(curId + ".json") + "\", \"description\": \"" + AGPVars.JsEncode2(Project.Language.GetFileDesc(curLF)) + "\" }";
                 }
             }
             sLanguageJson += " }";

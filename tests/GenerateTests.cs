@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Windows.Forms;
 using DORLERO;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -112,6 +114,8 @@ public class GenerateTests : IDisposable
 		agp.GenCheck();
 		string script = agp.GenScript();
 		Assert.Equal(string.Empty, agp.Project.ProjErr);
+		// the status window shows the log it was given
+		Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Visible && f.Controls[0].Text.Contains("Validating control.xml..."));
 		Assert.EndsWith("shop.js", script);
 		Assert.True(File.Exists(script));
 		string text = File.ReadAllText(script);
@@ -140,10 +144,16 @@ public class GenerateTests : IDisposable
 	[Fact]
 	public void RunCacheScriptWritesPagesDataAndLanguage()
 	{
-		AGP agp = ShopProject(ZipTemplate());
+		// with a batch control, whose file the batch script writes to the cache folder
+		AGP agp = ShopProject(ZipTemplate(tmpl => {
+			string file = Path.Combine(tmpl, "control.xml");
+			File.WriteAllText(file, File.ReadAllText(file).Replace("</DBAppMaker>", "<control id=\"pages\" type=\"batch\" ifiles=\"pages.txt\" ofile=\"pages\" oext=\"txt\"/></DBAppMaker>"));
+			File.WriteAllText(Path.Combine(tmpl, "pages.txt"), "<!--##=DB.Tables.map(function (t) { return t.TblVar; }).join(\",\")##-->");
+		}));
 		agp.GenCheck();
-		Assert.NotEqual(string.Empty, agp.GenScript());
+		string cache = Path.GetDirectoryName(NodePath(agp.GenScript()));
 		agp.RunCacheScript();
+		Assert.Equal("orders,products", File.ReadAllText(Path.Combine(cache, "pages.txt")));
 		string www = Path.Combine(agp.Project.Destination, "www");
 
 		// the home page: its key sessions, the header session they include, and at the end the
@@ -175,8 +185,9 @@ public class GenerateTests : IDisposable
 		JArray products = JArray.Parse(File.ReadAllText(Path.Combine(www, "data", "products.json")));
 		Assert.Equal("Tea", (string)products[0]["name"]);
 
-		// the language file
-		JObject lang = JObject.Parse(File.ReadAllText(Path.Combine(www, "lang", "en.json")));
+		// the language file, under the name the project gives it
+		string name = (string)JObject.Parse(agp.Project.LanguageJson)["en"]["file"];
+		JObject lang = JObject.Parse(File.ReadAllText(Path.Combine(www, "lang", name)));
 		Assert.Equal("en", (string)lang["__id"]);
 		Assert.Equal("No records found", (string)lang["NoRecord"]);
 	}
@@ -190,10 +201,28 @@ public class GenerateTests : IDisposable
 		agp.GenCheck();
 		string name = agp.Project.DB.TableItem("orders").ControlList.Item("list").ItemFn;
 		Assert.Equal("orders_list.html", name);
+		// the pages switched off are not written
+		agp.Project.ControlList.Item("index").ItemGen = false;
+		agp.Project.DB.TableItem("products").ControlList.Item("list").ItemGen = false;
 		Assert.NotEqual(string.Empty, agp.GenScript());
 		agp.RunCacheScript();
 		Assert.True(File.Exists(Path.Combine(agp.Project.Destination, "www", name)));
-		Assert.True(File.Exists(Path.Combine(agp.Project.Destination, "www", "index.html")));
+		Assert.False(File.Exists(Path.Combine(agp.Project.Destination, "www", "products_list.html")));
+		Assert.False(File.Exists(Path.Combine(agp.Project.Destination, "www", "index.html")));
+	}
+
+	[Fact]
+	public void AnEditedPageWithoutSessionsIsMadeAgain()
+	{
+		AGP agp = ShopProject(ZipTemplate());
+		agp.GenCheck();
+		agp.GenScript();
+		// the next generation keeps the unzipped template, where the page is edited
+		File.AppendAllText(NodePath(Path.Combine(AGPVars.TemplateFolder, "list.html")), "<p>edited</p>");
+		agp.GenCheck();
+		Assert.NotEqual(string.Empty, agp.GenScript());
+		agp.RunCacheScript();
+		Assert.EndsWith("<p>edited</p>", File.ReadAllText(Path.Combine(agp.Project.Destination, "www", "orderslist.html")));
 	}
 
 	[Fact]
@@ -223,16 +252,18 @@ public class GenerateTests : IDisposable
 		Assert.Equal("list.html: Unclosed block at line 16: <!--##=TABLE.TblName</p>", agp.Project.ProjErr);
 	}
 
-	[Fact]
-	public void IncludeOfAMissingSessionStopsGenScript()
+	[Theory]
+	[InlineData("common.html/menu", "Session \"menu\" not found in template file \"common.html\".")]
+	[InlineData("index.html/body", "Session \"body\" of template file \"index.html\" includes itself.")]
+	public void BadIncludeStopsGenScript(string include, string error)
 	{
 		AGP agp = ShopProject(ZipTemplate(tmpl => {
 			string file = Path.Combine(tmpl, "index.html");
-			File.WriteAllText(file, File.ReadAllText(file).Replace("common.html/header", "common.html/menu"));
+			File.WriteAllText(file, File.ReadAllText(file).Replace("common.html/header", include));
 		}));
 		Assert.NotEqual(0, agp.GenCheck());
 		Assert.Equal(string.Empty, agp.GenScript());
-		Assert.Equal("index.html: Session \"menu\" not found in template file \"common.html\".", agp.Project.ProjErr);
+		Assert.Equal("index.html: " + error, agp.Project.ProjErr);
 	}
 
 	[Fact]

@@ -107,23 +107,28 @@ function outFileName(ctrl, tblVar) {
 	return ext ? s + "." + ext : s;
 }
 
-// Writes every page the template's controls describe: an "other" control once, a "table" or
-// "report" control once for each table of its kind that is generated or lists the control in
-// its units. Each goes through the function the main script made global under the control's
-// cache file name.
+// True when a generate list ("id=1,id2=0", as the engine saves it) marks the item on.
+function marked(list, item) {
+	return (list || "").split(",").indexOf(item + "=1") >= 0;
+}
+
+// Writes the pages the engine's generate lists mark on (it lists only the items whose table kind
+// and condition hold): an "other" control once when OtherGenList marks it, a "table" or "report"
+// control once for each table whose TblGenList marks it; the list of a table neither generated
+// nor given units is an old one and is not read. Each page goes through the function the main
+// script made global under the control's cache file name.
 function generateAllFiles() {
 	CONTROLS.forEach(function (ctrl) {
 		var type = ctrl.CtrlType.toLowerCase();
 		var func = global[ctrl.CtrlID.replace(/\./g, "_") + ctrl.CtrlTagExt];
+		var item = ctrl.CtrlID + (ctrl.CtrlTagExt ? "_" + ctrl.CtrlTagExt : "");
 		if (typeof func != "function") return;
-		if (type == "other") {
+		if (type == "other" && marked(PROJ.OtherGenList, item)) {
 			var name = outFileName(ctrl, "");
 			generateFile(path.join(outFolder(ctrl), name), name, func, ctrl.CtrlID);
 		} else if (type == "table" || type == "report") {
-			var kinds = (type == "report") ? ["REPORT"] : ["TABLE", "VIEW", "CUSTOMVIEW", "LINKTABLE"];
 			DB.Tables.forEach(function (tbl) {
-				var units = (tbl.TblSysGenUnits || "").split(",");
-				if ((!tbl.TblGen && units.indexOf(ctrl.CtrlID) < 0) || kinds.indexOf(tbl.TblType) < 0) return;
+				if ((!tbl.TblGen && !tbl.TblSysGenUnits) || !marked(tbl.TblGenList, item)) return;
 				var name = outFileName(ctrl, tbl.TblVar);
 				generateFile(path.join(outFolder(ctrl), name), name, func, ctrl.CtrlID, tbl.TblName);
 			});
