@@ -583,6 +583,10 @@ namespace DORLERO
 					TblFldCntM = 0, TblFldCntMC = 0, TblDelCntC = 0, TblDelFldCntC = 0, TotFldCntC = 0;
 				foreach (AGPTable TblSchema in Project.DBSchema._Tables) {
 					if (String.IsNullOrEmpty(TableName) || TblSchema.TblName == TableName) {
+						TblCntM = 0;
+						TblFldCntC = 0;
+						TblFldCntMC = 0;
+						TblFldCntI = 0;
 						bool bTbl = Project.DB.TableExist(TblSchema.TblName);
 						if (bTbl) {
 							AGPTable Tbl = Project.DB.TableItem(TblSchema.TblName);
@@ -594,10 +598,6 @@ namespace DORLERO
 									TblFldCnt++;
 							}
 							if (Tbl.TblType == "TABLE" || Tbl.TblType == "VIEW") {
-								TblCntM = 0;
-								TblFldCntC = 0;
-								TblFldCntMC = 0;
-								TblFldCntI = 0;
 								Tbl.TblSchema = TblSchema.TblSchema; // Just for displaying, not applied during proj save
 								if (Tbl.TblLoaded) { // Loaded table
 									// Keys are compared after SortKey, so a different column order

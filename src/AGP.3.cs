@@ -81,6 +81,7 @@ namespace DORLERO
                     Project.ProjErrDb = Project.DB.DBID;
                     Project.ProjErr = "Load database " + Project.DB.DBName + "(" + Project.DB.DBType + ") failed. Reason: " + Project.ProjErr;
                     Project.DBSchema = null;
+                    AGPVars.SyncType = string.Empty;
                     return;
                 }
             }
@@ -141,6 +142,7 @@ namespace DORLERO
             // Set before SyncCustom, which then syncs the custom view's reports itself because the
             // type is not ALL.
             AGPVars.SyncType = "TABLE";
+            SyncList.Clear();
             if (Tbl.TblType == "CUSTOMVIEW") // Custom View
             {
                 SyncCustom(TableName);
@@ -582,8 +584,9 @@ namespace DORLERO
                                             Fld.FldSyncMessage = "Changed type from " + Fld.FldType + " to " + SchemaFld.FldType;
                                             AddSyncItem("C", "Field", dt.TblName, Fld.FldName, Fld.FldSyncMessage, "", "");
                                             Fld.FldSync = true;
+                                            int iOldType = Fld.FldType;
                                             CopyFieldSchema(SchemaFld, ref Fld, false);
-                                            if (AGPVars.GetFieldType(SchemaFld.FldType) != AGPVars.GetFieldType(Fld.FldType))
+                                            if (AGPVars.GetFieldType(SchemaFld.FldType) != AGPVars.GetFieldType(iOldType))
                                                 Fld.LoadFldDataTypeDefault();
                                         }
                                     }
@@ -918,8 +921,9 @@ namespace DORLERO
                                 Fld.FldSyncMessage = "Change type from " + Fld.FldType + " to " + SchemaFld.FldType;
                                 AddSyncItem("C", "Field", Tbl.TblName, Fld.FldName, Fld.FldSyncMessage, "", "");
                                 Fld.FldSync = true;
+                                int iOldType = Fld.FldType;
                                 CopyFieldSchema(SchemaFld, ref Fld, false);
-                                if (AGPVars.GetFieldType(SchemaFld.FldType) != AGPVars.GetFieldType(Fld.FldType))
+                                if (AGPVars.GetFieldType(SchemaFld.FldType) != AGPVars.GetFieldType(iOldType))
                                     Fld.LoadFldDataTypeDefault();
                             }
                         }

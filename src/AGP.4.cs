@@ -142,11 +142,12 @@ namespace DORLERO
 						FldItem.FldSyncMessage = "Change type from " + FldItem.FldType + " to " + FldSchema.FldType;
 						AddSyncItem("C", "Field", Tbl.TblName, FldItem.FldName, FldItem.FldSyncMessage);
 						FldItem.FldSync = true;
+						int iOldType = FldItem.FldType;
 						CopyFieldSchema(FldSchema, ref FldItem, false);
 						// Type defaults are reloaded only when the change crosses
 						// AGPVars.GetFieldType groups. For example, two types in the same group
 						// keep their existing settings.
-						if (AGPVars.GetFieldType(FldSchema.FldType) != AGPVars.GetFieldType(FldItem.FldType))
+						if (AGPVars.GetFieldType(FldSchema.FldType) != AGPVars.GetFieldType(iOldType))
 							FldItem.LoadFldDataTypeDefault();
 					}
 				}

@@ -36,7 +36,8 @@ public class SyncTests
 		Assert.Equal(0, agp.CheckDB());
 
 		NextSecond();
-		Host.Sqlite(file, "ALTER TABLE orders DROP COLUMN price");
+		Host.Sqlite(file, "ALTER TABLE orders DROP COLUMN price", "CREATE TABLE payments (id INTEGER PRIMARY KEY, amount REAL)");
+		Assert.Equal(5, agp.CheckDB());
 		agp.SynchronizeDB(false);
 		Assert.False(orders.FieldExist("price"));
 		Assert.Equal("Customer", orders.FieldItem("name").FldCaption);
@@ -52,6 +53,11 @@ public class SyncTests
 		Host.Sqlite(file, "DROP TABLE customers");
 		agp.SynchronizeDB(false);
 		Assert.False(agp.Project.DB.TableExist("customers"));
+
+		File.Move(file, file + ".gone");
+		agp.SynchronizeDB(false);
+		Assert.StartsWith("Load database", agp.ProjErr);
+		Assert.Equal(string.Empty, AGPVars.SyncType);
 	}
 
 	[Fact]
@@ -68,14 +74,17 @@ public class SyncTests
 		agp.SyncTable("items");
 		AGPTable items = agp.Project.DB.TableItem("items");
 		Assert.Equal(3, items.FieldItem("sku").FldType);
+		Assert.Equal("=", items.FieldItem("sku").FldSrchOpr);
 		Assert.True(items.FieldExist("qty"));
 		Assert.True(agp.Project.DB.TableItem("rpt").FieldExist("qty"));
 		Assert.Contains("Changed type from 202 to 3", File.ReadAllText(agp.Project.SyncLog));
 
 		NextSecond();
-		agp.SyncCustom("cv");
+		agp.SyncTable("cv");
 		Assert.True(agp.Project.DB.TableItem("cv").FieldExist("qty"));
 		Assert.Equal(3, agp.Project.DB.TableItem("cv").FieldItem("sku").FldType);
+		Assert.Equal("=", agp.Project.DB.TableItem("cv").FieldItem("sku").FldSrchOpr);
+		Assert.DoesNotContain("items->", File.ReadAllText(agp.Project.SyncLog));
 
 		agp.SyncTable("rpt");
 		Assert.Equal("Incorrect table type.", agp.ProjErr);
@@ -121,9 +130,11 @@ public class SyncTests
 		Assert.True(agp.SyncLinkDB("sales", "sales.db", "SQLITE", "", sales, false, "", "", "", "", "", "", "", "", "", ""));
 		Assert.True(link.FieldExist("city"));
 
-		Host.Sqlite(sales, "ALTER TABLE customers ADD COLUMN zip TEXT");
-		agp.SyncLinkTable("sales_customers");
+		Host.Sqlite(sales, "DROP TABLE customers", "CREATE TABLE customers (id INTEGER PRIMARY KEY, name INTEGER, city TEXT, zip TEXT)");
+		agp.SyncTable("sales_customers");
 		Assert.True(link.FieldExist("zip"));
+		Assert.Equal("=", link.FieldItem("name").FldSrchOpr);
+		Assert.DoesNotContain("->city", File.ReadAllText(agp.Project.SyncLog));
 
 		Assert.True(agp.UnloadLinkDB("sales"));
 		Assert.False(agp.Project.DB.TableExist("sales_customers"));
