@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace DORLERO
@@ -62,15 +63,26 @@ namespace DORLERO
 		}
 
 		/// <summary>
-		/// Appends to the log, showing the window if hidden; errors are shown in red.
+		/// Appends to the log, showing the window if hidden; errors are shown in red. Of the
+		/// colour codes (ESC[...m) in the message, ESC[32m turns the text after it green and
+		/// ESC[0m back; the others are left out.
 		/// </summary>
 		internal void SendMessage(string sMessage, bool bError = false)
 		{
 			CreateForm();
 			if (!m_Form.Visible) m_Form.Show();
-			m_Log.SelectionStart = m_Log.TextLength;
-			m_Log.SelectionColor = bError ? Color.Red : m_Log.ForeColor;
-			m_Log.AppendText(sMessage);
+			Color clrText = bError ? Color.Red : m_Log.ForeColor;
+			string[] arParts = Regex.Split(sMessage, "\x1b\\[([0-9;]*)m");
+			for (int i = 0; i < arParts.Length; i++) {
+				if (i % 2 == 1) {
+					if (arParts[i] == "32") clrText = Color.Green;
+					else if (arParts[i] == "0") clrText = bError ? Color.Red : m_Log.ForeColor;
+					continue;
+				}
+				m_Log.SelectionStart = m_Log.TextLength;
+				m_Log.SelectionColor = clrText;
+				m_Log.AppendText(arParts[i]);
+			}
 			Refresh();
 		}
 

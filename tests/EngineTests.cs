@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using DORLERO;
@@ -97,6 +98,13 @@ public class EngineTests
 		Assert.Equal("Loading test", form.Text);
 		Assert.Contains("first line", form.Controls[0].Text);
 		Assert.Contains("Please wait...", form.Controls[1].Text);
+		AGPVars.STATUS.SendMessage("\x1b[32m50%\x1b[0m\x1b[1m done\r\n");
+		RichTextBox log = (RichTextBox)form.Controls[0];
+		Assert.EndsWith("first line\n50% done\n", log.Text.Replace("\r", ""));
+		log.Select(log.Text.IndexOf("50%"), 3);
+		Assert.Equal(Color.Green.ToArgb(), log.SelectionColor.ToArgb());
+		log.Select(log.Text.IndexOf(" done"), 5);
+		Assert.Equal(log.ForeColor.ToArgb(), log.SelectionColor.ToArgb());
 		AGPVars.STATUS.CloseStatus();
 		Assert.False(form.Visible);
 		Assert.Equal("hello", AGPVars.STATUS.ExecuteCommand("echo hello", Path.GetTempPath()).Trim());
