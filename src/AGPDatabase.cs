@@ -325,13 +325,18 @@ namespace DORLERO
 					return "Driver=" + (bWindows ? "{SQLite3 ODBC Driver}" : "SQLite3") + ";Database=" + sPhyPath;
 				case "ACCESS":
 					return "Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=" + sPhyPath;
-				case "MYSQL":
-				case "POSTGRESQL":
-				case "ORACLE":
-					return string.Empty;
 				default:
-					return sConnStr;
+					return IsServerType(sDbType) ? string.Empty : sConnStr;
 			}
+		}
+
+		/// <summary>
+		/// MySQL, PostgreSQL and Oracle databases are read through ewSQL.
+		/// </summary>
+		private static bool IsServerType(string sDbType)
+		{
+			string sType = (sDbType ?? string.Empty).ToUpperInvariant();
+			return sType == "MYSQL" || sType == "POSTGRESQL" || sType == "ORACLE";
 		}
 
 		internal string OdbcConnectionString()
@@ -372,7 +377,7 @@ namespace DORLERO
 		public int LoadDb(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sProjTableName)
 		{
 			string sType = (sDbType ?? string.Empty).ToUpperInvariant();
-			if (sType == "MYSQL" || sType == "POSTGRESQL" || sType == "ORACLE")
+			if (IsServerType(sDbType))
 				return LoadewDB(sHost, sDbName, sDbType, sUID, sPwd, sPort, sSID, sMethod, sUrl, sEncoding, sTableName, sProjTableName);
 			if ((sType == "SQLITE" || sType == "ACCESS") && !System.IO.File.Exists(sPhyPath)) {
 				AGPVars.PROJ.ProjErr = "Database file '" + sPhyPath + "' not found.";
@@ -544,15 +549,14 @@ namespace DORLERO
 		/// </summary>
 		public int LoadCustomView(string sDbName, string sDbType, string sPath, string sPhyPath, bool bUseServerMapPath, string sConnStr, string sSchema, string sHost, string sPort, string sUID, string sPwd, string sSID, string sMethod, string sUrl, string sEncoding, string sTableName, string sSQL)
 		{
-			string sType = (sDbType ?? string.Empty).ToUpperInvariant();
-			if (sType == "SQLITE" && !System.IO.File.Exists(sPhyPath)) {
+			if ((sDbType ?? string.Empty).ToUpperInvariant() == "SQLITE" && !System.IO.File.Exists(sPhyPath)) {
 				AGPVars.PROJ.ProjErr = "Database file '" + sPhyPath + "' not found.";
 				return 1;
 			}
 			try {
 				ewsqlx2.ewSQLTable Table;
 				// Server databases are read through ewSQL, as LoadDb reads them
-				if (sType == "MYSQL" || sType == "POSTGRESQL" || sType == "ORACLE")
+				if (IsServerType(sDbType))
 					Table = LoadewCustomView(sHost, sDbName, sDbType, sUID, sPwd, sPort, sMethod, sUrl, sEncoding, sSQL);
 				else
 					using (OdbcConnection Conn = new OdbcConnection(OdbcConnectionString(sDbType, sPhyPath, sConnStr))) {

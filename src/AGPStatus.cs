@@ -71,12 +71,13 @@ namespace DORLERO
 		{
 			CreateForm();
 			if (!m_Form.Visible) m_Form.Show();
-			Color clrText = bError ? Color.Red : m_Log.ForeColor;
+			Color clrLog = bError ? Color.Red : m_Log.ForeColor;
+			Color clrText = clrLog;
 			string[] arParts = Regex.Split(sMessage, "\x1b\\[([0-9;]*)m");
 			for (int i = 0; i < arParts.Length; i++) {
 				if (i % 2 == 1) {
 					if (arParts[i] == "32") clrText = Color.Green;
-					else if (arParts[i] == "0") clrText = bError ? Color.Red : m_Log.ForeColor;
+					else if (arParts[i] == "0") clrText = clrLog;
 					continue;
 				}
 				m_Log.SelectionStart = m_Log.TextLength;
