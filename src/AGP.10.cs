@@ -693,13 +693,14 @@ namespace DORLERO
                     case AGPParser.AGBlockType.Language:
                         s = objPrsr.BlockName;
                         s = sQuote + s + sQuote;
+                        objScript.Add("ewSB.Append(\"" + s + "\")" + sStmntEnd + "\r\n");
                         break;
                 }
             }
         }
 
         /// <summary>
-        /// Joins the listed template files in order, with nothing between them. Names are not
+        /// Joins the listed template files in order, with nothing between them. Names are
         /// trimmed, and names that are missing or are folders are skipped.
         /// </summary>
         private string GetFileContent(string filelist, string sExtension)
@@ -714,7 +715,7 @@ namespace DORLERO
             string content = String.Empty;
             foreach (var filename in ar)
             {
-                string sInputFilePath = indsn( AGPVars.CurrentFolder, filename);
+                string sInputFilePath = indsn( AGPVars.CurrentFolder, filename.Trim());
                 if (!String.IsNullOrEmpty(sInputFilePath))
                 {
                     if (File.Exists(sInputFilePath))
@@ -895,9 +896,11 @@ namespace DORLERO
                             else {
                                 common.ForceFolder(sOutputFolderPath);
                             }
-                            foreach (string filepath in Directory.GetFiles(sInputFilePath))
-                            {
-                                File.Copy(filepath, Path.Combine (sOutputFolderPath, Path.GetFileName (filepath)), true);
+                            if (Directory.Exists(sInputFilePath)) {
+                                foreach (string filepath in Directory.GetFiles(sInputFilePath))
+                                {
+                                    File.Copy(filepath, Path.Combine (sOutputFolderPath, Path.GetFileName (filepath)), true);
+                                }
                             }
                         }
                         else if (Ctrl.CtrlIFiles == "*")
@@ -921,8 +924,8 @@ namespace DORLERO
                             string[] aCopyFiles = Ctrl.CtrlIFiles.Split(new char[] { ',' } );
                             foreach (var fn in aCopyFiles)
                             {
-                                string filepath = this.indsn(sInputFilePath, fn);
-                                string ofn = fn;
+                                string filepath = this.indsn(sInputFilePath, fn.Trim());
+                                string ofn = fn.Trim();
                                 // When an output folder is set, each file lands there under its
                                 // bare name. Otherwise it keeps the relative path given in the
                                 // list.

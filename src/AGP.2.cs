@@ -465,6 +465,7 @@ namespace DORLERO
 				Project.ProjErr = String.Empty; // No error
 				return true;
 			} else {
+				AGPVars.STATUS.CloseStatus();
 				return false;
 			}
 		}
@@ -839,10 +840,14 @@ namespace DORLERO
 			foreach (AGPTable Tbl in Project.DB._Tables) {
 				if (Tbl.TblType == "LINKTABLE") {
 					// Link tables are grouped by link database, so each database is loaded once
-					// for all of its tables.
+					// for all of its tables. A second project table of the same link table is
+					// checked on its own.
 					if (!DBs.ContainsKey(Tbl.LinkDBID))
 						DBs.Add(Tbl.LinkDBID, new Dictionary<string, string>());
-					DBs[Tbl.LinkDBID].Add(Tbl.LinkTableName, Tbl.TblName);
+					if (DBs[Tbl.LinkDBID].ContainsKey(Tbl.LinkTableName))
+						Cnt += ChkLinkTables(Tbl.LinkDBID, new Dictionary<string, string>() { { Tbl.LinkTableName, Tbl.TblName } });
+					else
+						DBs[Tbl.LinkDBID].Add(Tbl.LinkTableName, Tbl.TblName);
 				}
 			}
 			foreach (var item in DBs) {

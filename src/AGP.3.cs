@@ -34,7 +34,7 @@ namespace DORLERO
             }
             AGPTable SrcTbl = Project.DB.TableItem(sSrcTbl);
             int iValidFld = 0;
-            foreach (AGPField fld in SrcTbl._Fields)
+            foreach (AGPField fld in Tbl._Fields)
             {
                 if (!fld.FldIsCustom) iValidFld++;
             }
@@ -986,9 +986,8 @@ namespace DORLERO
                 if (Tbl.TblType == "LINKTABLE")
                 {
                     // Link tables are grouped by LinkDBID so each linked database is handled in
-                    // one SyncLinkTables call, with LinkTableName mapped to TblName.
-                    // Dictionary.Add throws ArgumentException if two project tables share a
-                    // LinkTableName within one LinkDBID.
+                    // one SyncLinkTables call, with LinkTableName mapped to TblName. A second
+                    // project table of the same LinkTableName is synchronized on its own.
                     if (!linkTables.ContainsKey(Tbl.LinkDBID))
                         linkTables.Add(Tbl.LinkDBID, new Dictionary<string, string>());
 
@@ -997,7 +996,10 @@ namespace DORLERO
                     // LinkTableName:"db1.Customer", TableName:"DB1_Customer"
                     // to support these cases, we need load database schema by LinkTableName, and save by TableName
 
-                    linkTables[Tbl.LinkDBID].Add(Tbl.LinkTableName, Tbl.TblName);
+                    if (linkTables[Tbl.LinkDBID].ContainsKey(Tbl.LinkTableName))
+                        SyncLinkTables(Tbl.LinkDBID, new Dictionary<string, string>() { { Tbl.LinkTableName, Tbl.TblName } }, false, null);
+                    else
+                        linkTables[Tbl.LinkDBID].Add(Tbl.LinkTableName, Tbl.TblName);
                 }
             }
 

@@ -461,9 +461,10 @@ namespace DORLERO
 				string isFormatted = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "FormatJson");
 				bool bFormat = common.ConvertToBoolean(isFormatted);
                 string result = JsonConvert.SerializeObject(Project, bFormat ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
-				TextWriter writer = new StreamWriter(jsonFile);
-				writer.Write(result);
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(jsonFile)) {
+					writer.Write(result);
+					writer.Close();
+				}
 
 				// Restore MenuUrl
 				foreach (AGPMenu MenuItem in Project._Menus) {
@@ -507,9 +508,10 @@ namespace DORLERO
 				// An empty prefix and namespace mapping stops XmlSerializer from writing the
 				// default xsi/xsd declarations on the root.
 				ns.Add(string.Empty, string.Empty);
-				TextWriter writer = new StreamWriter(projFile);
-				projSerializer.Serialize(writer, Project, ns);
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(projFile)) {
+					projSerializer.Serialize(writer, Project, ns);
+					writer.Close();
+				}
 
 				// Reset dirty flag in memory
 				ResetDirtyFlag();
@@ -554,9 +556,10 @@ namespace DORLERO
 			try {
 				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
 				ns.Add(string.Empty, string.Empty);
-				TextWriter writer = new StreamWriter(FileName);
-				projSerializer.Serialize(writer, pLang, ns);
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(FileName)) {
+					projSerializer.Serialize(writer, pLang, ns);
+					writer.Close();
+				}
 				return true;
 			}
 			catch (Exception e) {
@@ -635,8 +638,9 @@ namespace DORLERO
 					}
 				}
 			}
-			catch (Exception) {
-				// Nothing
+			catch (Exception e) {
+				// The failure is left in ProjErr for the caller.
+				Project.ProjErr = e.Message;
 			}
 		} // SaveDataToFile
 
@@ -1203,9 +1207,11 @@ namespace DORLERO
 					// registry types in the user hive.
 					subKey.SetValue(valueName, value, valueKind);
 				}
+				subKey.Close();
 
 				// Recursive copy sub sections
 				string[] subSectionNames = sourceKey.GetSubKeyNames();
+				sourceKey.Close();
 				foreach (string subSectionName in subSectionNames) {
 					CopySectionFromLocalMachine(sSectionKey + "\\" + subSectionName);
 				}

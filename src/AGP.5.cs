@@ -40,6 +40,7 @@ namespace DORLERO
                         if (pivalue != null) common.SaveRegValue("HKCU", key, keyname, valuekind, pivalue);
                     }
                 }
+                subkey.Close();
             }
             // Database settings are written back only when a database count is non-zero, because
             // Project.DB is read through reflection here.
@@ -61,6 +62,7 @@ namespace DORLERO
                         }
 
                     }
+                    subkey.Close();
                 }
             }
             // sUserfile here is the class member, not the local variable of the same name in
@@ -815,19 +817,19 @@ namespace DORLERO
             // recognised is returned unchanged, braces included. The match is case-insensitive.
             return Regex.Replace(commands, @"{([^}]*)}", m =>
             {
-                // m.Value includes the braces, so "{PROJ.Name}" splits into "{PROJ" and "Name}".
-                // k1 is then "{PROJ", never "PROJ", and k2 keeps the closing brace.
+                // m.Value includes the braces, so the dotted name is split from the text between
+                // them: "{PROJ.Name}" gives "PROJ" and "Name".
                 string key = m.Value;
                 if (key.Contains('.'))
                 {
-                    string[] cat = key.Split('.');
+                    string[] cat = m.Groups[1].Value.Split('.');
                     string k1 = cat[0].Trim().ToUpperInvariant();
                     string k2 = cat[1].Trim();
                     if (k1 == "PROJ")
                     {
                         PropertyInfo pi = Project.GetType().GetProperty(k2);
-                        // A property that exists but holds null makes ToString throw here.
-                        if (pi != null) key = pi.GetValue(Project, null).ToString();
+                        // A property that exists but holds null gives an empty value.
+                        if (pi != null) key = (pi.GetValue(Project, null) ?? string.Empty).ToString();
                     }
                 }
                 else if (key.ToLowerInvariant() == "{unalignapk}")

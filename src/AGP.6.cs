@@ -292,7 +292,7 @@ namespace DORLERO {
                     if (oCtrl2.CtrlType.ToLowerInvariant() != "copy") {
                         sIFile = oCtrl2.CtrlIFiles;
                         if (!string.IsNullOrEmpty(sIFile)) {
-                            if (!string.IsNullOrEmpty(oCtrl2.CtrlIFolder)) sIFile = oCtrl2.CtrlIFolder + "\\" + sIFile;
+                            if (!string.IsNullOrEmpty(oCtrl2.CtrlIFolder)) sIFile = common.ProperFolderName(oCtrl2.CtrlIFolder) + sIFile;
                             sIFile2 = sTmpFolder + sIFile;
                             if (File.Exists(sIFile2)) WriteCache("extensionfiles", sExtensionName + "\\" + sIFile, sIFile2);
                         }
@@ -360,7 +360,7 @@ namespace DORLERO {
                 foreach(string ss in sFilesArray) {
                     string sTmpFolder1 = common.ProperFolderName(AGPVars.CurrentFolder) + ss.Trim();
                     if (File.Exists(sTmpFolder1)) {
-                        int iResult = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, ss, AGPVars.CurrentFolder, Dt);  // check file cache, fast method
+                        int iResult = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, ss.Trim(), AGPVars.CurrentFolder, Dt);  // check file cache, fast method
                         if (iResult != 0) { Ctrl.CtrlGen = true; return iResult; } // generate
                     }
                     else { Project.ProjErr = "Missing \"" + ss + "\" in template folder \"" + AGPVars.CurrentFolder + "\". Generation aborted."; return 2; }  // exit
@@ -500,8 +500,8 @@ namespace DORLERO {
                 foreach (string sIncFile in oIncFiles) {
                     // A file including itself directly is skipped here.
                     if (sIncFile != sFile && FileCacheList.Find(s => s == sID + "|" + sIncFile) == null) {
-                        int iResult = CheckFileCache(sID, sIncFile, sFolder, Dt);  // recursive
                         FileCacheList.Add(sID + "|" + sIncFile);
+                        int iResult = CheckFileCache(sID, sIncFile, sFolder, Dt);  // recursive
                         if (iResult != 0) return iResult;
                     }
                 }

@@ -710,6 +710,8 @@ namespace DORLERO
                             bool showSplash = common.GetNodeAtt(nd, "splash") == "1";
                             if (showSplash)
                             {
+                                // The icon's sub settings reuse id1, so the setting's id is read again.
+                                id1 = common.GetNodeAtt(nd, "id");
                                 string path = common.GetNodeAtt(nd, "path");
                                 string file = common.GetNodeAtt(nd, "file");
                                 string width = common.GetNodeAtt(nd, "width");

@@ -119,10 +119,10 @@ namespace DORLERO
                                 {
                                     // The property lookup by name is case sensitive, and a name
                                     // with no matching property is skipped. A property whose value
-                                    // is null would throw here and land in the catch below.
+                                    // is null gives no phrase.
                                     System.Reflection.PropertyInfo pi = AGPVars.PROJ.GetType().GetProperty(v);
                                     if (pi != null)
-                                        projval = pi.GetValue(AGPVars.PROJ, null).ToString();
+                                        projval = (pi.GetValue(AGPVars.PROJ, null) ?? string.Empty).ToString();
                                 }
                                 // Empty values are never written, so the reader sees a missing
                                 // phrase rather than an empty one.
@@ -164,7 +164,7 @@ namespace DORLERO
                                     {
                                         System.Reflection.PropertyInfo pi = mnu.GetType().GetProperty(v);
                                         if (pi != null)
-                                            projval = pi.GetValue(mnu, null).ToString();
+                                            projval = (pi.GetValue(mnu, null) ?? string.Empty).ToString();
                                     }
                                     if (!string.IsNullOrEmpty(projval))
                                     {
@@ -469,14 +469,13 @@ namespace DORLERO
                         // field node
                         objStream.Add("\"fields\": {");
                         XmlNodeList fldnodes = xmlnode.SelectNodes("field");
-                        // A field is written only when it has at least one mapped phrase. Its
-                        // trailing comma still follows the count of all field nodes, so a skipped
-                        // last field can leave a dangling comma.
+                        // A field is written only when it has at least one mapped phrase, and
+                        // only the fields written are counted, so the comma goes before each one
+                        // but the first.
                         int fldnodecount = 0;
                         foreach (XmlNode fldnode in fldnodes)
                         {
                             string fldid = common.GetNodeAtt(fldnode, "id");
-                            fldnodecount += 1;
 
                             XmlNodeList fldphrases = fldnode.SelectNodes("phrase");
                             string fldjson = string.Empty;
@@ -513,8 +512,8 @@ namespace DORLERO
                             }
 
                             if (!string.IsNullOrEmpty(fldjson))
-                                objStream.Add("\"" + AGPVars.JsEncode2(fldid) + "\": {" + fldjson + "}" +
-                                    (fldnodecount < fldnodes.Count ? ", " : string.Empty));
+                                objStream.Add((fldnodecount++ > 0 ? ", " : string.Empty) +
+                                    "\"" + AGPVars.JsEncode2(fldid) + "\": {" + fldjson + "}");
                         }
                         objStream.Add("}");
                         // End field node
@@ -535,9 +534,10 @@ namespace DORLERO
             }
             catch (Exception e)
             {
-                // Errors are only recorded in ProjErr. The caller does not get an exception, and a
-                // partially built file may already exist.
+                // Errors are recorded in ProjErr and passed on to the caller, which reports the
+                // file as failed. A partially built file may already exist.
                 Project.ProjErr = e.Message;
+                throw;
             }
         }
         /// <summary>

@@ -450,7 +450,7 @@ namespace DORLERO
 				case "ODBC":
 					sDBName = (string.IsNullOrEmpty(sDbName) ? "ODBC" : sDbName);
 					if (string.IsNullOrEmpty(sConnStr))
-						sConnStr = "dsn=" + sDbName + ";uid=" + sUID + ";pwd=" + sPwd;
+						sConnStr = "dsn=" + sDBName + ";uid=" + sUID + ";pwd=" + sPwd;
 					break;
 				default:
 					if (string.IsNullOrEmpty(sConnStr))
@@ -560,14 +560,18 @@ namespace DORLERO
 				return(false);
 			}
 
-			// Maps link-side table name to project table name. Dictionary.Add throws if two
-			// project tables share the same LinkTableName.
+			// Maps link-side table name to project table name. A second project table of the
+			// same LinkTableName is synchronized on its own.
 			Dictionary<string, string> linkTables = new Dictionary<string, string>();
+			List<AGPTable> sameLinkTables = new List<AGPTable>();
 			foreach (AGPTable dt in Project.DB._Tables)
 			{
 				if (dt.TblType == "LINKTABLE" && dt.LinkDBID == sDbID)
 				{
-					linkTables.Add(dt.LinkTableName, dt.TblName);
+					if (linkTables.ContainsKey(dt.LinkTableName))
+						sameLinkTables.Add(dt);
+					else
+						linkTables.Add(dt.LinkTableName, dt.TblName);
 				}
 			}
 
@@ -590,6 +594,8 @@ namespace DORLERO
 			lDb.DBURL = sUrl;
 			lDb.DBEncoding = sEncoding;
 			SyncLinkTables(sDbID, linkTables, true, lDb);
+			foreach (AGPTable dt in sameLinkTables)
+				SyncLinkTables(sDbID, new Dictionary<string, string>() { { dt.LinkTableName, dt.TblName } }, true, lDb);
 			lDb = null;
 			if (string.IsNullOrEmpty(Project.ProjErrDb))
 			{
@@ -812,7 +818,7 @@ namespace DORLERO
 			// The probe's SELECT must return column metadata but no data, so SQLite gets LIMIT 1
 			// and every other type gets WHERE 0=1. Example: SQL "Qty*Price", field Total, table
 			// Orders, quotes [ and ] gives "SELECT Qty*Price AS [Total] FROM [Orders] WHERE 0=1".
-			if (Project.DB.DBType?.ToUpperInvariant() == "SQLITE")
+			if (((lDb != null) ? lDb.DBType : Project.DB.DBType)?.ToUpperInvariant() == "SQLITE")
 				sTable += " LIMIT 1";
 			else
 				sTable += " WHERE 0=1";
@@ -1064,8 +1070,16 @@ namespace DORLERO
 				int port = 0;
 				int.TryParse(sPort, out port);
 				SQLx.LoadDb(sHost, string.Empty, sUID, sPwd, port, sMethod, sUrl, sEncoding, tstr);
-				string dbnames = SQLx.DatabaseNames;
-				SQLx.UnLoadDb();
+				string dbnames;
+				// The connection is closed also when reading the names fails.
+				try
+				{
+					dbnames = SQLx.DatabaseNames;
+				}
+				finally
+				{
+					SQLx.UnLoadDb();
+				}
 				return dbnames;
 			}
 			catch (Exception e)

@@ -288,9 +288,8 @@ namespace DORLERO
                     if (sObj != null)
                     {
                         System.Reflection.PropertyInfo pInfo = sObj.GetType().GetProperty(DotObj);
-                        // A property that exists but holds null throws here, since ToString is
-                        // called on the value.
-                        if (pInfo != null) rVal = pInfo.GetValue(sObj, null).ToString();
+                        // A property that exists but holds null gives an empty value.
+                        if (pInfo != null) rVal = (pInfo.GetValue(sObj, null) ?? string.Empty).ToString();
                     }
 
                 }
@@ -299,7 +298,7 @@ namespace DORLERO
                     System.Reflection.PropertyInfo pInfo = AGPVars.PROJ.GetType().GetProperty(MatchVal);
                     if (pInfo != null)
                     {
-                        rVal = pInfo.GetValue(AGPVars.PROJ, null).ToString();
+                        rVal = (pInfo.GetValue(AGPVars.PROJ, null) ?? string.Empty).ToString();
                     }
                     else
                     {

@@ -84,7 +84,7 @@ namespace DORLERO
 			if (Tbl.TblType == "TABLE" || Tbl.TblType == "VIEW")
 			{
 				if (!string.IsNullOrEmpty(Tbl.TblSchema))
-					strSQLQry = "SELECT * FROM " + AGPVars.QuotedName(Tbl.TblSchema, QuoteS, QuoteE) + "." + AGPVars.QuotedName(Tbl.TblName, QuoteS, QuoteE);
+					strSQLQry = "SELECT " + SelectSQL(Tbl) + " FROM " + AGPVars.QuotedName(Tbl.TblSchema, QuoteS, QuoteE) + "." + AGPVars.QuotedName(Tbl.TblName, QuoteS, QuoteE);
 				else
 					strSQLQry = "SELECT " + SelectSQL(Tbl) + " FROM " + AGPVars.QuotedName(Tbl.TblName, QuoteS, QuoteE);
 				string OrderSQL = string.Empty;
@@ -345,9 +345,9 @@ namespace DORLERO
 			} 
 			else if (FldDataType == 1 || FldDataType == 7)
 			{
-				// Types 1 and 7 are written bare as JSON numbers, using the current culture's
-				// format.
-				return Convert.ToString(FldVal).ToString();
+				// Types 1 and 7 are written bare as JSON numbers, in the invariant culture's
+				// format whatever the system's culture.
+				return Convert.ToString(FldVal, System.Globalization.CultureInfo.InvariantCulture).ToString();
 			}
             else if (FldDataType == 2)
             {

@@ -939,6 +939,7 @@ namespace DORLERO
 						}
 					}
 				}
+				subkey.Close();
 			}
 
 		}

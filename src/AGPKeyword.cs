@@ -22,9 +22,10 @@ namespace DORLERO
 
 		public bool Load( string file )
 		{
+			XmlTextReader xtr = null;
 			try
 			{
-				XmlTextReader xtr = new XmlTextReader( file );
+				xtr = new XmlTextReader( file );
 				xtr.WhitespaceHandling = WhitespaceHandling.None;
 				// A null resolver stops the reader from fetching external resources referenced by
 				// the file.
@@ -55,6 +56,11 @@ namespace DORLERO
 					AGPVars.PROJ.ProjErr = "Load keyword file " + common.GetFileName( file ) + " failed.";
 				return false;
 			}
+			finally
+			{
+				if ( xtr != null )
+					xtr.Close( );
+			}
 		}
 
 		private void LoadKeyword( XmlTextReader xtr )
@@ -74,7 +80,7 @@ namespace DORLERO
 				string k = keyword.Keyword;
 				// If a keyword is duplicated, the first occurrence wins. The "lang" value of later
 				// duplicates is lost.
-				if ( !m_keyword.ContainsKey( k ) )
+				if ( k != null && !m_keyword.ContainsKey( k ) )
 					m_keyword.Add( k, keyword );
 			}
 		}

@@ -1342,8 +1342,7 @@ namespace DORLERO
 				if (s1.ToLowerInvariant() == sScriptType.ToLowerInvariant() && s2.ToLowerInvariant() == sCodeType.ToLowerInvariant() && s3.ToLowerInvariant() == sName.ToLowerInvariant()
 					&& s4.ToLowerInvariant() == sCtrlID.ToLowerInvariant() && s5 == sL1Key && s6 == sL2Key)
 				{
-					// Sets m_curMdSeq, the master/detail cursor, not m_curScriptSeq.
-					m_curMdSeq = li.Seq;
+					m_curScriptSeq = li.Seq;
 					return li;
 				}
 			}
@@ -1387,6 +1386,7 @@ namespace DORLERO
 			// A new script takes Count + 1. This stays unique only while deletes keep Seq values
 			// packed as 1..Count.
 			item.Seq = ScriptCount + 1;
+			m_curScriptSeq = item.Seq;
 			
 			CustomScripts.Add(item);
 			return true;
@@ -1635,14 +1635,14 @@ namespace DORLERO
 		/// Orders _Menus depth-first: each root (MenuParentId -1) by MenuDisplayOrder, each
 		/// followed by its children, then theirs. Children are pushed in reverse order so the
 		/// lowest display order pops first. A menu whose parent id is neither -1 nor an existing
-		/// MenuId is never reached, so it is left out of the result.
+		/// MenuId is sorted as a root.
 		/// </summary>
 		public void SortMenu()
 		{
 		    var menuStack = new Stack<AGPMenu>();
 		    // Reverse after OrderBy because the stack pops last-in first. For roots with display
 		    // orders 1, 2, 3 the push order is 3, 2, 1, so 1 is popped first.
-		    foreach (var mnu in _Menus.Where(x => x.MenuParentId == -1).OrderBy(y=>y.MenuDisplayOrder).Reverse())
+		    foreach (var mnu in _Menus.Where(x => x.MenuParentId == -1 || !MenuHasId(x.MenuParentId)).OrderBy(y=>y.MenuDisplayOrder).Reverse())
 		        menuStack.Push(mnu);
 
 		    // Parent must be in result before any of its children

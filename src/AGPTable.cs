@@ -1637,6 +1637,7 @@ namespace DORLERO
 						}
 					}
 				}
+				subkey.Close();
 			}
 
 		}

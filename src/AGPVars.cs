@@ -165,13 +165,15 @@ namespace DORLERO
 			if ( System.IO.File.Exists( fromfile ) )
 			{
 				// When the source and destination paths are the same, the source is first renamed
-				// with a "_" prefix. That frees the original path for the output. With bDelete,
-				// the renamed copy is what gets removed at the end.
+				// with a "_" prefix, in place of a copy an earlier run left there. That frees the
+				// original path for the output. With bDelete, the renamed copy is what gets removed
+				// at the end.
 				if ( fromfile == tofile )
 				{
 					destpath = common.GetFilePath( fromfile );
 					destfilename = common.GetFileName( fromfile );
 					fromfile = common.ProperFolderName( destpath ) + "_" + destfilename;
+					if ( System.IO.File.Exists( fromfile ) ) System.IO.File.Delete( fromfile );
 					System.IO.File.Move( tofile, fromfile );
 				}
 
@@ -258,6 +260,7 @@ namespace DORLERO
 					destpath = common.GetFilePath( fromfile );
 					destfilename = common.GetFileName( fromfile );
 					fromfile = common.ProperFolderName( destpath ) + "_" + destfilename;
+					if ( System.IO.File.Exists( fromfile ) ) System.IO.File.Delete( fromfile );
 					System.IO.File.Move( tofile, fromfile );
 				}
 

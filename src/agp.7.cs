@@ -227,7 +227,7 @@ namespace DORLERO
                         else
                             objTbl.TblError = string.Empty;
                         // TableIsEmpty reports problems through Project.ProjErr. Answering Yes
-                        // continues with ProjErr still set.
+                        // disables the table and continues with ProjErr cleared.
                         if (!string.IsNullOrEmpty(Project.ProjErr))
                         {
                             System.Windows.Forms.DialogResult dlgRes = System.Windows.Forms.DialogResult.No;
@@ -237,6 +237,8 @@ namespace DORLERO
                                 AGPVars.STATUS.CloseStatus();
                                 return 0;
                             }
+                            objTbl.TblGen = false;
+                            Project.ProjErr = string.Empty;
                         }
                     }
                 }
@@ -614,11 +616,17 @@ namespace DORLERO
                         LibGit2Sharp.Commands.Checkout(repo, cmt);
                     }
                     // The historical file is copied out while its commit is checked out, and then
-                    // the branch is restored. Doing this in the other order would copy the current
-                    // version.
-                    System.IO.File.Copy(sLocalPath, projFile, true);
-                    if (commitId?.ToLower() != "head")
-                        LibGit2Sharp.Commands.Checkout(repo, currentBranch);
+                    // the branch is restored, also when the copy fails. Doing this in the other
+                    // order would copy the current version.
+                    try
+                    {
+                        System.IO.File.Copy(sLocalPath, projFile, true);
+                    }
+                    finally
+                    {
+                        if (commitId?.ToLower() != "head")
+                            LibGit2Sharp.Commands.Checkout(repo, currentBranch);
+                    }
                 }
                 AGPVars.STATUS.CloseStatus();
                 return true;

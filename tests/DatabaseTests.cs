@@ -180,6 +180,12 @@ public class DatabaseTests
 		Assert.Equal("Customer", rpt.FieldItem("name").FldCaption);
 		Assert.False(agp.LoadReport("rpt2", "items"));
 		Assert.Equal("Table/View items not exist or loaded.", agp.ProjErr);
+		// the check counts a source field the report lacks, then a report field the source lacks
+		int changes = agp.CheckDB();
+		rpt.DeleteField("qty");
+		Assert.Equal(changes + 1, agp.CheckDB());
+		rpt.AddField("extra");
+		Assert.Equal(changes + 2, agp.CheckDB());
 	}
 
 	[Fact]

@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using DORLERO;
 using Newtonsoft.Json.Linq;
@@ -96,12 +100,17 @@ public class GenerateTests : IDisposable
 	[Fact]
 	public void GenCheckReturnsTheCountWithNoError()
 	{
-		AGP agp = ShopProject(ZipTemplate());
+		// an output name with placeholders of project properties that are not set
+		AGP agp = ShopProject(ZipTemplate(tmpl => {
+			string file = Path.Combine(tmpl, "control.xml");
+			File.WriteAllText(file, File.ReadAllText(file).Replace("</DBAppMaker>", "<control id=\"notice\" type=\"other\" ifiles=\"notice.html\" ofile=\"notice{JavaScripts}{PROJ.StyleSheets}\" oext=\"html\" ofolderid=\"_www\"/></DBAppMaker>"));
+		}));
 		int count = agp.GenCheck();
 		Assert.Equal(string.Empty, agp.Project.ProjErr);
 		Assert.True(count > 0);
 		// the generate lists name the files to come
 		Assert.Equal("index.html", agp.Project.ControlList.Item("index").ItemFn);
+		Assert.Equal("notice.html", agp.Project.ControlList.Item("notice").ItemFn);
 		Assert.Equal("orderslist.html", agp.Project.DB.TableItem("orders").ControlList.Item("list").ItemFn);
 		Assert.Equal("orders.json", agp.Project.DB.TableItem("orders").ControlList.Item("jsdata").ItemFn);
 		Assert.Equal("en", agp.Project.LanguageIds);
@@ -144,12 +153,37 @@ public class GenerateTests : IDisposable
 	[Fact]
 	public void RunCacheScriptWritesPagesDataAndLanguage()
 	{
+		// on a system that writes numbers with a decimal comma, with project, table and field
+		// phrases in the language file
+		CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+		Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+		Host.SetReg(Host.General, "LanguageProjectAttributes", "BodyTitle,JavaScripts");
+		Host.SetReg(Host.General, "LanguageTableAttributes", "TblCaption");
+		Host.SetReg(Host.General, "LanguageFieldAttributes", "FldCaption");
+		try {
+			RunCacheScript();
+		}
+		finally {
+			Thread.CurrentThread.CurrentCulture = culture;
+			using (Microsoft.Win32.RegistryKey k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Host.General)) {
+				k.DeleteValue("LanguageProjectAttributes", false);
+				k.DeleteValue("LanguageTableAttributes", false);
+				k.DeleteValue("LanguageFieldAttributes", false);
+			}
+		}
+	}
+
+	private void RunCacheScript()
+	{
 		// with a batch control, whose file the batch script writes to the cache folder
 		AGP agp = ShopProject(ZipTemplate(tmpl => {
 			string file = Path.Combine(tmpl, "control.xml");
 			File.WriteAllText(file, File.ReadAllText(file).Replace("</DBAppMaker>", "<control id=\"pages\" type=\"batch\" ifiles=\"pages.txt\" ofile=\"pages\" oext=\"txt\"/></DBAppMaker>"));
 			File.WriteAllText(Path.Combine(tmpl, "pages.txt"), "<!--##=DB.Tables.map(function (t) { return t.TblVar; }).join(\",\")##-->");
 		}));
+		agp.Project.BodyTitle = "My Shop";
+		// the last field has no phrase
+		agp.Project.DB.TableItem("orders").FieldItem("amount").FldCaption = string.Empty;
 		agp.GenCheck();
 		string cache = Path.GetDirectoryName(NodePath(agp.GenScript()));
 		agp.RunCacheScript();
@@ -187,9 +221,15 @@ public class GenerateTests : IDisposable
 
 		// the language file, under the name the project gives it
 		string name = (string)JObject.Parse(agp.Project.LanguageJson)["en"]["file"];
-		JObject lang = JObject.Parse(File.ReadAllText(Path.Combine(www, "lang", name)));
+		string text = File.ReadAllText(Path.Combine(www, "lang", name));
+		// no comma before a closing brace, which JSON.parse refuses
+		Assert.DoesNotMatch(",\\s*}", text);
+		JObject lang = JObject.Parse(text);
 		Assert.Equal("en", (string)lang["__id"]);
 		Assert.Equal("No records found", (string)lang["NoRecord"]);
+		Assert.Equal("My Shop", (string)lang["project"]["BodyTitle"]);
+		Assert.Equal("customer", (string)lang["__tables"]["orders"]["fields"]["customer"]["caption"]);
+		Assert.Null(lang["__tables"]["orders"]["fields"]["amount"]);
 	}
 
 	[Fact]
@@ -214,7 +254,13 @@ public class GenerateTests : IDisposable
 	[Fact]
 	public void AnEditedPageWithoutSessionsIsMadeAgain()
 	{
-		AGP agp = ShopProject(ZipTemplate());
+		// the page is made of two files, listed with a space after the comma, and two template
+		// files include each other
+		AGP agp = ShopProject(ZipTemplate(tmpl => {
+			string file = Path.Combine(tmpl, "control.xml");
+			File.WriteAllText(file, File.ReadAllText(file).Replace("ifiles=\"list.html\"", "ifiles=\"notice.html, list.html\""));
+			File.AppendAllText(Path.Combine(tmpl, "common.html"), "<!--##session nav##-->\n<!--##include index.html/foot##-->\n<!--##/session##-->\n");
+		}));
 		agp.GenCheck();
 		agp.GenScript();
 		// the next generation keeps the unzipped template, where the page is edited
@@ -222,7 +268,47 @@ public class GenerateTests : IDisposable
 		agp.GenCheck();
 		Assert.NotEqual(string.Empty, agp.GenScript());
 		agp.RunCacheScript();
-		Assert.EndsWith("<p>edited</p>", File.ReadAllText(Path.Combine(agp.Project.Destination, "www", "orderslist.html")));
+		string page = File.ReadAllText(Path.Combine(agp.Project.Destination, "www", "orderslist.html"));
+		Assert.Contains("<footer>Made with DB AppMaker</footer>", page);
+		Assert.EndsWith("<p>edited</p>", page);
+	}
+
+	[Fact]
+	public void ATableThatFailsValidationIsDisabledWhenTheUserGoesOn()
+	{
+		AGP agp = ShopProject(ZipTemplate());
+		Host.Sqlite(agp.Project.DB.DBPhyPath, "DROP TABLE products");
+		int asked = 0;
+		using (System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer()) {
+			answer.Interval = 100;
+			answer.Tick += (s, e) => {
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) {
+					asked++;
+					f.DialogResult = DialogResult.Yes;
+				}
+			};
+			answer.Start();
+			Assert.True(agp.GenCheck() > 0);
+		}
+		Assert.Equal(1, asked);
+		Assert.Equal(string.Empty, agp.Project.ProjErr);
+		Assert.False(agp.Project.DB.TableItem("products").TblGen);
+		Assert.True(agp.Project.DB.TableItem("orders").TblGen);
+	}
+
+	[Fact]
+	public void AnImageResizedInPlaceTwiceTakesTheNewSize()
+	{
+		string file = Path.Combine(TempDir(), "icon.png");
+		using (Bitmap bmp = new Bitmap(80, 40))
+			bmp.Save(file, ImageFormat.Png);
+		AGPVars.ResizeAndCropImage(file, file, "20", "20", false);
+		AGPVars.ResizeAndCropImage(file, file, "10", "10", false);
+		using (FileStream fs = File.OpenRead(file))
+		using (Image img = Image.FromStream(fs)) {
+			Assert.Equal(10, img.Width);
+			Assert.Equal(10, img.Height);
+		}
 	}
 
 	[Fact]

@@ -254,8 +254,12 @@ public class ProjectFileTests
 	public void CustomScriptsAreAddedReadUpdatedAndDeleted()
 	{
 		AGP agp = Shop();
+		Assert.True(agp.AddMasterDetail("orders", "items"));
 		Assert.True(agp.AddCustomScript("Global", "Client", "Startup", "", "", "", "one"));
 		Assert.True(agp.AddCustomScript("Table", "Client", "RowRendered", "list", "orders", "", "two"));
+		// the script added is the current one; the current master/detail stays
+		Assert.Equal("orders", agp.Project.curMasterTable);
+		Assert.Equal(2, agp.Project.curScriptSeq);
 		Assert.False(agp.AddCustomScript("Table", "Client", "", "list", "orders", "", "no name"));
 		// type, code type, name and control match in any case; the keys do not
 		Assert.Equal("two", agp.GetCustomScript("table", "CLIENT", "rowrendered", "LIST", "orders", ""));
@@ -383,6 +387,10 @@ public class ProjectFileTests
 		Assert.Equal(3, help.MenuDisplayOrder);
 		Assert.Equal("fa-help", help.MenuIconClass);
 		Assert.Equal("orders", p2.GetMenuItemByTableName("", "orders").MenuText);
+		// a menu whose parent is not there is kept by the sort
+		Assert.True(p2.AddMenu(MenuId: 20, MenuText: "Orphan", MenuParentId: 99, MenuCustomUrl: true));
+		p2.SortMenu();
+		Assert.True(p2.MenuHasId(20));
 	}
 
 	[Fact]

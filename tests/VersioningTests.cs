@@ -32,6 +32,12 @@ public class VersioningTests
 
 			Assert.True(agp.ResetProjectToCommit(file, "head"));
 			Assert.Contains("third", File.ReadAllText(file));
+			// a restore that cannot write the project file leaves the history as it was
+			using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None))
+				Assert.False(agp.ResetProjectToCommit(file, oldest));
+			agp.Project.DB.AddTable("fourth");
+			agp.Save(file);
+			Assert.Equal(4, agp.GetProjectCommits(file, 0));
 			Assert.False(agp.ResetProjectToCommit(file, "0000000"));
 		}
 		finally {
