@@ -481,9 +481,11 @@ namespace DORLERO {
         // Dt = file data from generation cache
         // return: 0-unchanged, 1-changed, 2-error
         private int CheckFileCache(string sID, string sFile, string sFolder, DateTime Dt) {
-            // Entries of the form "ID|file" record includes already checked for this control, so a
-            // shared include is read only once per control.
+            // Entries of the form "ID|file" record files already being checked or checked for this
+            // control, so a shared include is read only once per control and files that include
+            // each other end.
             if (FileCacheList.Find(s => s == sID + "|" + sFile) != null) return 0;
+            FileCacheList.Add(sID + "|" + sFile);
             string sFile2 = common.ProperFolderName(sFolder) + sFile;
             // Falls back to the main template folder when the file is not in the given folder. The
             // error message still names the given folder.
@@ -500,8 +502,8 @@ namespace DORLERO {
                 foreach (string sIncFile in oIncFiles) {
                     // A file including itself directly is skipped here.
                     if (sIncFile != sFile && FileCacheList.Find(s => s == sID + "|" + sIncFile) == null) {
-                        FileCacheList.Add(sID + "|" + sIncFile);
                         int iResult = CheckFileCache(sID, sIncFile, sFolder, Dt);  // recursive
+                        FileCacheList.Add(sID + "|" + sIncFile);
                         if (iResult != 0) return iResult;
                     }
                 }

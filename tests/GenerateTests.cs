@@ -255,7 +255,7 @@ public class GenerateTests : IDisposable
 	public void AnEditedPageWithoutSessionsIsMadeAgain()
 	{
 		// the page is made of two files, listed with a space after the comma, and two template
-		// files include each other
+		// files include each other; the home page is made again when only its include changed
 		AGP agp = ShopProject(ZipTemplate(tmpl => {
 			string file = Path.Combine(tmpl, "control.xml");
 			File.WriteAllText(file, File.ReadAllText(file).Replace("ifiles=\"list.html\"", "ifiles=\"notice.html, list.html\""));
@@ -265,12 +265,15 @@ public class GenerateTests : IDisposable
 		agp.GenScript();
 		// the next generation keeps the unzipped template, where the page is edited
 		File.AppendAllText(NodePath(Path.Combine(AGPVars.TemplateFolder, "list.html")), "<p>edited</p>");
+		string common = NodePath(Path.Combine(AGPVars.TemplateFolder, "common.html"));
+		File.WriteAllText(common, File.ReadAllText(common).Replace("<header>", "<header class=\"top\">"));
 		agp.GenCheck();
 		Assert.NotEqual(string.Empty, agp.GenScript());
 		agp.RunCacheScript();
 		string page = File.ReadAllText(Path.Combine(agp.Project.Destination, "www", "orderslist.html"));
 		Assert.Contains("<footer>Made with DB AppMaker</footer>", page);
 		Assert.EndsWith("<p>edited</p>", page);
+		Assert.Contains("<header class=\"top\">", File.ReadAllText(Path.Combine(agp.Project.Destination, "www", "index.html")));
 	}
 
 	[Fact]
