@@ -38,7 +38,6 @@ namespace DORLERO
             {
                 if (!fld.FldIsCustom) iValidFld++;
             }
-            bool bFound = false;
             foreach (AGPField SrcFld in SrcTbl._Fields)
             {
                 if (Tbl.FieldExist(SrcFld.FldName))
@@ -47,7 +46,6 @@ namespace DORLERO
                     if (!ChkField(SrcFld, ReportFld))
                     {
                         iModifiedField++;
-                        bFound = true;
                     }
                     else
                         iSameField++;
@@ -55,7 +53,6 @@ namespace DORLERO
                 else
                 {
                     iNewField++;
-                    bFound = true;
                 }
             }
             iDeletedField = iValidFld - (iModifiedField + iSameField);
@@ -72,11 +69,11 @@ namespace DORLERO
             {
                 Project.DBSchema = new AGPDatabase();
                 Project.DBSchema.DBLoadSchema = true;
-                int t = Project.DBSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
+                int lErr = Project.DBSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
                     Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema,
                     Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID,
                     Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, string.Empty, string.Empty);
-                if (t != 0)
+                if (lErr != 0)
                 {
                     Project.ProjErrDb = Project.DB.DBID;
                     Project.ProjErr = "Load database " + Project.DB.DBName + "(" + Project.DB.DBType + ") failed. Reason: " + Project.ProjErr;
@@ -157,12 +154,12 @@ namespace DORLERO
                 Project.DBSchema.DBLoadSchema = true;
                 // Passing TableName loads only that table, so SyncDialogue and SyncSchema see just
                 // this one table in the schema.
-                int t = Project.DBSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
+                int lErr = Project.DBSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
                     Project.DB.DBUseServerMapPath,
                     Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost,
                     Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID,
                     Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, TableName, String.Empty);
-                if (t != 0)
+                if (lErr != 0)
                 {
                     Project.ProjErrDb = Project.DB.DBID;
                     Project.DBSchema = null;
@@ -210,11 +207,11 @@ namespace DORLERO
             {
                 string tablemode = tablemodes[n];
                 string lowMode = tablemode.ToLowerInvariant();
-                // Despite the names, oldTableList collects names found only in the schema (the new
-                // side), and newTableList collects project names with no schema match (the old
+                // newTableNames collects names found only in the schema (the new
+                // side), and oldTableNames collects project names with no schema match (the old
                 // side).
-                List<string> newTableList = new List<string>();
-                List<string> oldTableList = new List<string>();
+                List<string> oldTableNames = new List<string>();
+                List<string> newTableNames = new List<string>();
 
                 foreach (AGPTable tbl in Project.DB._Tables)
                 {
@@ -240,7 +237,7 @@ namespace DORLERO
                     if (SchemaTbl.TblType == tablemode)
                     {
                         AGPTable dt = Project.DB._Tables.Find(t => t.TblName == SchemaTbl.TblName && t.TblType == SchemaTbl.TblType);
-                        if (dt == null) oldTableList.Add(SchemaTbl.TblName);
+                        if (dt == null) newTableNames.Add(SchemaTbl.TblName);
                         else dt.TblSync = true;
                     }
                 }
@@ -250,12 +247,12 @@ namespace DORLERO
                     // In a single-table sync only the named table can become a rename candidate.
                     if (!dt.TblSync && dt.TblType == tablemode && (string.IsNullOrEmpty(TableName) || TableName == dt.TblName))
                     {
-                        newTableList.Add(dt.TblName);
+                        oldTableNames.Add(dt.TblName);
                     }
                 }
                 // The mapping dialog appears only when both sides have names; a pure addition or
                 // pure deletion needs no choice.
-                if (oldTableList.Count > 0 && newTableList.Count > 0)
+                if (newTableNames.Count > 0 && oldTableNames.Count > 0)
                 {
                     var caption = "New " + lowMode + " found in schema";
                     var title = "To use old settings, please select the old " + lowMode + "(s) which you would like to map to the new " + lowMode + "(s)";
@@ -263,36 +260,36 @@ namespace DORLERO
                     var rightColumnCaption = "Old " + lowMode;
 
                     // The schema-only names are the dialog rows and the project-only names are the
-                    // options, so strArray2[i] is the project table the user picked for schema
-                    // name oldTableList2[i], or that same schema name when none was picked.
-                    var strArray2 = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, oldTableList, newTableList).ToArray();
-                    var oldTableList2 = oldTableList.ToArray();
-                    for (var i = 0; i < oldTableList2.Length; i++)
+                    // options, so matchedNames[i] is the project table the user picked for schema
+                    // name newNames[i], or that same schema name when none was picked.
+                    var matchedNames = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, newTableNames, oldTableNames).ToArray();
+                    var newNames = newTableNames.ToArray();
+                    for (var i = 0; i < newNames.Length; i++)
                     {
-                        if (strArray2[i] != oldTableList2[i])
+                        if (matchedNames[i] != newNames[i])
                         {
                             // Renames the project table to the schema name before SyncSchema runs,
                             // so SyncSchema then matches it by name and it keeps its settings
                             // instead of being deleted and added again.
-                            Project.DB.ChangeTable(strArray2[i], oldTableList2[i]);
+                            Project.DB.ChangeTable(matchedNames[i], newNames[i]);
                             // Keeps a single-table sync pointed at the renamed table; the caller
                             // passes the returned name on to SyncSchema.
-                            if (strArray2[i] == TableName) TableName = oldTableList2[i];
-                            if (Project.DB.TableExist(oldTableList2[i]))
+                            if (matchedNames[i] == TableName) TableName = newNames[i];
+                            if (Project.DB.TableExist(newNames[i]))
                             {
-                                AddSyncItem("C", Project.DB.TableItem(oldTableList2[i]).TblType, strArray2[i],
-                                    string.Empty, "Rename "+ strArray2[i] + " to " +oldTableList2[i], oldTableList2[i], string.Empty);
+                                AddSyncItem("C", Project.DB.TableItem(newNames[i]).TblType, matchedNames[i],
+                                    string.Empty, "Rename "+ matchedNames[i] + " to " +newNames[i], newNames[i], string.Empty);
                                 // Maps the schema name back to the former project name so the
                                 // field renames below are logged under the name the user knew.
                                 // Dictionary.Add throws ArgumentException if the same key is added
                                 // twice.
-                                oldNew.Add(oldTableList2[i], strArray2[i]);
+                                oldNew.Add(newNames[i], matchedNames[i]);
                             }
 
                             foreach (AGPMasterDetail md in Project.MasterDetails)
                             {
-                                if (md.MasterTable == strArray2[i]) md.MasterTable = oldTableList2[i];
-                                if (md.DetailTable == strArray2[i]) md.DetailTable = oldTableList2[i];
+                                if (md.MasterTable == matchedNames[i]) md.MasterTable = newNames[i];
+                                if (md.DetailTable == matchedNames[i]) md.DetailTable = newNames[i];
                             }
                         }
                     }
@@ -328,27 +325,27 @@ namespace DORLERO
 
 
                         // Here newFields (schema-only) are the rows and oldFields (project-only)
-                        // the options, so oldFields2 holds schema names and strArray2[i] is the
+                        // the options, so newNames holds schema names and matchedNames[i] is the
                         // project field chosen for each.
-                        var strArray2 = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, newFields, oldFields).ToArray();
-                        var oldFields2 = newFields.ToArray();
+                        var matchedNames = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, newFields, oldFields).ToArray();
+                        var newNames = newFields.ToArray();
 
-                        for (int i = 0; i < oldFields2.Length; i++)
+                        for (int i = 0; i < newNames.Length; i++)
                         {
-                            if (strArray2[i] != oldFields2[i])
+                            if (matchedNames[i] != newNames[i])
                             {
                                 // The project field takes the schema name. Its FldSync stays false
                                 // here, but SyncSchema resets the flags and matches again by name,
                                 // so the field keeps its old settings.
-                                tbl.ChangeField(strArray2[i], oldFields2[i]);
+                                tbl.ChangeField(matchedNames[i], newNames[i]);
                                 string sTablename = tbl.TblName;
                                 // If the table itself was renamed in this pass, the log entry uses
                                 // its former project name.
                                 if (oldNew.ContainsKey(sTablename))
                                         sTablename = oldNew[sTablename];
-                                if(tbl.FieldExist(oldFields2[i]))
+                                if(tbl.FieldExist(newNames[i]))
                                 {
-                                    AddSyncItem("C", "Field", sTablename, strArray2[i], "Rename "+strArray2[i]+" to "+oldFields2[i], tbl.TblName, oldFields2[i]);
+                                    AddSyncItem("C", "Field", sTablename, matchedNames[i], "Rename "+matchedNames[i]+" to "+newNames[i], tbl.TblName, newNames[i]);
                                 }
                                 // Relations are rewritten on both the master and the detail side
                                 // so master-detail links follow the renamed field.
@@ -358,16 +355,16 @@ namespace DORLERO
                                     {
                                         foreach (AGPRelation rcd in md.Relations)
                                         {
-                                            if (rcd.MasterField == strArray2[i]) rcd.MasterField = oldFields2[i];
-                                            if (rcd.DetailField == strArray2[i]) rcd.DetailField = oldFields2[i];
+                                            if (rcd.MasterField == matchedNames[i]) rcd.MasterField = newNames[i];
+                                            if (rcd.DetailField == matchedNames[i]) rcd.DetailField = newNames[i];
                                         }
                                     }
                                     if (md.DetailTable == tbl.TblName)
                                     {
                                         foreach (AGPRelation rcd in md.Relations)
                                         {
-                                            if (rcd.MasterField == strArray2[i]) rcd.MasterField = oldFields2[i];
-                                            if (rcd.DetailField == strArray2[i]) rcd.DetailField = oldFields2[i];
+                                            if (rcd.MasterField == matchedNames[i]) rcd.MasterField = newNames[i];
+                                            if (rcd.DetailField == matchedNames[i]) rcd.DetailField = newNames[i];
                                         }
                                     }
                                 }
@@ -421,18 +418,18 @@ namespace DORLERO
 
 
                     // Rows are schema-only names and options are project-only names, so
-                    // strArray2[i] is the project field chosen for schema field oldFields2[i].
-                    var strArray2 = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, newFields, oldFields).ToArray();
-                    var oldFields2 = newFields.ToArray();
+                    // matchedNames[i] is the project field chosen for schema field newNames[i].
+                    var matchedNames = MatchNewNames(caption, title, leftColumnCaption, rightColumnCaption, newFields, oldFields).ToArray();
+                    var newNames = newFields.ToArray();
 
-                    for (int i = 0; i < oldFields2.Length; i++)
+                    for (int i = 0; i < newNames.Length; i++)
                     {
-                        if (strArray2[i] != oldFields2[i])
+                        if (matchedNames[i] != newNames[i])
                         {
-                            Tbl.ChangeField(strArray2[i], oldFields2[i]);
-                            if (Tbl.FieldExist(oldFields2[i]))
+                            Tbl.ChangeField(matchedNames[i], newNames[i]);
+                            if (Tbl.FieldExist(newNames[i]))
                             {
-                                AddSyncItem("C", "Field", Tbl.TblName, strArray2[i], "Rename " + strArray2[i] + " to " + oldFields2[i], Tbl.TblName, oldFields2[i]);
+                                AddSyncItem("C", "Field", Tbl.TblName, matchedNames[i], "Rename " + matchedNames[i] + " to " + newNames[i], Tbl.TblName, newNames[i]);
                             }
                             foreach (AGPMasterDetail md in Project.MasterDetails)
                             {
@@ -440,16 +437,16 @@ namespace DORLERO
                                 {
                                     foreach (AGPRelation rcd in md.Relations)
                                     {
-                                        if (rcd.MasterField == strArray2[i]) rcd.MasterField = oldFields2[i];
-                                        if (rcd.DetailField == strArray2[i]) rcd.DetailField = oldFields2[i];
+                                        if (rcd.MasterField == matchedNames[i]) rcd.MasterField = newNames[i];
+                                        if (rcd.DetailField == matchedNames[i]) rcd.DetailField = newNames[i];
                                     }
                                 }
                                 if (md.DetailTable == Tbl.TblName)
                                 {
                                     foreach (AGPRelation rcd in md.Relations)
                                     {
-                                        if (rcd.MasterField == strArray2[i]) rcd.MasterField = oldFields2[i];
-                                        if (rcd.DetailField == strArray2[i]) rcd.DetailField = oldFields2[i];
+                                        if (rcd.MasterField == matchedNames[i]) rcd.MasterField = newNames[i];
+                                        if (rcd.DetailField == matchedNames[i]) rcd.DetailField = newNames[i];
                                     }
                                 }
                             }
@@ -511,10 +508,10 @@ namespace DORLERO
             if (!string.IsNullOrEmpty(Project.DBSchema.DBDBMSVer))
                 Project.DB.DBDBMSVer = Project.DBSchema.DBDBMSVer;
 
-            bool bIsTableSync = string.IsNullOrEmpty(TableName);
+            bool bAllTables = string.IsNullOrEmpty(TableName);
             // A full sync then copies host, version and provider unconditionally, empty values
             // included, and opens the status window that is closed at the end.
-            if (bIsTableSync)
+            if (bAllTables)
             {
                 Project.DB.DBHost = Project.DBSchema.DBHost;
                 Project.DB.DBDBMSVer = Project.DBSchema.DBDBMSVer;
@@ -740,7 +737,7 @@ namespace DORLERO
             }
             Project.DB.SetTableSeq(1);
             // Closes the status window only when this method opened it.
-            if (bIsTableSync)
+            if (bAllTables)
             {
                 AGPVars.STATUS.CloseStatus();
             }
@@ -834,13 +831,13 @@ namespace DORLERO
                 // Combine Source Table Values and Destination Table Values
                 if (SrcFld.NativeDataType == 247 || SrcFld.NativeDataType == 248)
                 {
-                    string r = string.Empty;
+                    string sTagValues = string.Empty;
                     if (!string.IsNullOrEmpty(SrcFld.FldSourceTable) && !string.IsNullOrEmpty(SrcFld.FldSourceField))
-                        r = GetFldTagValues(SrcFld.FldSourceTable, SrcFld.FldSourceField);
+                        sTagValues = GetFldTagValues(SrcFld.FldSourceTable, SrcFld.FldSourceField);
                     else
-                        r = SrcFld.FldTagValues;
-                    if (!string.IsNullOrEmpty(r))
-                        DestFld.FldTagValues = MergeTagValues(r, DestFld.FldTagValues);
+                        sTagValues = SrcFld.FldTagValues;
+                    if (!string.IsNullOrEmpty(sTagValues))
+                        DestFld.FldTagValues = MergeTagValues(sTagValues, DestFld.FldTagValues);
 
                 }
             }
@@ -874,12 +871,12 @@ namespace DORLERO
             // below takes its first table.
             Project.CustomViewSchema = new AGPDatabase();
             Project.CustomViewSchema.DBLoadSchema = true;
-            int t = Project.CustomViewSchema.LoadCustomView(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
+            int lErr = Project.CustomViewSchema.LoadCustomView(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
                     Project.DB.DBUseServerMapPath,
                     Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost,
                     Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID, 
                     Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, sTable, Tbl.TblCustomSQL);
-            if (t != 0)
+            if (lErr != 0)
             {
                 Tbl.TblCustomError = Project.ProjErr;
                 Tbl.TblSyncMessage = Tbl.TblCustomError;
@@ -962,11 +959,11 @@ namespace DORLERO
             // single calls.
             if(AGPVars.SyncType != "ALL")
             {
-                foreach (AGPTable t2 in Project.DB._Tables)
+                foreach (AGPTable RptTbl in Project.DB._Tables)
                 {
-                    if (t2.TblType == "REPORT" && t2.TblRptSrc == Tbl.TblName)
+                    if (RptTbl.TblType == "REPORT" && RptTbl.TblRptSrc == Tbl.TblName)
                     {
-                        SyncReport(t2.TblName);
+                        SyncReport(RptTbl.TblName);
                     }
                 }
             }

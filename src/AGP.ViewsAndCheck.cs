@@ -46,8 +46,7 @@ namespace DORLERO
 					return;
 			}
 			Application.DoEvents(); // workaround change property lost focus
-			string sDBID = "DB";
-			Project.DB.DBID = sDBID;
+			Project.DB.DBID = "DB";
 			Project.DB.DBName = sDbName;
 			Project.DB.DBType = sDbType;
 			Project.XMLEncoding = sEncoding;
@@ -197,13 +196,13 @@ namespace DORLERO
 			// Get schema of custom view
 			Project.CustomViewSchema = new AGPDatabase();
 			Project.CustomViewSchema.DBLoadSchema = true;
-			var i = Project.CustomViewSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
+			var lErr = Project.CustomViewSchema.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath,
 				Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID,
 				Project.DB.DBPwd, Project.DB.DBSID, Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding,
 				TargetName, String.Empty);
 			// The view must exist in the database under TargetName and load as exactly one table;
 			// otherwise nothing in the project is changed.
-			if (i != 0 || Project.CustomViewSchema.TableCount != 1) {
+			if (lErr != 0 || Project.CustomViewSchema.TableCount != 1) {
 				Project.CustomViewSchema = null;
 				Project.ProjErr = "Load view failed.";
 				return false;
@@ -273,18 +272,18 @@ namespace DORLERO
 			var Attributes = tblSource.GetType().GetProperties();
 			foreach (PropertyInfo atr in Attributes) {
 				if (!AGPVars.TableSyncExceptionList.Contains(atr.Name) && !atr.Name.EndsWith("_Serialized")) {
-					PropertyInfo tboAtr = tblTarget.GetType().GetProperty(atr.Name);
-					if (tboAtr != null && tboAtr.CanWrite) {
+					PropertyInfo tblAtr = tblTarget.GetType().GetProperty(atr.Name);
+					if (tblAtr != null && tblAtr.CanWrite) {
 						object val = atr.GetValue(tblSource, null);
 						if (val != null)
-							tboAtr.SetValue(tblTarget, val, null);
+							tblAtr.SetValue(tblTarget, val, null);
 					}
 				}
 			}
 			// Fields are matched by name. A source field missing in the target is skipped, because
 			// _CopyFieldSettings returns false and the result is ignored.
-			foreach (AGPField atr in tblSource._Fields)
-				_CopyFieldSettings(SourceTable, atr.FldName, TargetTable, atr.FldName, true, bCopyPhrase);
+			foreach (AGPField fld in tblSource._Fields)
+				_CopyFieldSettings(SourceTable, fld.FldName, TargetTable, fld.FldName, true, bCopyPhrase);
 			if (bCopyPhrase) {
 				// Phrases are gathered in a separate list and added after the loop. Adding to
 				// Project.TablePhrases while it is being enumerated would break the foreach.
@@ -682,25 +681,22 @@ namespace DORLERO
 		/// Compare field schema
 		/// </summary>
 		private bool ChkSchemaField(AGPField FldSchema, AGPField Fld, bool bCustomView = false, string sFldTagValues = "") {
-			bool bFound = true;
 			// Only type, size, unique index, zero length, auto increment, attribute and required
 			// are compared; other settings never count as a change.
-			bFound = FldSchema.FldType == Fld.FldType && FldSchema.FldSize == Fld.FldSize &&
+			return FldSchema.FldType == Fld.FldType && FldSchema.FldSize == Fld.FldSize &&
 				FldSchema.FldUniqueIdx == Fld.FldUniqueIdx && FldSchema.FldZeroLen == Fld.FldZeroLen &&
 				FldSchema.FldAutoIncrement == Fld.FldAutoIncrement && FldSchema.FldAttribute == Fld.FldAttribute &&
 				FldSchema.FldReq == Fld.FldReq;
-			return bFound;
 		}
 
 		/// <summary>
 		/// Compare field schema (simplified version)
 		/// </summary>
 		private bool ChkField(AGPField FldSchema, AGPField Fld) {
-			bool bFound = FldSchema.FldType == Fld.FldType && FldSchema.FldSize == Fld.FldSize &&
+			return FldSchema.FldType == Fld.FldType && FldSchema.FldSize == Fld.FldSize &&
 				FldSchema.FldUniqueIdx == Fld.FldUniqueIdx && FldSchema.FldZeroLen == Fld.FldZeroLen &&
 				FldSchema.FldAutoIncrement == Fld.FldAutoIncrement && FldSchema.FldAttribute == Fld.FldAttribute &&
 				FldSchema.FldReq == Fld.FldReq;
-			return bFound;
 		}
 
 		/// <summary>
@@ -799,7 +795,6 @@ namespace DORLERO
 			}
 
 			// Compare schema & table, get modified fields
-			bool TblChanged = false;
 			AGPTable TblSchema = Project.CustomViewSchema.TableItem(1);
 			foreach (AGPField FldSchema in TblSchema._Fields) {
 				bool bFld = Tbl.FieldExist(FldSchema.FldName);
@@ -812,14 +807,12 @@ namespace DORLERO
 					}
 					if (!ChkSchemaField(FldSchema, Fld, true, sFldTagValues)) {
 						TblFldCntC++;
-						TblChanged = true;
 					} else {
 						TblFldCntM++;
 					}
 				} else {
 					// Counts database fields the project does not have.
 					Cnt++;
-					TblChanged = true;
 				}
 			}
 			TblFldCntI = TblFldCnt - (TblFldCntC + TblFldCntM);
@@ -942,20 +935,17 @@ namespace DORLERO
 				if (!Fld.FldIsCustom)
 					TblFldCnt++;
 			}
-			bool TblChanged = false;
 			foreach (AGPField FldSchema in TblSchema._Fields) {
 				bool bFld = Tbl.FieldExist(FldSchema.FldName);
 				if (bFld) {
 					AGPField Fld = Tbl.FieldItem(FldSchema.FldName);
 					if (!ChkSchemaField(FldSchema, Fld)) {
 						TblFldCntC++;
-						TblChanged = true;
 					} else {
 						TblFldCntM++;
 					}
 				} else {
 					Cnt++;
-					TblChanged = true;
 				}
 			}
 			TblFldCntI = TblFldCnt - (TblFldCntC + TblFldCntM);

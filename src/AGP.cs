@@ -282,13 +282,8 @@ namespace DORLERO
 
 		private string LoadExt(string Ext)
 		{
-			string ret = "";
 			// "*" maps to the default extension; any other value is returned as is.
-			if (Ext == "*")
-				ret = sDefaultExt;
-			else
-				ret = Ext;
-			return(ret);
+			return (Ext == "*") ? sDefaultExt : Ext;
 		}
 
 		/// <summary>
@@ -463,9 +458,7 @@ namespace DORLERO
 			}
 
 			// The main database always has id "DB".
-			string sDBID = "DB";
-			
-			Project.DB.DBID = sDBID;
+			Project.DB.DBID = "DB";
 			Project.DB.DBName = sDBName;
 			Project.DB.DBType = sDbType;
 
@@ -823,17 +816,17 @@ namespace DORLERO
 			else
 				sTable += " WHERE 0=1";
 
-			AGPDatabase lkdb = new AGPDatabase();
+			AGPDatabase tmpdb = new AGPDatabase();
 			int lErr = 0;
 			if (tab.TblType == "LINKTABLE")
-				lErr = lkdb.LoadCustomView(lDb.DBName, lDb.DBType, lDb.DBPath, lDb.DBPhyPath, lDb.DBUseServerMapPath, lDb.DBConnstr, lDb.DBSchema, lDb.DBHost, lDb.DBPort, lDb.DBUID, lDb.DBPwd, lDb.DBSID, lDb.DBConnectionMethod, lDb.DBURL, lDb.DBEncoding, tmptbl, sTable);
+				lErr = tmpdb.LoadCustomView(lDb.DBName, lDb.DBType, lDb.DBPath, lDb.DBPhyPath, lDb.DBUseServerMapPath, lDb.DBConnstr, lDb.DBSchema, lDb.DBHost, lDb.DBPort, lDb.DBUID, lDb.DBPwd, lDb.DBSID, lDb.DBConnectionMethod, lDb.DBURL, lDb.DBEncoding, tmptbl, sTable);
 			else
-				lErr = lkdb.LoadCustomView(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath, Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID, Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, tmptbl, sTable);
+				lErr = tmpdb.LoadCustomView(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath, Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID, Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, tmptbl, sTable);
 			if (lErr == 0)
 			{
-				if (lkdb.TableExist(tmptbl))
+				if (tmpdb.TableExist(tmptbl))
 				{
-					AGPTable dt = lkdb.TableItem(tmptbl);
+					AGPTable dt = tmpdb.TableItem(tmptbl);
 					if (dt.FieldExist(sFieldName))
 					{
 						AGPField nfld = dt.FieldItem(sFieldName);
@@ -868,7 +861,7 @@ namespace DORLERO
 			{
 				if (string.IsNullOrEmpty(Project.ProjErr)) Project.ProjErr = "Load custom field failed.";
 			}
-			lkdb = null;
+			tmpdb = null;
 			return (lErr == 0);
 		}
 
