@@ -34,24 +34,24 @@ namespace DORLERO {
             }
 
             // validate master detail relation (check in case table or relation has been deleted but master detail not deleted
-            bool bExist, bFound;
+            bool bMstOk, bDtlOk;
             // Stale pairs are collected here and deleted after the loop, so Project.MasterDetails
             // is not changed while it is being enumerated.
             var oMasters = new List<Tuple<string, string>>();
             foreach (AGPMasterDetail oMD in Project.MasterDetails) {
                 AGPTable oMstTbl = Project.DB.TableItem(oMD.MasterTable);
                 AGPTable oDtlTbl = Project.DB.TableItem(oMD.DetailTable);
-                bExist = (oMstTbl != null);
-                bFound = (oDtlTbl != null);
-                if (bExist && bFound) {
+                bMstOk = (oMstTbl != null);
+                bDtlOk = (oDtlTbl != null);
+                if (bMstOk && bDtlOk) {
                     foreach (AGPRelation oRel in oMD.Relations) {
-                        // bExist now also covers the master fields and bFound the detail fields.
+                        // bMstOk now also covers the master fields and bDtlOk the detail fields.
                         // One missing field on either side drops the whole master/detail pair.
-                        if (!oMstTbl.FieldExist(oRel.MasterField)) bExist = false;
-                        if (!oDtlTbl.FieldExist(oRel.DetailField)) bFound = false;
+                        if (!oMstTbl.FieldExist(oRel.MasterField)) bMstOk = false;
+                        if (!oDtlTbl.FieldExist(oRel.DetailField)) bDtlOk = false;
                     }
                 }
-                if (!bExist || !bFound) {
+                if (!bMstOk || !bDtlOk) {
                     oMasters.Add(Tuple.Create(oMD.MasterTable, oMD.DetailTable));
                 }
             }
@@ -87,20 +87,20 @@ namespace DORLERO {
                         oFldNameList.Add(oFld.FldVar.ToLowerInvariant());
                         if (string.IsNullOrEmpty(oFld.FldTypeName)) oFld.FldTypeName = common.GetFldTypeName(oFld.FldType);
                         if (!string.IsNullOrEmpty(oFld.FldTagLnkTbl)) { // if has field link
-                            AGPTable oTbl2 = Project.DB.TableItem(oFld.FldTagLnkTbl);
+                            AGPTable oLnkTbl = Project.DB.TableItem(oFld.FldTagLnkTbl);
                             // The link is dropped as a whole and the field falls back to a TEXT
                             // tag if the table, the link field or the first display field is
                             // missing. Display fields 2 to 4 only count when they are set.
-                            if (oTbl2 == null || !oTbl2.FieldExist(oFld.FldTagLnkFld) || !oTbl2.FieldExist(oFld.FldTagLnkDisplay) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp2) && !oTbl2.FieldExist(oFld.FldTagLnkDisp2)) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp3) && !oTbl2.FieldExist(oFld.FldTagLnkDisp3)) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp4) && !oTbl2.FieldExist(oFld.FldTagLnkDisp4))) {
-                                // Nulling oTbl2 here makes the order-by and parent-select checks
-                                // below clear their values too, because they test oTbl2 for null.
-                                oTbl2 = null;
+                            if (oLnkTbl == null || !oLnkTbl.FieldExist(oFld.FldTagLnkFld) || !oLnkTbl.FieldExist(oFld.FldTagLnkDisplay) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp2) && !oLnkTbl.FieldExist(oFld.FldTagLnkDisp2)) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp3) && !oLnkTbl.FieldExist(oFld.FldTagLnkDisp3)) || (!string.IsNullOrEmpty(oFld.FldTagLnkDisp4) && !oLnkTbl.FieldExist(oFld.FldTagLnkDisp4))) {
+                                // Nulling oLnkTbl here makes the order-by and parent-select checks
+                                // below clear their values too, because they test oLnkTbl for null.
+                                oLnkTbl = null;
                                 oFld.FldHtmlTag = "TEXT"; oFld.FldTagLnkTbl = string.Empty;
                                 oFld.FldTagLnkFld = string.Empty; oFld.FldTagLnkDisplay = string.Empty;
                                 oFld.FldTagLnkDisp2 = string.Empty; oFld.FldTagLnkDisp3 = string.Empty; oFld.FldTagLnkDisp4 = string.Empty;
                             }
                             if (!string.IsNullOrEmpty(oFld.FldTagLnkOrderBy)) {
-                                if (oTbl2 == null || !oTbl2.FieldExist(oFld.FldTagLnkOrderBy)) oFld.FldTagLnkOrderBy = string.Empty;
+                                if (oLnkTbl == null || !oLnkTbl.FieldExist(oFld.FldTagLnkOrderBy)) oFld.FldTagLnkOrderBy = string.Empty;
                             }
                             // Runs for the unsuffixed set and then suffixes 1 to 3. For ii = 2 it
                             // reads "FldParentSelect2", "FldSelectFilterFld2" and
@@ -108,22 +108,22 @@ namespace DORLERO {
                             // own table. If either side is missing, the parent field and filter
                             // field are cleared, but the table name is kept.
                             for (int ii = 0; ii <= 3; ii++) {
-                                string sNum = "FldParentSelect"; string sNum2 = "FldSelectFilterFld";
-                                string sNum3 = "FldParentSelectTbl";
-                                if (ii > 0) { sNum += Convert.ToString(ii); sNum2 += Convert.ToString(ii); sNum3 += Convert.ToString(ii); }
-                                string sFld1 = Convert.ToString(oFld.GetV(sNum));
-                                string sFld2 = Convert.ToString(oFld.GetV(sNum2));
-                                string sFld3 = Convert.ToString(oFld.GetV(sNum3));
-                                AGPTable oTbl3 = (string.IsNullOrEmpty(sFld3)) ? oTbl : Project.DB.TableItem(sFld3);
-                                if (!(oTbl3 != null && oTbl3.FieldExist(sFld1) && oTbl2 != null && oTbl2.FieldExist(sFld2))) {
-                                    oFld.SetV(sNum, string.Empty); oFld.SetV(sNum2, string.Empty);
+                                string sPrpParentFld = "FldParentSelect"; string sPrpFilterFld = "FldSelectFilterFld";
+                                string sPrpParentTbl = "FldParentSelectTbl";
+                                if (ii > 0) { sPrpParentFld += Convert.ToString(ii); sPrpFilterFld += Convert.ToString(ii); sPrpParentTbl += Convert.ToString(ii); }
+                                string sParentFld = Convert.ToString(oFld.GetV(sPrpParentFld));
+                                string sFilterFld = Convert.ToString(oFld.GetV(sPrpFilterFld));
+                                string sParentTbl = Convert.ToString(oFld.GetV(sPrpParentTbl));
+                                AGPTable oParentTbl = (string.IsNullOrEmpty(sParentTbl)) ? oTbl : Project.DB.TableItem(sParentTbl);
+                                if (!(oParentTbl != null && oParentTbl.FieldExist(sParentFld) && oLnkTbl != null && oLnkTbl.FieldExist(sFilterFld))) {
+                                    oFld.SetV(sPrpParentFld, string.Empty); oFld.SetV(sPrpFilterFld, string.Empty);
                                 }
                             }
                             // A linked table that is not generated itself still needs "table_ts",
                             // and also "jsdata" unless the project uses remote data.
-                            if (oTbl2 != null && !oTbl2.TblGen) {
-                                oTbl2.TblSysGenUnits = AddSysGenUnits(oTbl2.TblSysGenUnits, "table_ts");
-                                if (!Project.RemoteData) oTbl2.TblSysGenUnits = AddSysGenUnits(oTbl2.TblSysGenUnits, "jsdata");
+                            if (oLnkTbl != null && !oLnkTbl.TblGen) {
+                                oLnkTbl.TblSysGenUnits = AddSysGenUnits(oLnkTbl.TblSysGenUnits, "table_ts");
+                                if (!Project.RemoteData) oLnkTbl.TblSysGenUnits = AddSysGenUnits(oLnkTbl.TblSysGenUnits, "jsdata");
                             }
                         }
                         if (oTbl.TblType == "REPORT" && oFld.FldHtmlTag == "FILE" && (oFld.FldType == 128 || oFld.FldType == 204 || oFld.FldType == 205)) { // binary field types
@@ -146,10 +146,10 @@ namespace DORLERO {
             // extra unit.
             bool.TryParse(Convert.ToString(GetV("AuditTrailToDB")), out bToDB);
             if (bToDB) {
-                string sTbl3 = Convert.ToString(GetV("AuditTrailTable"));
-                AGPTable oTbl3 = Project.DB.TableItem(sTbl3);
-                if (oTbl3 != null && !oTbl3.TblGen) {
-                    oTbl3.TblSysGenUnits = AddSysGenUnits(oTbl3.TblSysGenUnits, "info");
+                string sAuditTbl = Convert.ToString(GetV("AuditTrailTable"));
+                AGPTable oAuditTbl = Project.DB.TableItem(sAuditTbl);
+                if (oAuditTbl != null && !oAuditTbl.TblGen) {
+                    oAuditTbl.TblSysGenUnits = AddSysGenUnits(oAuditTbl.TblSysGenUnits, "info");
                 }
             }
         }
@@ -173,9 +173,9 @@ namespace DORLERO {
                 Project.GenCache.AddCache(sGroup, sKey, fInfo.LastWriteTime, fInfo.Length);
             }
             else if (Directory.Exists(sFile)) {
-                var fInfo = new DirectoryInfo(sFile);
+                var dInfo = new DirectoryInfo(sFile);
                 // Directories are recorded with length 0.
-                Project.GenCache.AddCache(sGroup, sKey, fInfo.LastWriteTime, 0);
+                Project.GenCache.AddCache(sGroup, sKey, dInfo.LastWriteTime, 0);
             }
         }
         // get tmp generator cache file
@@ -184,8 +184,7 @@ namespace DORLERO {
             // Dots in the control ID become underscores. With CtrlID "a.b" and CtrlTagExt "x", the
             // name is "a_bx." followed by GenCacheExt in the cache folder.
             sFile = sFile.Replace(".", "_");
-            string sResult = Project.GenCache.CacheFolder + "\\" + sFile + Ctrl.CtrlTagExt + "." + Project.GenCacheExt;
-            return sResult;
+            return Project.GenCache.CacheFolder + "\\" + sFile + Ctrl.CtrlTagExt + "." + Project.GenCacheExt;
         }
         // merge extension to Project.Controls
         private bool MergeExtension(string sFolder, string sExtensionName) {
@@ -207,25 +206,24 @@ namespace DORLERO {
             if (iCompareResult < -1 || iCompareResult > 1) { AGPVars.p_projerrcode = 3; AGPVars.p_projver_ext = Project.ExtControlFileMetaData["version"]; return false; }
             // merge with main controls
             for (int ii = 0; ii < Project.ExtControls.Count; ii++) {
-                AGPControl oCtrl2 = Project.ExtControls.ElementAt(ii);
-                oCtrl2.CtrlExt = sExtensionName;  // set control's extension
-                string sW = oCtrl2.CtrlID;
-                if (oCtrl2.CtrlAction == "add") {
-                    Project.AddControl(oCtrl2);
+                AGPControl oExtCtrl = Project.ExtControls.ElementAt(ii);
+                oExtCtrl.CtrlExt = sExtensionName;  // set control's extension
+                if (oExtCtrl.CtrlAction == "add") {
+                    Project.AddControl(oExtCtrl);
                 }
-                else if (oCtrl2.CtrlAction == "change") {
+                else if (oExtCtrl.CtrlAction == "change") {
                     // "change" merges only into the first control with the same ID and type. If
                     // none matches, the entry is ignored.
                     for (int k = 0; k < Project.Controls.Count; k++) {
-                        AGPControl oCtrl3 = Project.Controls.ElementAt(k);
-                        if (oCtrl3.CtrlID == oCtrl2.CtrlID && oCtrl3.CtrlType == oCtrl2.CtrlType) { // identical control, merge recursively
-                            MergeSessions(ref oCtrl3, ref oCtrl2);
+                        AGPControl oProjCtrl = Project.Controls.ElementAt(k);
+                        if (oProjCtrl.CtrlID == oExtCtrl.CtrlID && oProjCtrl.CtrlType == oExtCtrl.CtrlType) { // identical control, merge recursively
+                            MergeSessions(ref oProjCtrl, ref oExtCtrl);
                             break;
                         }
                     }
                 }
-                else if (oCtrl2.CtrlAction == "delete") {
-                    Project.DeleteControl(oCtrl2);
+                else if (oExtCtrl.CtrlAction == "delete") {
+                    Project.DeleteControl(oExtCtrl);
                 }
             }
             return true;
@@ -248,20 +246,20 @@ namespace DORLERO {
                     iResult = CheckCache("extensionfiles", sExtensionName + "\\control.xml", sFile);
                     if (iResult != 0) return false;
                     for (int ii = 0; ii < Project.ExtControls.Count; ii++) {
-                        AGPControl oCtrl2 = Project.ExtControls.ElementAt(ii);
+                        AGPControl oExtCtrl = Project.ExtControls.ElementAt(ii);
                         // Copy controls are not tracked in the extension cache.
-                        if (oCtrl2.CtrlType.ToLowerInvariant() != "copy") {
-                            sIFile = oCtrl2.CtrlIFiles;
+                        if (oExtCtrl.CtrlType.ToLowerInvariant() != "copy") {
+                            sIFile = oExtCtrl.CtrlIFiles;
                             if (!string.IsNullOrEmpty(sIFile)) {  // check cache of control included file(s)
-                                if (!string.IsNullOrEmpty(oCtrl2.CtrlIFolder)) sIFile = common.ProperFolderName(oCtrl2.CtrlIFolder) + sIFile;
+                                if (!string.IsNullOrEmpty(oExtCtrl.CtrlIFolder)) sIFile = common.ProperFolderName(oExtCtrl.CtrlIFolder) + sIFile;
                                 sIFile2 = sTmpFolder + sIFile;
                                 if (File.Exists(sIFile2)) {
                                     iResult = CheckCache("extensionfiles", sExtensionName + "\\" + sIFile, sIFile2);
                                     if (iResult != 0) return false;
                                 }
                             }
-                            for (int jj = 0; jj < oCtrl2.SessionList.Count; jj++) {
-                                AGPSession oSess = oCtrl2.SessionList.ElementAt(jj);
+                            for (int jj = 0; jj < oExtCtrl.SessionList.Count; jj++) {
+                                AGPSession oSess = oExtCtrl.SessionList.ElementAt(jj);
                                 sIFile = oSess.SessIFile;
                                 if (!string.IsNullOrEmpty(sIFile)) {  // check cache of template(s) included by control session(s)
                                     sIFile2 = sTmpFolder + sIFile;
@@ -288,16 +286,16 @@ namespace DORLERO {
             if (Project.LoadControls(sFile, ref Project.ExtControls, ref Project.ExtControlFileMetaData, true)) {
                 WriteCache("extensionfiles", sExtensionName + "\\control.xml", sFile);
                 for (int ii = 0; ii < Project.ExtControls.Count; ii++) {
-                    AGPControl oCtrl2 = Project.ExtControls.ElementAt(ii);
-                    if (oCtrl2.CtrlType.ToLowerInvariant() != "copy") {
-                        sIFile = oCtrl2.CtrlIFiles;
+                    AGPControl oExtCtrl = Project.ExtControls.ElementAt(ii);
+                    if (oExtCtrl.CtrlType.ToLowerInvariant() != "copy") {
+                        sIFile = oExtCtrl.CtrlIFiles;
                         if (!string.IsNullOrEmpty(sIFile)) {
-                            if (!string.IsNullOrEmpty(oCtrl2.CtrlIFolder)) sIFile = common.ProperFolderName(oCtrl2.CtrlIFolder) + sIFile;
+                            if (!string.IsNullOrEmpty(oExtCtrl.CtrlIFolder)) sIFile = common.ProperFolderName(oExtCtrl.CtrlIFolder) + sIFile;
                             sIFile2 = sTmpFolder + sIFile;
                             if (File.Exists(sIFile2)) WriteCache("extensionfiles", sExtensionName + "\\" + sIFile, sIFile2);
                         }
-                        for (int jj = 0; jj < oCtrl2.SessionList.Count; jj++) {
-                            AGPSession oSess = oCtrl2.SessionList.ElementAt(jj);
+                        for (int jj = 0; jj < oExtCtrl.SessionList.Count; jj++) {
+                            AGPSession oSess = oExtCtrl.SessionList.ElementAt(jj);
                             sIFile = oSess.SessIFile;
                             if (!string.IsNullOrEmpty(sIFile)) {
                                 sIFile2 = sTmpFolder + sIFile;
@@ -358,8 +356,8 @@ namespace DORLERO {
             if (!string.IsNullOrEmpty(sFile)) {
                 string[] sFilesArray = Ctrl.CtrlIFiles.Split(',');
                 foreach(string ss in sFilesArray) {
-                    string sTmpFolder1 = common.ProperFolderName(AGPVars.CurrentFolder) + ss.Trim();
-                    if (File.Exists(sTmpFolder1)) {
+                    string sTmplFile = common.ProperFolderName(AGPVars.CurrentFolder) + ss.Trim();
+                    if (File.Exists(sTmplFile)) {
                         int iResult = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, ss.Trim(), AGPVars.CurrentFolder, Dt);  // check file cache, fast method
                         if (iResult != 0) { Ctrl.CtrlGen = true; return iResult; } // generate
                     }
@@ -372,14 +370,14 @@ namespace DORLERO {
                     if (oSess.SessType == "key" && !string.IsNullOrEmpty(oSess.SessIFile)) {
                         string sCurrentFolder = common.GetCurrentTemplateFolder(oSess.SessExt);
                         sFile = oSess.SessIFile.Trim();
-                        string sTmpFolder1 = common.ProperFolderName(sCurrentFolder) + sFile;
+                        string sTmplFile = common.ProperFolderName(sCurrentFolder) + sFile;
                         // A session template missing from its extension folder is looked up in the
                         // main template folder.
-                        if (!File.Exists(sTmpFolder1)) {  // if not found in extension template folder, use main template folder
-                            if (sCurrentFolder != AGPVars.TemplateFolder) sCurrentFolder = AGPVars.TemplateFolder;
-                            sTmpFolder1 = common.ProperFolderName(sCurrentFolder) + sFile.Trim();
+                        if (!File.Exists(sTmplFile)) {  // if not found in extension template folder, use main template folder
+                            sCurrentFolder = AGPVars.TemplateFolder;
+                            sTmplFile = common.ProperFolderName(sCurrentFolder) + sFile.Trim();
                         }
-                        if (File.Exists(sTmpFolder1)) {
+                        if (File.Exists(sTmplFile)) {
                             int iResult = CheckFileCache(Ctrl.CtrlID + Ctrl.CtrlTagExt, sFile, sCurrentFolder, Dt);  // check file cache, fast method
                             if (iResult != 0) { Ctrl.CtrlGen = true; return iResult; } // generate
                         }
@@ -421,8 +419,7 @@ namespace DORLERO {
         }
 
         // add file cache
-        private void AddFileCache(string sFileName) {
-            string sController = sFileName;
+        private void AddFileCache(string sController) {
             // The list guards against adding a controller twice and against re-entering it while
             // recursing through its includes.
             if (FileCacheList.Contains(sController)) return;  // already in list, just exit
@@ -445,16 +442,16 @@ namespace DORLERO {
         // get the list of files (main first then extension)
         private List<string> GetFileList(string sFile) {
             List<string> oList = new List<string>();
-            string sTmpFolder1 = common.ProperFolderName(AGPVars.TemplateFolder) + sFile;
-            if (File.Exists(sTmpFolder1)) oList.Add(sTmpFolder1);
+            string sMainFile = common.ProperFolderName(AGPVars.TemplateFolder) + sFile;
+            if (File.Exists(sMainFile)) oList.Add(sMainFile);
             // Extensions are numbered from 1. The list keeps the main template first, then enabled
             // extensions in sequence order.
             for (int jj = 1; jj <= Project.ExtensionCount; jj++) {
                 AGPExtension oExt = Project.ExtensionSeq(jj);
                 string sExt = oExt.Name;
                 if (oExt.Enabled) {
-                    string sTmpFolder2 = common.ProperFolderName(common.GetCurrentTemplateFolder(sExt)) + sFile;
-                    if (File.Exists(sTmpFolder2)) oList.Add(sTmpFolder2);
+                    string sExtFile = common.ProperFolderName(common.GetCurrentTemplateFolder(sExt)) + sFile;
+                    if (File.Exists(sExtFile)) oList.Add(sExtFile);
                 }
             }
             return oList;

@@ -74,17 +74,17 @@ namespace DORLERO
 
         public string FldSrchOprs(int ftype)
         {
-            string x = "\r\n";
+            string sNewLine = "\r\n";
             // "USER SELECT" is always the first entry, ahead of the type-specific operators.
-            return "USER SELECT" + x + FldSrchOprsList(ftype);
+            return "USER SELECT" + sNewLine + FldSrchOprsList(ftype);
         }
 
         private string FldSrchOprsList(int ftype)
         {
-            string x = "\r\n";
-            string sOperators = "=" + x + "<>";
-            string sOperators1 = "<" + x + "<=" + x + ">" + x + ">=" + x + "BETWEEN";
-            string sOperators2 = "LIKE" + x + "NOT LIKE" + x + "STARTS WITH";
+            string sNewLine = "\r\n";
+            string sOperators = "=" + sNewLine + "<>";
+            string sCompareOperators = "<" + sNewLine + "<=" + sNewLine + ">" + sNewLine + ">=" + sNewLine + "BETWEEN";
+            string sLikeOperators = "LIKE" + sNewLine + "NOT LIKE" + sNewLine + "STARTS WITH";
 
             // DateTime fields get only "=" and "<>". Strings add the comparison, BETWEEN and LIKE
             // operators, and all other types add only the comparison and BETWEEN operators.
@@ -93,11 +93,11 @@ namespace DORLERO
             }
             else if (AGPVars.GetFieldType(ftype) == (int)AGPVars.eDBFldType.String)
             {
-                sOperators = sOperators + x + sOperators1 + x + sOperators2;
+                sOperators = sOperators + sNewLine + sCompareOperators + sNewLine + sLikeOperators;
             }
             else
             {
-                sOperators = sOperators + x + sOperators1;
+                sOperators = sOperators + sNewLine + sCompareOperators;
             }
             return sOperators;
         }
@@ -147,7 +147,6 @@ namespace DORLERO
             string sTmplName = common.GetFileNameWithoutExtension(CurrTmpl);
 
             //Load generation cache
-            if (Project.GenCache != null) Project.GenCache = null;
             Project.GenCache = new AGPCache(sTmplName);
 
             //Check for template folder
@@ -208,7 +207,7 @@ namespace DORLERO
                 Project.ProjErr = AGPVars.ProductDispName + ": control file not found. Generation aborted.";
                 return string.Empty;
             }
-            bool update = (cache_status != 0) ? true : false;
+            bool update = cache_status != 0;
             if (!Project.LoadControls(AGPVars.TemplateFolder + "\\control.xml", ref Project.Controls, ref Project.ControlFileMetaData, true))
             {
                 return string.Empty;
@@ -297,14 +296,7 @@ namespace DORLERO
                                 }
                                 if (check)
                                 {
-                                    if (bGitSource)
-                                    {
-                                        WriteCache("extension", CurrExt, sExt);
-                                    }
-                                    else
-                                    {
-                                        WriteCache("extension", CurrExt, sExt);
-                                    }
+                                    WriteCache("extension", CurrExt, sExt);
                                     WriteExtensionCache(CurrExt);
                                 }
                             }
@@ -341,7 +333,6 @@ namespace DORLERO
 
             #region CREATE OUTPUT FOLDER
 
-            string generated_folder = Project.Destination;
             common.ForceFolder(Project.Destination);
 
             #endregion CREATE OUTPUT FOLDER
@@ -401,13 +392,13 @@ namespace DORLERO
 
             #region OUTPUT INITIAL JAVASCRIPT SCRIPT
 
-            string x = Project.GenCache.CacheFolder;
+            string sCacheFolder = Project.GenCache.CacheFolder;
             // Gives "<projvar>.json", which the generated scripts load with require.
             string cache_file = ScriptFileName(string.Empty, "json");
 
             AGPVars.STATUS.DispStatus("Generating " + cache_file + "...");
 
-            cache_file = common.ProperFolderName(x) + cache_file;
+            cache_file = common.ProperFolderName(sCacheFolder) + cache_file;
 
             //Save project settings in json format file
             SaveToJsonFile(cache_file);
@@ -519,7 +510,7 @@ namespace DORLERO
                 FileCacheList.Clear();
 
                 int rCount = 0;
-                int GenaCount = 0;
+                int GenCount = 0;
                 for (int i = 1; i <= Project.ControlCount; i++)
                 {
                     AGPControl tCtrl = Project.ControlItem(i);
@@ -529,7 +520,7 @@ namespace DORLERO
                     {
 
                         CtrlCreateCache(tCtrl);
-                        if (tCtrl.CtrlGen) GenaCount++;
+                        if (tCtrl.CtrlGen) GenCount++;
                     }
                 }
 
@@ -538,7 +529,7 @@ namespace DORLERO
                 //Abort if project error OR user clicked ABORT button
                 if (!string.IsNullOrEmpty(Project.ProjErr) || AGPVars.STATUS.StatusIsCancelled()) return string.Empty;
 
-                if (GenaCount > 0)
+                if (GenCount > 0)
                 {
                     AGPVars.STATUS.SendMessage("Creating cache files...\r\n", false);
 
@@ -556,9 +547,9 @@ namespace DORLERO
                         {
                             rCount++;
                             // Percent is rounded from the number done so far, for example 3 of 8
-                            // gives 38. GenaCount is above zero whenever this runs, because only
+                            // gives 38. GenCount is above zero whenever this runs, because only
                             // CtrlGen controls reach this line.
-                            ShowProgress(Convert.ToInt32(Math.Round((double)rCount * 100 / GenaCount)));
+                            ShowProgress(Convert.ToInt32(Math.Round((double)rCount * 100 / GenCount)));
 
                             string tTag = tCtrl.CtrlID;
                             if (!string.IsNullOrEmpty(tCtrl.CtrlTagExt))
@@ -614,7 +605,7 @@ namespace DORLERO
                 if (tCtrl.CtrlType.ToLowerInvariant() != "copy" && tCtrl.CtrlType.ToLowerInvariant() != "folder" && tCtrl.CtrlType.ToLowerInvariant() != "system" && tCtrl.CtrlType.ToLowerInvariant() != "function")
                 {
                     string temp_file = GetTmpFileName(tCtrl);
-                    string temp_ext = common.GetFileNameWithoutExtension(temp_file);
+                    string temp_name = common.GetFileNameWithoutExtension(temp_file);
                     temp_file = common.GetFileName(temp_file);
                     // Batch controls write their own output file through the batch script. They
                     // are regenerated when the cache marks them as changed, when the control is
@@ -634,19 +625,19 @@ namespace DORLERO
                         }
                         if (bRegen)
                         {
-                            string outfilenam = common.GetFileName(batch_file);
-                            objNodeJsBatchScript.Add("var " + temp_ext + " = require('./" + temp_file + "');\r\n");
+                            string outfilename = common.GetFileName(batch_file);
+                            objNodeJsBatchScript.Add("var " + temp_name + " = require('./" + temp_file + "');\r\n");
                             objNodeJsBatchScript.Add("// Set up CTRL objects\r\n");
                             objNodeJsBatchScript.Add("global.CTRL = getCtrlObj(\"" + AGPVars.JsEncode2(tCtrl.CtrlID) + "\");\r\n");
-                            objNodeJsBatchScript.Add("console.log(\"Generating " + AGPVars.JsEncode2(outfilenam) + "...\");\r\n");
-                            objNodeJsBatchScript.Add("fs.writeFileSync('" + AGPVars.JsEncode(batch_file.Replace('\\', Path.DirectorySeparatorChar)) + "', " + temp_ext + "());\r\n");
+                            objNodeJsBatchScript.Add("console.log(\"Generating " + AGPVars.JsEncode2(outfilename) + "...\");\r\n");
+                            objNodeJsBatchScript.Add("fs.writeFileSync('" + AGPVars.JsEncode(batch_file.Replace('\\', Path.DirectorySeparatorChar)) + "', " + temp_name + "());\r\n");
                         }
                     }
                     else
                     {
                         // Non-batch templates are exposed as globals for generateAllFiles in the
                         // main script.
-                        objNodeJsScript.Add("global." + temp_ext + " = require('./" + temp_file + "');\r\n");
+                        objNodeJsScript.Add("global." + temp_name + " = require('./" + temp_file + "');\r\n");
                     }
                 }
             }
@@ -658,7 +649,7 @@ namespace DORLERO
             string sFile = string.Empty;
 
             CreateOutputFolders();
-            int genstatus = GenerateScript(false);
+            GenerateScript(false);
             // The main script is saved only when no error was raised and generation was not
             // cancelled. Otherwise sFile stays empty.
             if (string.IsNullOrEmpty(Project.ProjErr) && !AGPVars.STATUS.StatusIsCancelled())
@@ -786,12 +777,12 @@ namespace DORLERO
         {
             // A temporary cache is created only to find the folder, then dropped, so the caller's
             // null state is kept.
-            bool GenCacheNull = (Project.GenCache == null) ? true : false;
+            bool GenCacheNull = Project.GenCache == null;
             if (GenCacheNull)
             {
                 //Create or refresh generation cache
-                string i = common.GetFileNameWithoutExtension(Project.Template);
-                Project.GenCache = new AGPCache(i);
+                string sTmplName = common.GetFileNameWithoutExtension(Project.Template);
+                Project.GenCache = new AGPCache(sTmplName);
 
             }
             string script_temp = common.ProperFolderName(Project.GenCache.CacheFolder) + ScriptFileName(id);
@@ -823,11 +814,11 @@ namespace DORLERO
                 if (key.Contains('.'))
                 {
                     string[] cat = m.Groups[1].Value.Split('.');
-                    string k1 = cat[0].Trim().ToUpperInvariant();
-                    string k2 = cat[1].Trim();
-                    if (k1 == "PROJ")
+                    string sObjName = cat[0].Trim().ToUpperInvariant();
+                    string sPrpName = cat[1].Trim();
+                    if (sObjName == "PROJ")
                     {
-                        PropertyInfo pi = Project.GetType().GetProperty(k2);
+                        PropertyInfo pi = Project.GetType().GetProperty(sPrpName);
                         // A property that exists but holds null gives an empty value.
                         if (pi != null) key = (pi.GetValue(Project, null) ?? string.Empty).ToString();
                     }
@@ -859,7 +850,7 @@ namespace DORLERO
                     // Resolves to an empty string when no matching control or usable folder
                     // exists.
                     key = string.Empty;
-                    int vnum = 0;
+                    int iMaxMajor = 0;
 
                     foreach (AGPControl ctrlrow in Project.Controls)
                     {
@@ -882,14 +873,14 @@ namespace DORLERO
                                     string[] vBuild = SubDir.Name.Split('.');
                                     try
                                     {
-                                        int varm = Convert.ToInt32(vBuild[0]);
+                                        int iMajor = Convert.ToInt32(vBuild[0]);
                                         // The first folder that parses is taken while key is still
                                         // empty, even if its number is 0. After that, only a
                                         // strictly greater number replaces it.
-                                        if (string.IsNullOrEmpty(key) || varm > vnum)
+                                        if (string.IsNullOrEmpty(key) || iMajor > iMaxMajor)
                                         {
                                             key = common.ProperFolderName(sDir) + common.ProperFolderName(SubDir.Name);
-                                            vnum = varm;
+                                            iMaxMajor = iMajor;
                                         }
                                     }
                                     catch { }
@@ -980,14 +971,14 @@ namespace DORLERO
             // The source folder is read from the registry again, and the SysFileFolder and Module
             // parameters are not used. A copy is made only when a file with the same name exists
             // there.
-            string loc_dat = common.LoadRegDefault("syscode");
-            if (!string.IsNullOrEmpty(loc_dat))
+            string sSyscodeFolder = common.LoadRegDefault("syscode");
+            if (!string.IsNullOrEmpty(sSyscodeFolder))
             {
                 string sFileName = common.GetFileName(SyscodeFile);
-                string sCopyTo = common.ProperFolderName(loc_dat) + sFileName;
-                if (File.Exists(sCopyTo))
+                string sCopyFrom = common.ProperFolderName(sSyscodeFolder) + sFileName;
+                if (File.Exists(sCopyFrom))
                 {
-                    File.Copy(sCopyTo, SyscodeFile, true);
+                    File.Copy(sCopyFrom, SyscodeFile, true);
                     return true;
                 }
             }
@@ -1016,12 +1007,12 @@ namespace DORLERO
                         // breaks becomes empty and adds nothing.
                         if (!bMultiLine) Str = Str.Replace("\r\n", string.Empty);
 
-                        string sID = (bIndent) ? "ew_IndentWrk" : string.Empty;
+                        string sIndent = (bIndent) ? "ew_IndentWrk" : string.Empty;
                         if (!string.IsNullOrEmpty(Str))
                         {
                             if (!string.IsNullOrEmpty(sFunc))
                             {
-                                List<string> str = AGPVars.ContentString(Str, sID);
+                                List<string> str = AGPVars.ContentString(Str, sIndent);
                                 // With a function name, content is emitted as "ewOut += ..."
                                 // statements. Without one, sScr is replaced by the content,
                                 // dropping anything built before it.

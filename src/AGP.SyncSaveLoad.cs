@@ -439,7 +439,7 @@ namespace DORLERO
 			try {
 
 				// Save vars
-				Dictionary<int, string> MurlDone = new Dictionary<int, string>();
+				Dictionary<int, string> SavedMenuUrls = new Dictionary<int, string>();
 
 				// Store MenuUrl as Name
 				foreach (AGPMenu MenuItem in Project._Menus) {
@@ -448,8 +448,8 @@ namespace DORLERO
 					if (!MenuItem.MenuCustomUrl && Project.DB.TableExist(MenuItem.MenuUrl)) {
 						AGPTable Tbl = Project.DB.TableItem(MenuItem.MenuUrl);
 						if (Tbl.TblVar != Tbl.TblName) {
-							if (!MurlDone.ContainsKey(MenuItem.MenuId))
-								MurlDone.Add(MenuItem.MenuId, Tbl.TblName);
+							if (!SavedMenuUrls.ContainsKey(MenuItem.MenuId))
+								SavedMenuUrls.Add(MenuItem.MenuId, Tbl.TblName);
 							// This changes the live project. If serialization throws, the restore
 							// loop is skipped and the menus keep TblVar.
 							MenuItem.MenuUrl = Tbl.TblVar;
@@ -458,8 +458,8 @@ namespace DORLERO
 				}
 
 				// Create file
-				string isFormatted = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "FormatJson");
-				bool bFormat = common.ConvertToBoolean(isFormatted);
+				string sFormatJson = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "FormatJson");
+				bool bFormat = common.ConvertToBoolean(sFormatJson);
                 string result = JsonConvert.SerializeObject(Project, bFormat ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None);
 				using (TextWriter writer = new StreamWriter(jsonFile)) {
 					writer.Write(result);
@@ -468,8 +468,8 @@ namespace DORLERO
 
 				// Restore MenuUrl
 				foreach (AGPMenu MenuItem in Project._Menus) {
-					if (!MenuItem.MenuCustomUrl && MurlDone.ContainsKey(MenuItem.MenuId)) {
-						MenuItem.MenuUrl = MurlDone[MenuItem.MenuId];
+					if (!MenuItem.MenuCustomUrl && SavedMenuUrls.ContainsKey(MenuItem.MenuId)) {
+						MenuItem.MenuUrl = SavedMenuUrls[MenuItem.MenuId];
 					}
 				}
 
@@ -552,12 +552,12 @@ namespace DORLERO
 			pLang.FieldPhrases = Project.FieldPhrases;
 
 			// Serialize
-			XmlSerializer projSerializer = new XmlSerializer(typeof(AGPLanguagePhrases));
+			XmlSerializer langSerializer = new XmlSerializer(typeof(AGPLanguagePhrases));
 			try {
 				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
 				ns.Add(string.Empty, string.Empty);
 				using (TextWriter writer = new StreamWriter(FileName)) {
-					projSerializer.Serialize(writer, pLang, ns);
+					langSerializer.Serialize(writer, pLang, ns);
 					writer.Close();
 				}
 				return true;
@@ -577,13 +577,13 @@ namespace DORLERO
 		public bool LoadLanguagePhrasesFromFile(string FileName)
 		{
 			// Serialize
-			XmlSerializer projSerializer = new XmlSerializer(typeof(AGPLanguagePhrases));
+			XmlSerializer langSerializer = new XmlSerializer(typeof(AGPLanguagePhrases));
 			XmlTextReader reader = new XmlTextReader(FileName);
 			// A null resolver means external entities and DTD references in the file are not
 			// fetched.
 			reader.XmlResolver = null;
 			try {
-				AGPLanguagePhrases Lang = (AGPLanguagePhrases)projSerializer.Deserialize(reader);
+				AGPLanguagePhrases Lang = (AGPLanguagePhrases)langSerializer.Deserialize(reader);
 				Project.ProjectPhrases = Lang.ProjectPhrases;
 				Project.MenuPhrases = Lang.MenuPhrases;
 				Project.TablePhrases = Lang.TablePhrases;
@@ -973,7 +973,6 @@ namespace DORLERO
 			// Properties_Loaded is refilled by LoadUnknownAttribute during this load.
 			// UpdateProjectSettings then applies it, so it must be cleared first or a converted
 			// reload would reapply stale values.
-			AGPVars.Properties_Loaded = null;
 			AGPVars.Properties_Loaded = new List<AGPProject.AGProperty>(); // Clear
 			// Attributes not mapped on AGPProject are project properties or extension properties.
 			// They are routed through the handler instead of being lost.
@@ -1092,29 +1091,29 @@ namespace DORLERO
 			common.GetInfo();
 
 			// Load project default settings
-			RegistryKey LocalKey = Registry.CurrentUser;
+			RegistryKey UserKey = Registry.CurrentUser;
 			string sKey = common.reg_Section_Settings + "\\Project";
-			RegistryKey SubKey = LocalKey.OpenSubKey(sKey);
+			RegistryKey SubKey = UserKey.OpenSubKey(sKey);
 			if (SubKey != null) {
 				string[] valueNames = SubKey.GetValueNames();
 				foreach (string valueName in valueNames) {
 					object value = SubKey.GetValue(valueName);
 					RegistryValueKind valueKind = SubKey.GetValueKind(valueName);
-					var _tp = Project.GetType();
+					var tp = Project.GetType();
 					// Each value under the registry Project key is written to the same-named
 					// Project property. Names with no such property are ignored, and values that
 					// fail conversion are dropped.
-					var _pi = _tp.GetProperty(valueName);
-					if (_pi != null) {
+					var pi = tp.GetProperty(valueName);
+					if (pi != null) {
 						try {
-							if (_pi.PropertyType == typeof(bool))
-								_pi.SetValue(Project, System.Convert.ToBoolean(value), null);
-							else if (_pi.PropertyType == typeof(int))
-								_pi.SetValue(Project, System.Convert.ToInt32(value), null);
-							else if (_pi.PropertyType == typeof(Int64))
-								_pi.SetValue(Project, System.Convert.ToInt64(value), null);
+							if (pi.PropertyType == typeof(bool))
+								pi.SetValue(Project, System.Convert.ToBoolean(value), null);
+							else if (pi.PropertyType == typeof(int))
+								pi.SetValue(Project, System.Convert.ToInt32(value), null);
+							else if (pi.PropertyType == typeof(Int64))
+								pi.SetValue(Project, System.Convert.ToInt64(value), null);
 							else
-								_pi.SetValue(Project, value, null);
+								pi.SetValue(Project, value, null);
 						}
 						catch (Exception) {
 						}
@@ -1190,24 +1189,24 @@ namespace DORLERO
 		{
 			try {
 				
-				RegistryKey key1 = Registry.LocalMachine;
-				RegistryKey key2 = Registry.CurrentUser;
-				RegistryKey sourceKey = key1.OpenSubKey(sSectionKey);
+				RegistryKey LocalMachineKey = Registry.LocalMachine;
+				RegistryKey CurrentUserKey = Registry.CurrentUser;
+				RegistryKey sourceKey = LocalMachineKey.OpenSubKey(sSectionKey);
 				if (sourceKey == null)
-					sourceKey = key1.OpenSubKey(sSectionKey.Replace("Software\\", "Software\\WOW6432Node\\"));
+					sourceKey = LocalMachineKey.OpenSubKey(sSectionKey.Replace("Software\\", "Software\\WOW6432Node\\"));
 				if (sourceKey == null)
 					return;
 
-				RegistryKey subKey = key2.CreateSubKey(sSectionKey);
+				RegistryKey targetKey = CurrentUserKey.CreateSubKey(sSectionKey);
 				string[] valueNames = sourceKey.GetValueNames();
 				foreach (string valueName in valueNames) {
 					object value = sourceKey.GetValue(valueName);
 					RegistryValueKind valueKind = sourceKey.GetValueKind(valueName);
 					// The value kind is preserved so that DWORD and multi-string values keep their
 					// registry types in the user hive.
-					subKey.SetValue(valueName, value, valueKind);
+					targetKey.SetValue(valueName, value, valueKind);
 				}
-				subKey.Close();
+				targetKey.Close();
 
 				// Recursive copy sub sections
 				string[] subSectionNames = sourceKey.GetSubKeyNames();
