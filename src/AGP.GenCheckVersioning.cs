@@ -132,7 +132,7 @@ namespace DORLERO
             Project.Language.ResetFiles();
             // In multi-language mode this is a comma list of files. Otherwise it is the single
             // default file.
-            string sSelectedLF = Project.MultiLanguage == true ? Project.LanguageFiles : Project.DefaultLanguageFile;
+            string sSelectedLF = Project.MultiLanguage ? Project.LanguageFiles : Project.DefaultLanguageFile;
             if (!string.IsNullOrEmpty(sSelectedLF))
             {
                 string[] arrSelectedLF = sSelectedLF.Split(',');
@@ -187,7 +187,7 @@ namespace DORLERO
             AGPVars.STATUS.DispStatus("Sorting menu...");
             Project.SortMenu();
             string sDefaultLanguage = Project.Language.GetFileId(Project.DefaultLanguageFile);
-            string sJLs = Project.MultiLanguage == true ? Project.LanguageFiles : Project.DefaultLanguageFile;
+            string sJLs = Project.MultiLanguage ? Project.LanguageFiles : Project.DefaultLanguageFile;
             // This builds a JSON object keyed by language id, with the .json file name and a
             // description. Example: for one file, { "id": { "file": "en.json", "description":
             // "..." } }. Empty input gives "{  }".
@@ -209,9 +209,9 @@ namespace DORLERO
             Project.LanguageJson = sLanguageJson;
             // The database path is set only for file-based databases. A missing setting gives an
             // empty path.
-            if ((Project.DB.DBType?.ToUpperInvariant() ?? string.Empty) == "ACCESS" || (Project.DB.DBType?.ToUpperInvariant() ?? string.Empty) == "SQLITE")
+            if (Project.DB.DBType?.ToUpperInvariant() == "ACCESS" || Project.DB.DBType?.ToUpperInvariant() == "SQLITE")
             {
-                Project.DB.DBPath = string.IsNullOrEmpty(GetV("ServerDatabaseFolder")?.ToString()) ? string.Empty : GetV("ServerDatabaseFolder")?.ToString();
+                Project.DB.DBPath = GetV("ServerDatabaseFolder")?.ToString() ?? string.Empty;
             }
             if (!Project.RemoteData)
             {
@@ -220,7 +220,7 @@ namespace DORLERO
                 AGPConvert objConv = new AGPConvert();
                 foreach (AGPTable objTbl in Project.DB._Tables)
                 {
-                    if (((objTbl.TblType == "TABLE") || (objTbl.TblType == "VIEW") || (objTbl.TblType == "CUSTOMVIEW")) && (objTbl.TblGen == true))
+                    if (((objTbl.TblType == "TABLE") || (objTbl.TblType == "VIEW") || (objTbl.TblType == "CUSTOMVIEW")) && objTbl.TblGen)
                     {
                         if (objConv.TableIsEmpty(objTbl))
                             objTbl.TblError = "No data in table.";
@@ -230,8 +230,7 @@ namespace DORLERO
                         // disables the table and continues with ProjErr cleared.
                         if (!string.IsNullOrEmpty(Project.ProjErr))
                         {
-                            System.Windows.Forms.DialogResult dlgRes = System.Windows.Forms.DialogResult.No;
-                            dlgRes = System.Windows.Forms.MessageBox.Show("Validate table '" + objTbl.TblName + "' failed. Reason: " + Project.ProjErr + "\r\n\r\nTable is disabled. Do you want to continue?", AGPVars.ProductDispName, System.Windows.Forms.MessageBoxButtons.YesNo);
+                            System.Windows.Forms.DialogResult dlgRes = System.Windows.Forms.MessageBox.Show("Validate table '" + objTbl.TblName + "' failed. Reason: " + Project.ProjErr + "\r\n\r\nTable is disabled. Do you want to continue?", AGPVars.ProductDispName, System.Windows.Forms.MessageBoxButtons.YesNo);
                             if (dlgRes != System.Windows.Forms.DialogResult.Yes)
                             {
                                 AGPVars.STATUS.CloseStatus();
@@ -256,7 +255,7 @@ namespace DORLERO
             // Reset error on jsdata
             foreach (AGPTable objTbl in Project.DB._Tables)
             {
-                if (((objTbl.TblType == "TABLE") || (objTbl.TblType == "VIEW") || (objTbl.TblType == "CUSTOMVIEW")) && (objTbl.TblGen == true))
+                if (((objTbl.TblType == "TABLE") || (objTbl.TblType == "VIEW") || (objTbl.TblType == "CUSTOMVIEW")) && objTbl.TblGen)
                 {
                     string sKey = "jsdata";
                     if (objTbl.ControlList.ItemExist(sKey))
@@ -373,13 +372,13 @@ namespace DORLERO
                     // repo-relative path in forward-slash form so it can be matched against git
                     // diff output. Example: a git root "C:\g\" and source "C:\g\Template\x" give
                     // "Template/x".
-                    string sRegex = sSourceFolder.Substring(sGitPath.Length);
-                    sRegex = sRegex.Replace(@"\", "/");
+                    string sRelFolder = sSourceFolder.Substring(sGitPath.Length);
+                    sRelFolder = sRelFolder.Replace(@"\", "/");
                     // Each match captures the text after the template path up to a '|' or carriage
                     // return, which is the file name in a diff --stat line or an untracked-file
                     // line. Only backslashes are escaped, so other regex characters in the path
                     // still act as pattern syntax.
-                    var matches = System.Text.RegularExpressions.Regex.Matches(sGitCache, EscapeRegEx(sRegex) + "([\\s\\S]*?)[\\||\\r]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var matches = System.Text.RegularExpressions.Regex.Matches(sGitCache, EscapeRegEx(sRelFolder) + "([\\s\\S]*?)[\\||\\r]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     foreach (System.Text.RegularExpressions.Match m in matches)
                     {
                         string sFile = m.Groups[1].Value.Trim();
@@ -501,12 +500,9 @@ namespace DORLERO
                     // This branch depends on IsSubDir checking only the direct parent folder.
                     sRelPath = sProjDir.Substring(common.ProperFolderName(sBkupDir).Length);
                 }
-                string sGitLocalDir = common.ProperFolderName(sBkupDir) + sRelPath;
                 string sProjFileName = sProjName + "." + sProjExt;
                 // LibGit2Sharp expects repo-relative paths with forward slashes.
                 string sGitRepoPath = sRelPath + "/" + sProjFileName;
-                // set git path
-                string sLocalPath = common.ProperFolderName(sGitLocalDir) + sProjFileName;
                 string sRepo = common.ProperFolderName(sBkupDir) + ".git";
                 if (!System.IO.Directory.Exists(sRepo))
                 {
@@ -673,7 +669,7 @@ namespace DORLERO
                 string sRepo = common.ProperFolderName(sBkupDir) + ".git";
                 if (!System.IO.Directory.Exists(sRepo))
                 {
-                    sRepo = Repository.Init(sBkupDir);
+                    Repository.Init(sBkupDir);
                 }
                 using (var repo = new Repository(sBkupDir))
                 {
@@ -686,7 +682,7 @@ namespace DORLERO
                         var now = DateTime.Now;
                         var author = new Signature(System.Environment.UserName, System.Environment.UserDomainName, now);
                         var committer = author;
-                        var commit = repo.Commit(sProjFileName + " saved on " + now.ToLongDateString() + " " + now.ToLongTimeString(), author, committer);
+                        repo.Commit(sProjFileName + " saved on " + now.ToLongDateString() + " " + now.ToLongTimeString(), author, committer);
                         AGPVars.STATUS.CloseStatus();
                         return true;
                     }

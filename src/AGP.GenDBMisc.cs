@@ -11,7 +11,7 @@ namespace DORLERO
         private void CheckTblVar()
         {
             List<string> vars = new List<string>();
-            List<string> vars2 = new List<string>();
+            List<string> fldvars = new List<string>();
             string wrkvar = string.Empty;
             // Generated tables are ordered first, so on a clash they keep the bare TblVar and the
             // others get the suffix.
@@ -35,7 +35,7 @@ namespace DORLERO
             }
             // Only generated tables whose var already contains "_" can look like var_ctrlid, so
             // only these are rechecked.
-            tbls = Project.DB._Tables.FindAll(x => x.TblGen && x.TblVar.Contains("_")).ToList();
+            tbls = Project.DB._Tables.FindAll(x => x.TblGen && x.TblVar.Contains("_"));
             var ctrlids = new List<string>();
             foreach (var c in Project.Controls)
             {
@@ -45,12 +45,12 @@ namespace DORLERO
             {
                 avar = tbl.TblVar;
                 // The table's own name is removed from vars before the check, so it cannot match
-                // against itself; it is re-added after line 69.
+                // against itself; it is re-added after the check below.
                 string wrkvar1 = vars.Find(v => v.Equals(avar, StringComparison.CurrentCultureIgnoreCase));
                 if (!string.IsNullOrEmpty(wrkvar1)) vars.Remove(wrkvar1);
-                bool loop = false;
+                bool done = false;
                 idx = 1;
-                while (!loop)
+                while (!done)
                 {
                     bool v1exists = false;
                     foreach (var v in ctrlids)
@@ -72,7 +72,7 @@ namespace DORLERO
                         }
                         if (v1exists) { break; }
                     }
-                    if (!v1exists) loop = true;
+                    if (!v1exists) done = true;
                 }
                 if (avar != tbl.TblVar) tbl.TblVar = avar;
                 vars.Add(avar);
@@ -84,14 +84,14 @@ namespace DORLERO
                     // idx is reset per table, not per field, so suffixes keep rising within one
                     // table: two clashing fields may get _1 and _2.
                     idx = 0;
-                    vars2.Clear();
+                    fldvars.Clear();
                     foreach (AGPField fld in tbl._Fields)
                     {
                         string avar1 = fld.FldParm;
                         wrkvar = avar1;
                         // A field name may not equal any other field's FldParm in the same table,
                         // nor any table var in vars.
-                        while (vars2.Exists(v => v.Equals(wrkvar, StringComparison.CurrentCultureIgnoreCase)) || vars.Exists(v => v.Equals(wrkvar, StringComparison.CurrentCultureIgnoreCase)))
+                        while (fldvars.Exists(v => v.Equals(wrkvar, StringComparison.CurrentCultureIgnoreCase)) || vars.Exists(v => v.Equals(wrkvar, StringComparison.CurrentCultureIgnoreCase)))
                         {
                             idx += 1;
                             avar1 = fld.FldParm + "_" + idx.ToString();
@@ -102,7 +102,7 @@ namespace DORLERO
                         // The original FldParm is recorded, not the suffixed name, so later fields
                         // are checked against the plain names.
                         wrkvar = fld.FldParm;
-                        vars2.Add(wrkvar);
+                        fldvars.Add(wrkvar);
                     }
                 }
             }
@@ -201,7 +201,7 @@ namespace DORLERO
 
                 // With local data, every table a generated table looks up through a field must
                 // also be written, or the app would lack its lookup data. The added "jsdata" unit
-                // makes the loop at 198 include it.
+                // makes the data-file loop below include it.
                 if (!Project.RemoteData)
                 {
                     foreach (AGPTable Tbl in Project.DB._Tables)
@@ -263,7 +263,6 @@ namespace DORLERO
                         }
                     }
                 }
-                objConvert = null;
             }
 
             if (Project.RemoteData) // Copy database file
@@ -548,8 +547,6 @@ namespace DORLERO
 
         private void CreateOutputFolders()
         {
-            string sfolder = string.Empty;
-
             // Controls are indexed from 1 to ControlCount inclusive.
             for (int i = 1; i <= Project.ControlCount; i++)
             {
@@ -557,7 +554,7 @@ namespace DORLERO
                 // Folders whose output folder holds JSON "{", and the _security folder, are left
                 // out.
                 if (ctrl.CtrlType.ToLowerInvariant() == "folder" && !string.IsNullOrEmpty(ctrl.CtrlOFolder) && ctrl.CtrlOFolder != "_security" && !ctrl.CtrlOFolderJson.Contains("{"))
-                    sfolder = OutDSN(ctrl.CtrlOFolder);
+                    OutDSN(ctrl.CtrlOFolder);
             }
         }
 
@@ -650,17 +647,17 @@ namespace DORLERO
             string platformfile = common.LoadRegDefault("PlatformFile");
             try
             {
-                XmlDocument objXmlDoc2 = new XmlDocument();
-                objXmlDoc2.Load(platformfile);
-                XmlNodeList objNodes = objXmlDoc2.SelectNodes("ew-setting/section");
+                XmlDocument objXmlDoc = new XmlDocument();
+                objXmlDoc.Load(platformfile);
+                XmlNodeList objNodes = objXmlDoc.SelectNodes("ew-setting/section");
                 foreach (XmlNode secnode in objNodes)
                 {
                     string secname = common.GetNodeAtt(secnode, "name");
                     // A section is used for the project platform, or for android and ios when the
                     // "Platforms" setting is "All".
-                    bool allowSecond = (secname.ToLowerInvariant() == Project.Platform?.ToLowerInvariant()) ||
+                    bool useSection = (secname.ToLowerInvariant() == Project.Platform?.ToLowerInvariant()) ||
                         ((secname.ToLowerInvariant() == "android" || secname.ToLowerInvariant() == "ios") && (GetV("Platforms") as string) == "All");
-                    if (allowSecond)
+                    if (useSection)
                     {
                         XmlNodeList objnodes2 = secnode.SelectNodes("setting");
                         string defaulticonsrc = string.Empty;
@@ -786,14 +783,14 @@ namespace DORLERO
                             }
                             else
                             {
-                                bool genicon = true;
-                                if (Project.ControlList.ItemExist("@" + id)) genicon = Project.ControlList.Item("@" + id).ItemGen;
-                                if (genicon && File.Exists(imgsrc))
+                                bool gensplash = true;
+                                if (Project.ControlList.ItemExist("@" + id)) gensplash = Project.ControlList.Item("@" + id).ItemGen;
+                                if (gensplash && File.Exists(imgsrc))
                                 {
                                     string path = arr[2];
-                                    string icondest = OutDSN(path, filename);
+                                    string splashdest = OutDSN(path, filename);
                                     AGPVars.STATUS.SendMessage("Creating splash screen file '" + filename + "' in '" + path + "'...\r\n");
-                                    AGPVars.ResizeAndCropImage(imgsrc, icondest, arr[4], arr[5], false);
+                                    AGPVars.ResizeAndCropImage(imgsrc, splashdest, arr[4], arr[5], false);
                                 }
                             }
                         }
@@ -801,7 +798,6 @@ namespace DORLERO
                 }
                 // Any error reading the platform file or making images is ignored, and the
                 // remaining steps still run.
-                objXmlDoc2 = null;
             }
             catch
             {

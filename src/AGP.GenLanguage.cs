@@ -18,7 +18,7 @@ namespace DORLERO
 {
     public partial class AGP
     {
-        #region SyncList Support
+        #region Language File Support
 
         private bool CreateLangFile(string ItemId, string ItemMsg, string ItemRemark, 
             string infile, string outfolder, string outfile, 
@@ -28,13 +28,12 @@ namespace DORLERO
             // missing language template never appears in the generate list.
             if (string.IsNullOrEmpty(infile) || !System.IO.File.Exists(infile))
                 return false;
-            string fn = outfile;
-            string outdsn = OutDSN(outfolder, fn, testrun);
+            string outdsn = OutDSN(outfolder, outfile, testrun);
             // A test run only registers the file in ControlList, checked on by default, and
             // reports success without reading or writing anything.
             if (testrun)
             {
-                Project.ControlList.Add(ItemId, fn, true, ItemRemark);
+                Project.ControlList.Add(ItemId, outfile, true, ItemRemark);
                 return true;
             }
             else
@@ -46,8 +45,7 @@ namespace DORLERO
                     gen = Project.ControlList.Item(ItemId).ItemGen;
                 if (gen)  // Only generate if flag <> N
                 {
-                    string fmsg = ItemMsg;
-                    AGPVars.STATUS.SendMessage(fmsg + "\r\n", false);
+                    AGPVars.STATUS.SendMessage(ItemMsg + "\r\n", false);
 
                     try
                     {
@@ -187,7 +185,7 @@ namespace DORLERO
                         // Field attributes are read once outside the table loop. They are only
                         // used when table attributes are also configured, because the field loop
                         // sits inside that block.
-                        string ProjAtt2 = common.LoadRegValue("HKCU", 
+                        string FldAtt = common.LoadRegValue("HKCU", 
                             common.reg_Section_Settings_General, 
                             "LanguageFieldAttributes");
                         if (!string.IsNullOrEmpty(ProjAtt))
@@ -198,12 +196,12 @@ namespace DORLERO
                                 // Tables that are not loaded get no table node at all.
                                 if (!tbl.TblLoaded)
                                     continue;
-                                XmlNode projnode2 = xmldoc.CreateElement("table");
+                                XmlNode tblnode = xmldoc.CreateElement("table");
                                 if (UseJson)
-                                    ((XmlElement)projnode2).SetAttribute("id", tbl.TblVar);
+                                    ((XmlElement)tblnode).SetAttribute("id", tbl.TblVar);
                                 else
-                                    ((XmlElement)projnode2).SetAttribute("id", tbl.TblVar.ToLowerInvariant());
-                                projnode.AppendChild(projnode2);
+                                    ((XmlElement)tblnode).SetAttribute("id", tbl.TblVar.ToLowerInvariant());
+                                projnode.AppendChild(tblnode);
                                 foreach (string attname in attnames)
                                 {
                                     string v = attname.Trim();
@@ -225,7 +223,7 @@ namespace DORLERO
                                         if (!string.IsNullOrEmpty(projval))
                                         {
                                             XmlNode projattnode = xmldoc.CreateElement("phrase");
-                                            projnode2.AppendChild(projattnode);
+                                            tblnode.AppendChild(projattnode);
                                             if (UseJson)
                                                 ((XmlElement)projattnode).SetAttribute("id", v);
                                             else
@@ -235,9 +233,9 @@ namespace DORLERO
                                     }
                                 }
                                 
-                                if (!string.IsNullOrEmpty(ProjAtt2))
+                                if (!string.IsNullOrEmpty(FldAtt))
                                 {
-                                    string[] fldattnames = ProjAtt2.Split(',');
+                                    string[] fldattnames = FldAtt.Split(',');
                                     foreach (AGPField fld in tbl._Fields)
                                     {
                                         XmlNode projfldnode = xmldoc.CreateElement("field");
@@ -245,7 +243,7 @@ namespace DORLERO
                                             ((XmlElement)projfldnode).SetAttribute("id", fld.FldParm);
                                         else
                                             ((XmlElement)projfldnode).SetAttribute("id", fld.FldParm.ToLowerInvariant());
-                                        projnode2.AppendChild(projfldnode);
+                                        tblnode.AppendChild(projfldnode);
                                         foreach (string attname in fldattnames)
                                         {
                                             string v = attname.Trim();
@@ -546,14 +544,14 @@ namespace DORLERO
         /// </summary>
         private void SaveLangNodeToJson(ref List<string> objStream, XmlNode node, bool isRoot = false)
         {
-            int fldcount = node.Attributes.Count;
-            int fldindex = 0;
+            int attrcount = node.Attributes.Count;
+            int attrindex = 0;
             foreach (XmlAttribute attr in node.Attributes)
             {
-                fldindex += 1;
+                attrindex += 1;
                 // The last attribute gets no trailing comma, so the caller supplies the separator
                 // that follows.
-                bool blnLast = (fldindex == fldcount);
+                bool blnLast = (attrindex == attrcount);
                 SaveAttributeToJson(ref objStream, attr, blnLast, false, isRoot);
             }
         }
@@ -683,8 +681,7 @@ namespace DORLERO
                             gen = Project.ControlList.Item(ItemId).ItemGen;
                         if (gen)  // Only copy if flag <> N
                         {
-                            string fmsg = "Copying language file " + fldFile + "...";
-                            AGPVars.STATUS.SendMessage(fmsg + "\r\n", false);
+                            AGPVars.STATUS.SendMessage("Copying language file " + fldFile + "...\r\n", false);
                             // An existing destination is overwritten. A copy failure throws to the
                             // caller, because no catch exists here.
                             File.Copy(srcDsn, outDsn, true);
@@ -753,26 +750,20 @@ namespace DORLERO
 
                 if (chk)  // Only generate if project flag is set
                 {
-                    string fmt = ctrl.CtrlOFile;
                     string outfolderid = ctrl.CtrlOFolderID;
                     string outfolder = ctrl.CtrlOFolder;
 
                     if (testrun)
                     {
                         string fn = GetFileNameByCtrl(ctrl, Tbl.TblVar, string.Empty);
-                        string sTemplateFolder = GetFolder(outfolderid, outfolder);
-                        string outdsn = OutDSN(sTemplateFolder, fn, testrun);
+                        string sOutputFolder = GetFolder(outfolderid, outfolder);
+                        string outdsn = OutDSN(sOutputFolder, fn, testrun);
                         // Only files that OutputFile accepts are counted.
                         if (OutputFile(outdsn, true, true, testrun))
                             NoOfFilesCreated += 1;
                     }
                     else
                     {
-                        string ctlend = ctrl.CtrlID;
-                        string ctexe = string.Empty;
-                        if (!string.IsNullOrEmpty(ctrl.CtrlTagExt))
-                            ctexe = "_" + ctrl.CtrlTagExt;
-                        
                         // Generate the output file
                         string fn = GetFileNameByCtrl(ctrl, Tbl.TblVar, string.Empty);
                         string fin = GetTmpFileName(ctrl);
@@ -785,8 +776,8 @@ namespace DORLERO
 
                         AGPVars.STATUS.SendMessage("Preparing generation for file " + fn + "...\r\n", false);
 
-                        string sTemplateFolder = GetFolder(outfolderid, outfolder);
-                        string outdsn = OutDSN(sTemplateFolder, fn, testrun);
+                        string sOutputFolder = GetFolder(outfolderid, outfolder);
+                        string outdsn = OutDSN(sOutputFolder, fn, testrun);
                         WriteGenLog(outdsn);
 
                         string funcName = common.GetFileNameWithoutExtension(fin);
@@ -838,7 +829,6 @@ namespace DORLERO
                     {
                         if (CheckCond(ctrl.CtrlCond, null))  // Check control condition
                         {
-                            string fmt = ctrl.CtrlOFile;
                             if (testrun)
                             {
                                 string fn = GetFileNameByCtrl(ctrl, strTableVar, Fld.FldParm);
@@ -849,11 +839,6 @@ namespace DORLERO
                             }
                             else
                             {
-                                string ctlend = ctrl.CtrlID;
-                                string ctexe = string.Empty;
-                                if (!string.IsNullOrEmpty(ctrl.CtrlTagExt))
-                                    ctexe = "_" + ctrl.CtrlTagExt;
-
                                 // Generate the output file
                                 string fn = GetFileNameByCtrl(ctrl, strTableVar, Fld.FldParm);
                                 AGPVars.STATUS.SendMessage("Preparing generation for file " + fn + "...\r\n", false);
@@ -975,10 +960,10 @@ namespace DORLERO
             {
                 try
                 {
-                    string sFileNameExt = common.GetFileNameWithoutExtension(TemplateFile);
+                    string sTemplateName = common.GetFileNameWithoutExtension(TemplateFile);
 
                     // Create folders
-                    sTemplateFolder = AddFolder(sFileNameExt, ItemName, IsExtension);
+                    sTemplateFolder = AddFolder(sTemplateName, ItemName, IsExtension);
 
                     // With a git source the folder from AddFolder is used as it is, and nothing is
                     // unzipped.
@@ -991,19 +976,19 @@ namespace DORLERO
                         // Unzip
                         if (Unzip)
                         {
-                            bool donzip = ForceUnzip;
-                            if (!donzip)
+                            bool doUnzip = ForceUnzip;
+                            if (!doUnzip)
                             {
                                 // An existing template root means the template is already
                                 // extracted, so its root is reused unless ForceUnzip is set.
                                 string templateroot = common.GetTemplateRoot(sTemplateFolder);
                                 if (string.IsNullOrEmpty(templateroot))
-                                    donzip = true;
+                                    doUnzip = true;
                                 else
                                     sTemplateFolder = templateroot;
                             }
                             
-                            if (donzip)
+                            if (doUnzip)
                             {
                                 if (File.Exists(TemplateFile))
                                 {

@@ -55,8 +55,6 @@ namespace DORLERO
             if ( MajorVersion < 13) {
                 AGPVars.ProductMetaVersion = MajorVersion.ToString();
             }
-            else {
-            }
             AGPVars.ProductMajorVersion = MajorVersion.ToString();
             AGPVars.ProductMinorVersion = MinorVersion.ToString();
             AGPVars.ProductRevisionVersion = BuildVersion.ToString();
@@ -76,7 +74,7 @@ namespace DORLERO
             // These registry paths embed ProductName and ProductVersion, so they must be built
             // after both are assigned above. Every settings section sits under
             // Software\<ProductName>\<ProductVersion>\Settings.
-            common.reg_Section_Settings = Convert.ToString(@"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\Settings");
+            common.reg_Section_Settings = @"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\Settings";
             common.reg_Section_Settings_General = common.reg_Section_Settings + @"\General";
             common.reg_Section_Settings_Project = common.reg_Section_Settings + @"\Project";
             common.reg_Section_Settings_Database = common.reg_Section_Settings + @"\Database";
@@ -84,10 +82,10 @@ namespace DORLERO
             common.reg_Section_Settings_Chart = common.reg_Section_Settings + @"\Chart";
             common.reg_Section_Settings_Trendline = common.reg_Section_Settings + @"\Trendline";
             common.reg_Section_Settings_Field = common.reg_Section_Settings + @"\Field";
-            common.reg_Section_AdvancedFilters = Convert.ToString(@"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\AdvancedFilters");
-            common.reg_Section_Extensions = Convert.ToString(@"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\Extensions");
-            common.reg_Section_ODBC = Convert.ToString (@"Software\ODBC\ODBC.INI");
-            common.reg_Section_ODBCINST = Convert.ToString (@"Software\ODBC\ODBCINST.INI");
+            common.reg_Section_AdvancedFilters = @"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\AdvancedFilters";
+            common.reg_Section_Extensions = @"Software\" + AGPVars.ProductName + @"\" + AGPVars.ProductVersion + @"\Extensions";
+            common.reg_Section_ODBC = @"Software\ODBC\ODBC.INI";
+            common.reg_Section_ODBCINST = @"Software\ODBC\ODBCINST.INI";
 
             string sLocalMachineData = common.LoadRegValue("HKCU", common.reg_Section_Settings_General, "InstallPath");
             // An empty or missing InstallPath under the user's General settings makes
@@ -160,7 +158,7 @@ namespace DORLERO
                 // ControlList is indexed from 1 to Count inclusive.
                 for (int iCtl = 1; iCtl <= Project.ControlList.Count(); iCtl++)
                 {
-                    AGControlItem Ctrl = Project.ControlList.Item((object)iCtl);
+                    AGControlItem Ctrl = Project.ControlList.Item(iCtl);
                     this.MergeControlItem(ref Ctrl, ar);
                 }
             }
@@ -176,7 +174,7 @@ namespace DORLERO
 
                     for (int iCtl = 1; iCtl <= Tbl.ControlList.Count(); iCtl++)
                     {
-                        AGControlItem Ctrl = Tbl.ControlList.Item((object)iCtl);
+                        AGControlItem Ctrl = Tbl.ControlList.Item(iCtl);
                         this.MergeControlItem(ref Ctrl, ar);
                     }
                 }
@@ -194,7 +192,7 @@ namespace DORLERO
             string sOtherGenList = string.Empty;
             for (int iCtl = 1; iCtl <= Project.ControlList.Count(); iCtl++)
             {
-                AGControlItem Ctrl = Project.ControlList.Item((object)iCtl);
+                AGControlItem Ctrl = Project.ControlList.Item(iCtl);
                 if (sOtherGenList != string.Empty) {
                     sOtherGenList += ",";
                 }
@@ -219,7 +217,7 @@ namespace DORLERO
                     sOtherGenList = string.Empty;
                     for (int iCtl = 1; iCtl <= Tbl.ControlList.Count(); iCtl++)
                     {
-                        AGControlItem Ctrl = Tbl.ControlList.Item((object)iCtl);
+                        AGControlItem Ctrl = Tbl.ControlList.Item(iCtl);
                         if (sOtherGenList != string.Empty) {
                             sOtherGenList += ",";
                         }
@@ -541,7 +539,7 @@ namespace DORLERO
                     AGPSession Session = Ctrl.SessionList.ElementAt(i);
                     AGPVars.STATUS.Refresh();
 
-                    String GetContent = String.Empty;
+                    String SessContent = String.Empty;
                     String SessFile = String.Empty;
                     // A "key" session is parsed only when its condition holds. Otherwise its
                     // content stays empty and only the start and end markers are added.
@@ -550,7 +548,7 @@ namespace DORLERO
                         if (!String.IsNullOrEmpty(Session.SessIFile))
                         {
                             SessFile = Session.SessIFile;
-                            GetContent = AGPParser.GetSession(SessFile, Session.SessValue);
+                            SessContent = AGPParser.GetSession(SessFile, Session.SessValue);
                         }
                         else
                         {
@@ -559,16 +557,16 @@ namespace DORLERO
                             // CurrentFolder was last set.
                             AGPVars.CurrentFolder = common.GetCurrentTemplateFolder (Ctrl.CtrlExt);
                             SessFile = Ctrl.CtrlIFiles;
-                            GetContent = AGPParser.GetSession(SessFile, Session.SessValue);
+                            SessContent = AGPParser.GetSession(SessFile, Session.SessValue);
                         }
                     }
                     else if (Session.SessType == "include")
                     {
-                        GetContent = "<!--##=" + AGPVars.SystemObjectName + ".IncludeFile(\"" + Session.SessValue + "\",\"" + Session.SessParm + "\")##-->\r\n";
+                        SessContent = "<!--##=" + AGPVars.SystemObjectName + ".IncludeFile(\"" + Session.SessValue + "\",\"" + Session.SessParm + "\")##-->\r\n";
                     }
                     objScript.Add("// *** Start Session " + Session.SessValue + " (" + Session.SessType + ", " + DateTime.Now.ToString() + ")\r\n");
                     AGPVars.STATUS.Refresh();
-                    CreateScript(GetContent);
+                    CreateScript(SessContent);
                     objScript.Add ("// *** End Session " + Session.SessValue + " (" + Session.SessType + ", " + DateTime.Now.ToString () + ")\r\n");
 
                     // The first failing session stops the loop. What has been produced so far is
@@ -577,8 +575,8 @@ namespace DORLERO
                     if (!String.IsNullOrEmpty(Project.ProjErr))
                     {
                         objScript.Add ( Project.ProjErr + "\r\n");
-                        GetContent = String.Join ("", objScript.ToArray());
-                        SaveDataToFile(outfile, GetContent, false);
+                        SessContent = String.Join ("", objScript.ToArray());
+                        SaveDataToFile(outfile, SessContent, false);
                         Project.ProjErr = SessFile + ": " + Project.ProjErr;
                         return;
                     }
@@ -619,9 +617,8 @@ namespace DORLERO
         /// </summary>
         private string ScriptFunctionName(AGPControl Ctrl)
         {
-            string sTheStr = "";
             string sStrPrefix = "ewEx";
-            sTheStr = sStrPrefix + Ctrl.CtrlID + Ctrl.CtrlTagExt;
+            string sTheStr = sStrPrefix + Ctrl.CtrlID + Ctrl.CtrlTagExt;
             return sTheStr.Replace(".", "_");
         }
 
@@ -768,10 +765,10 @@ namespace DORLERO
 
         private void SetFldFromTblKey(string TblName)
         {
-            AGPTable objTable = Project.DB.TableItem((object)TblName);
+            AGPTable objTable = Project.DB.TableItem(TblName);
             if (objTable != null)
             {
-                string sTblKey = String.IsNullOrEmpty(objTable.TblKey) ? String.Empty : objTable.TblKey;
+                string sTblKey = objTable.TblKey ?? String.Empty;
                 List<string> aTblKey = sTblKey.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 foreach (var objField in objTable._Fields)
                 {
@@ -832,7 +829,7 @@ namespace DORLERO
             int iGen = 0;
             for (int iCnt = 1; iCnt <= Project.ControlCount; iCnt++)
             {
-                AGPControl Ctrl = Project.ControlItem((object)iCnt);
+                AGPControl Ctrl = Project.ControlItem(iCnt);
 
                 if (Ctrl.CtrlType != "copy") {
                     continue;
@@ -1117,7 +1114,7 @@ namespace DORLERO
             string[] aCtrl = CtrlType.Split(new char[] { ',' });
             for (int iCnt = 1; iCnt <= Project.ControlCount; iCnt++)
             {
-                AGPControl oCtrl = Project.ControlItem((object)iCnt);
+                AGPControl oCtrl = Project.ControlItem(iCnt);
 
                 blnOutput = false;
                 foreach (var ct in aCtrl) {
@@ -1139,7 +1136,6 @@ namespace DORLERO
                     }
                 }
                 if (blnOutput) {
-                    string s = oCtrl.CtrlOFile;
                     if (testrun) {
                         OutFile = GetFileNameByCtrl(oCtrl);
                         string sOutputFolder = GetFolder(oCtrl.CtrlOFolderID, oCtrl.CtrlOFolder);
