@@ -211,10 +211,10 @@ namespace DORLERO
         /// </summary>
         private DateTime ConvertDate(DateTime dt)
         {
-            int winter = 50;
+            int maxYears = 50;
 
             int y = DateTime.Now.Year;
-            return (dt.Year - y > winter || y - dt.Year > winter) ? new DateTime(y, 1, 1, 0, 0, 0) : dt;
+            return (dt.Year - y > maxYears || y - dt.Year > maxYears) ? new DateTime(y, 1, 1, 0, 0, 0) : dt;
         }
         /// <summary>
         /// Writes yyyy/MM/dd HH:mm:ss with no fractional seconds, read back by Convert.ToDateTime

@@ -123,13 +123,13 @@ namespace DORLERO
             string val = common.GetNodeAtt(node, "space");
             // Space is off unless the attribute is exactly "true" in any case, so a missing
             // attribute gives false despite the field default of true.
-            CtrlSpace = (val.ToLowerInvariant() == "true") ? true : false;
+            CtrlSpace = val.ToLowerInvariant() == "true";
             CtrlExt = common.GetNodeAtt(node, "extension");
             CtrlAction = common.GetNodeAtt(node, "action");
             val = common.GetNodeAtt(node, "overwrite");
             // Overwrite stays on unless the attribute says "false", so a missing attribute gives
             // true.
-            CtrlOverwrite = (val.ToLowerInvariant() == "false") ? false : true;
+            CtrlOverwrite = val.ToLowerInvariant() != "false";
             CtrlRemark = common.GetNodeAtt(node, "remark");
 
             LoadSessions(node);
@@ -186,18 +186,18 @@ namespace DORLERO
         }
         internal bool DeleteSession(string sValue)
         {
-            int SessionID = -1;
+            int Index = -1;
             for (int i = 0; i < SessionCount; i++)
             {
                 if (SessionList[i].SessValue == sValue)
                 {
-                    SessionID = i;
+                    Index = i;
                     break;
                 }
             }
-            if (SessionID >= 0)
+            if (Index >= 0)
             {
-                SessionList.RemoveAt(SessionID);
+                SessionList.RemoveAt(Index);
                 return true;
             }
             else
@@ -207,7 +207,7 @@ namespace DORLERO
         }
         internal bool SessionExist(string sValue)
         {
-            return (SessionList.Find(s => s.SessValue == sValue) != null) ? true : false;
+            return SessionList.Find(s => s.SessValue == sValue) != null;
         }
         internal AGPSession SessionItem(int Index)
         {

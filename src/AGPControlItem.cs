@@ -68,7 +68,7 @@ namespace DORLERO
         }
         private bool ControlItemExist(string Index)
         {
-            return (_ControlList.Find(item => item.ItemId == Index) != null) ? true : false;
+            return _ControlList.Find(item => item.ItemId == Index) != null;
         }
         public AGControlItem Item(Object Index)
         {

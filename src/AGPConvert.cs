@@ -178,9 +178,9 @@ namespace DORLERO
 						string fName = ewsqlqry.GetName(i), fParm = string.Empty, fViewTag = string.Empty, fFormat = string.Empty;
 						int fDataType = 0;
 						GetFldProp(Tbl, i, fName, ref fParm, ref fViewTag, ref fFormat, ref fDataType);
-						// Type code 6 marks a BLOB column; its value is written as a file name
+						// The Binary class marks a BLOB column; its value is written as a file name
 						// list but it skips the upload folder search.
-						bool isBLOB = fDataType == 6;
+						bool isBLOB = fDataType == (int)AGPVars.eDBFldType.Binary;
 						string imageSrc = string.Empty;
 						if (!isBLOB && (fViewTag == "IMAGE" || fName == Tbl.ThumbnailField || fName == Tbl.ThumbnailListField))
 						{
@@ -204,7 +204,6 @@ namespace DORLERO
 				ewsqlqry.First();
 				s = "[";
 				strBuf.Add(s);
-				string seqFld = "__seq", curTableName = seqFld;
 				Eof = true;
 				if (!(ewsqlqry.Eof))
 				{
@@ -225,7 +224,7 @@ namespace DORLERO
 						string fParm = string.Empty, fViewTag = string.Empty, fFormat = string.Empty;
 						int fDataType = 0;
 						GetFldProp(Tbl, i, fName, ref fParm, ref fViewTag, ref fFormat, ref fDataType);
-						bool isBLOB = fDataType == 6;
+						bool isBLOB = fDataType == (int)AGPVars.eDBFldType.Binary;
 
 						string imageSrc = string.Empty;
 
@@ -245,10 +244,10 @@ namespace DORLERO
 
 							List<string> ImageList = ProcessImage(Tbl, fName, fParm, i, Folders, j, isBLOB, imageSrc);
 
-							string Fips = string.Empty;
+							string ImagesJson = string.Empty;
 							if (ImageList.Count == 0) 
 							{
-								Fips = "null";
+								ImagesJson = "null";
 							}
 							else
 							{
@@ -256,15 +255,15 @@ namespace DORLERO
                                 {
 									if (!string.IsNullOrEmpty(item))
 									{
-										if (!string.IsNullOrEmpty(Fips)) Fips += ",";
-										Fips = Fips + "\"" + AGPVars.JsEncode2(item) + "\"";
+										if (!string.IsNullOrEmpty(ImagesJson)) ImagesJson += ",";
+										ImagesJson = ImagesJson + "\"" + AGPVars.JsEncode2(item) + "\"";
 									}
 								}
 								// A list whose entries are all empty, such as files that were not
 								// found, is written as null rather than as an empty array.
-								if (string.IsNullOrEmpty(Fips)) Fips = "null"; else Fips = "[" + Fips + "]";
+								if (string.IsNullOrEmpty(ImagesJson)) ImagesJson = "null"; else ImagesJson = "[" + ImagesJson + "]";
 							}
-							s = JSONName(fParm) + ": " + Fips;
+							s = JSONName(fParm) + ": " + ImagesJson;
 						}
 						else
 						{
@@ -343,13 +342,13 @@ namespace DORLERO
             {
                 return "null";
 			} 
-			else if (FldDataType == 1 || FldDataType == 7)
+			else if (FldDataType == (int)AGPVars.eDBFldType.Integer || FldDataType == (int)AGPVars.eDBFldType.Float)
 			{
-				// Types 1 and 7 are written bare as JSON numbers, in the invariant culture's
-				// format whatever the system's culture.
-				return Convert.ToString(FldVal, System.Globalization.CultureInfo.InvariantCulture).ToString();
+				// Integer and Float values are written bare as JSON numbers, in the invariant
+				// culture's format whatever the system's culture.
+				return Convert.ToString(FldVal, System.Globalization.CultureInfo.InvariantCulture);
 			}
-            else if (FldDataType == 2)
+            else if (FldDataType == (int)AGPVars.eDBFldType.DateTime)
             {
 				DateTime dt = Convert.ToDateTime(FldVal);
 				// The date is written as local wall time with a Z suffix; no time zone conversion
@@ -357,7 +356,7 @@ namespace DORLERO
 				string s = common.ZeroPad(dt.Year, 4) + "-" + common.ZeroPad(dt.Month, 2) +"-" + common.ZeroPad(dt.Day, 2) + "T" + common.ZeroPad(dt.Hour, 2) + ":" + common.ZeroPad(dt.Minute, 2) + ":" + common.ZeroPad(dt.Second, 2) + "Z";
                 return "\"" + AGPVars.JsEncode2(s) + "\"";
 			}
-            else if (FldDataType == 4)
+            else if (FldDataType == (int)AGPVars.eDBFldType.Boolean)
             {
 				try
 				{
@@ -372,21 +371,21 @@ namespace DORLERO
 				}
 			} else
 			{
-				return "\"" + AGPVars.JsEncode2(Convert.ToString(FldVal).ToString()) + "\"";
+				return "\"" + AGPVars.JsEncode2(Convert.ToString(FldVal)) + "\"";
 			}
 		}
 
         private List<string> ProcessImage(AGPTable Tbl, string FldName, string FldParm, int idx, List<string> Folders, int Seq, bool IsBlobField, string SrcFolder, bool Create = true)
 		{
 			object fDataV = null;
-			List<string> Fns = new List<string>(), FileBackup = new List<string>(), Images = new List<string>();
-			string DstFolder = string.Empty, DstFolderList = string.Empty, Files = string.Empty;
+			List<string> Fns = new List<string>(), SubFolders = new List<string>(), Images = new List<string>();
+			string DstFolder = string.Empty, DstFolderMedia = string.Empty, DstFolderFiles = string.Empty;
 
 			// Folders holds, in order, the image root, which gets "list" and "view" subfolders,
 			// the media folder and the folder for other files; missing entries stay empty.
 			if (!(Folders.Count < 1)) DstFolder = Folders.ElementAt(0);
-			if (!(Folders.Count < 2)) DstFolderList = Folders.ElementAt(1);
-			if (!(Folders.Count < 3)) Files = Folders.ElementAt(2);
+			if (!(Folders.Count < 2)) DstFolderMedia = Folders.ElementAt(1);
+			if (!(Folders.Count < 3)) DstFolderFiles = Folders.ElementAt(2);
 
 			if (IsBlobField)
 			{
@@ -395,7 +394,7 @@ namespace DORLERO
 				{
 					string fImageS = Convert.ToString(fDataV);
 					Fns.Add(fImageS);
-					FileBackup.Add("b");
+					SubFolders.Add("b");
 				}
 			}
 			else
@@ -415,28 +414,28 @@ namespace DORLERO
 				}
 				for (int i = 0; i < Fns.Count; i++)
 				{
-					string imgSS = Fns[i], imgS = string.Empty;
+					string imgSS = Fns[i], imgSF = string.Empty;
 					string imgFn = common.GetFileName(imgSS);
 					if (!System.IO.File.Exists(imgSS))
 					{
 						// A name that is not an existing path is looked up in each upload folder;
-						// imgS gets the folder's position when it is not the first.
-						imgSS = GetImageSource(SrcFolder, imgSS, ref imgS);
+						// imgSF gets the folder's position when it is not the first.
+						imgSS = GetImageSource(SrcFolder, imgSS, ref imgSF);
 						if (!System.IO.File.Exists(imgSS))
 						{
 							AGPVars.STATUS.SendMessage("Media file not found: " + imgFn + "\r\n", true);
 							imgSS = string.Empty;
-							imgS = string.Empty;
+							imgSF = string.Empty;
 						}
 					}
 					Fns[i] = imgSS;
-					FileBackup.Add(imgS);
+					SubFolders.Add(imgSF);
 				}
 			}
 
 			for (int i = 0; i < Fns.Count; i++)
 			{
-				string imgS = Fns[i], imgSF = FileBackup[i];
+				string imgS = Fns[i], imgSF = SubFolders[i];
 				if (!string.IsNullOrEmpty(imgS))
 				{
 					imgS = imgS.Replace("/", "\\");
@@ -492,7 +491,7 @@ namespace DORLERO
 					}
 					else if (IsMediaExt(imgExt))
 					{
-						string DFolder = common.ProperFolderName(DstFolderList);
+						string DFolder = common.ProperFolderName(DstFolderMedia);
 						if (!string.IsNullOrEmpty(imgSF)) DFolder += common.ProperFolderName(imgSF);
 						common.ForceFolder(DFolder);
 						imgDS = DFolder + imgFn;
@@ -507,10 +506,10 @@ namespace DORLERO
 					}
 					else
 					{
-						string DFolderView = common.ProperFolderName(Files);
-						if (!string.IsNullOrEmpty(imgSF)) DFolderView += common.ProperFolderName(imgSF);
-						common.ForceFolder(DFolderView);
-						imgDS = DFolderView + imgFn;
+						string DFolderFiles = common.ProperFolderName(DstFolderFiles);
+						if (!string.IsNullOrEmpty(imgSF)) DFolderFiles += common.ProperFolderName(imgSF);
+						common.ForceFolder(DFolderFiles);
+						imgDS = DFolderFiles + imgFn;
 						if (Create)
                         {
 							if (!System.IO.File.Exists(imgDS)) System.IO.File.Copy(imgSS, imgDS, true);
@@ -532,15 +531,15 @@ namespace DORLERO
 		
 		private string GetImageSource(string sFolderList, string sImageSrc, ref string sImageSubFolder)
 		{
-			string[] ImageList = sFolderList.Split(';');
+			string[] FolderList = sFolderList.Split(';');
 			int c = 0;
 			sImageSubFolder = "";
-			foreach (string j in ImageList)
+			foreach (string folder in FolderList)
 			{
-				if (!string.IsNullOrEmpty(j))
+				if (!string.IsNullOrEmpty(folder))
 				{
 					c++;
-					string src_image = common.ProperFolderName(j) + sImageSrc;
+					string src_image = common.ProperFolderName(folder) + sImageSrc;
 					if (System.IO.File.Exists(src_image))
 					{
 						// c counts only non-empty entries, so the first folder gives no subfolder

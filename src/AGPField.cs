@@ -911,7 +911,6 @@ namespace DORLERO
 
 			Microsoft.Win32.RegistryKey key;
 			Microsoft.Win32.RegistryKey subkey;
-			string name;
 			object value;
 			System.Reflection.PropertyInfo pi;
 			string Path = common.reg_Section_Settings + "\\" + "Field";
@@ -920,8 +919,7 @@ namespace DORLERO
 			subkey = key.OpenSubKey(Path);
 
 			if (subkey != null) {
-				foreach (string tmpLoopVar_name in subkey.GetValueNames()) {
-					name = tmpLoopVar_name;
+				foreach (string name in subkey.GetValueNames()) {
 					value = subkey.GetValue(name);
 
 					pi = this.GetType().GetProperty(name);

@@ -15,9 +15,8 @@ namespace DORLERO
 
 		public bool IsKeyword( string k )
 		{
-			string key = k;
 			// The match is exact and case-sensitive, using the default string comparer.
-			return m_keyword.ContainsKey( key );
+			return m_keyword.ContainsKey( k );
 		}
 
 		public bool Load( string file )

@@ -1212,7 +1212,6 @@ namespace DORLERO
 			if (MasterDetailExist(MasterTable, DetailTable)) {
 				AGPMasterDetail md = MasterDetailItem(MasterTable, DetailTable);
 				m_curMdSeq = md.Seq;
-				md = null;
 				return true;
 			}
 			
@@ -1300,24 +1299,24 @@ namespace DORLERO
 			string sL2Key = L2Key ?? string.Empty;
 			foreach(AGPCustomScript item in CustomScripts)
 			{
-				string s1 = item.ScriptType ?? string.Empty;
-				string s2 = item.ScriptCodeType ?? string.Empty;
-				string s3 = item.ScriptName ?? string.Empty;
-				string s4 = item.ScriptCtrlID ?? string.Empty;
-				string s5 = item.ScriptL1Key ?? string.Empty;
-				string s6 = item.ScriptL2Key ?? string.Empty;
+				string sItemType = item.ScriptType ?? string.Empty;
+				string sItemCodeType = item.ScriptCodeType ?? string.Empty;
+				string sItemName = item.ScriptName ?? string.Empty;
+				string sItemCtrlID = item.ScriptCtrlID ?? string.Empty;
+				string sItemL1Key = item.ScriptL1Key ?? string.Empty;
+				string sItemL2Key = item.ScriptL2Key ?? string.Empty;
 				// Type, code type, name and control id compare case-insensitively, but L1Key and
 				// L2Key compare case-sensitively.
-				if (s1.ToLowerInvariant() == sScriptType.ToLowerInvariant()  && s2.ToLowerInvariant() == sCodeType.ToLowerInvariant()
-					&& s3.ToLowerInvariant() == sName.ToLowerInvariant() && s4.ToLowerInvariant() == sCtrlID.ToLowerInvariant()
-					&& s5 == sL1Key && s6 == sL2Key) return true;
+				if (sItemType.ToLowerInvariant() == sScriptType.ToLowerInvariant()  && sItemCodeType.ToLowerInvariant() == sCodeType.ToLowerInvariant()
+					&& sItemName.ToLowerInvariant() == sName.ToLowerInvariant() && sItemCtrlID.ToLowerInvariant() == sCtrlID.ToLowerInvariant()
+					&& sItemL1Key == sL1Key && sItemL2Key == sL2Key) return true;
 				// A "template" script given with empty Name and CtrlID matches any stored template
 				// with the same type, code type and keys, whatever its name and control id.
 				// ScriptItem has no such rule, so for these arguments it can return null even when
 				// this returns true.
 				if (sScriptType.ToLowerInvariant() == "template" && sName == string.Empty && sCtrlID == string.Empty) {
-					if (s1.ToLowerInvariant() == sScriptType.ToLowerInvariant()  && s2.ToLowerInvariant() == sCodeType.ToLowerInvariant()
-						&& s5 == sL1Key && s6 == sL2Key) return true;
+					if (sItemType.ToLowerInvariant() == sScriptType.ToLowerInvariant()  && sItemCodeType.ToLowerInvariant() == sCodeType.ToLowerInvariant()
+						&& sItemL1Key == sL1Key && sItemL2Key == sL2Key) return true;
 				}
 			}
 			return false;
@@ -1333,14 +1332,14 @@ namespace DORLERO
 			string sL2Key = L2Key ?? string.Empty;
 			foreach (AGPCustomScript li in CustomScripts)
 			{
-				string s1 = li.ScriptType ?? string.Empty;
-				string s2 = li.ScriptCodeType ?? string.Empty;
-				string s3 = li.ScriptName ?? string.Empty;
-				string s4 = li.ScriptCtrlID ?? string.Empty;
-				string s5 = li.ScriptL1Key ?? string.Empty;
-				string s6 = li.ScriptL2Key ?? string.Empty;
-				if (s1.ToLowerInvariant() == sScriptType.ToLowerInvariant() && s2.ToLowerInvariant() == sCodeType.ToLowerInvariant() && s3.ToLowerInvariant() == sName.ToLowerInvariant()
-					&& s4.ToLowerInvariant() == sCtrlID.ToLowerInvariant() && s5 == sL1Key && s6 == sL2Key)
+				string sItemType = li.ScriptType ?? string.Empty;
+				string sItemCodeType = li.ScriptCodeType ?? string.Empty;
+				string sItemName = li.ScriptName ?? string.Empty;
+				string sItemCtrlID = li.ScriptCtrlID ?? string.Empty;
+				string sItemL1Key = li.ScriptL1Key ?? string.Empty;
+				string sItemL2Key = li.ScriptL2Key ?? string.Empty;
+				if (sItemType.ToLowerInvariant() == sScriptType.ToLowerInvariant() && sItemCodeType.ToLowerInvariant() == sCodeType.ToLowerInvariant() && sItemName.ToLowerInvariant() == sName.ToLowerInvariant()
+					&& sItemCtrlID.ToLowerInvariant() == sCtrlID.ToLowerInvariant() && sItemL1Key == sL1Key && sItemL2Key == sL2Key)
 				{
 					m_curScriptSeq = li.Seq;
 					return li;

@@ -76,9 +76,8 @@ namespace DORLERO
 					this._TblName = string.Empty;
 				else
 					this._TblName = value;
-				var tmpTblName = this._TblName;
 
-				TblVar = AGPVars.strfieldName(tmpTblName, "");
+				TblVar = AGPVars.strfieldName(this._TblName, "");
 
 				//fld var
 				Fields.TblName = this._TblName;
@@ -1341,14 +1340,12 @@ namespace DORLERO
 
 		private void SetFieldItem(string Index)
 		{
-			var TmpFieldItem = this.FieldItem(Index);
-			TmpFieldItem = null;
+			this.FieldItem(Index);
 		}
 
 		private void SetFieldItem(int Index)
 		{
-			var TmpFieldItem = this.FieldItem(Index);
-			TmpFieldItem = null;
+			this.FieldItem(Index);
 		}
 
 		// item by sequence
@@ -1370,8 +1367,7 @@ namespace DORLERO
 		//set current item
 		public void SetFieldSeq(int Index)
 		{
-			var TmpFieldItem = this.FieldSeq(Index);
-			TmpFieldItem = null;
+			this.FieldSeq(Index);
 		}
 
 		#endregion
@@ -1607,7 +1603,6 @@ namespace DORLERO
 
 			Microsoft.Win32.RegistryKey key;
 			Microsoft.Win32.RegistryKey subkey;
-			string name;
 			object value;
 			Microsoft.Win32.RegistryValueKind valuekind;
 			System.Reflection.PropertyInfo pi;
@@ -1617,8 +1612,7 @@ namespace DORLERO
 			subkey = key.OpenSubKey(Path);
 
 			if (subkey != null) {
-				foreach (string tmpLoopVar_name in subkey.GetValueNames()) {
-					name = tmpLoopVar_name;
+				foreach (string name in subkey.GetValueNames()) {
 					value = subkey.GetValue(name);
 					valuekind = subkey.GetValueKind(name);
 

@@ -192,16 +192,16 @@ namespace DORLERO
 				// using integer division. For example, an 800x600 source asked for height 300 gets
 				// width 800*300/600 = 400.
 				if ( iWidth <= 0 && iHeight <= 0 ) { iWidth = w; iHeight = h; }
-				else if ( iWidth <= 0 ) iWidth = System.Convert.ToInt32( ( w * iHeight ) / h );
-				else if ( iHeight <= 0 ) iHeight = System.Convert.ToInt32( ( h * iWidth ) / w );
+				else if ( iWidth <= 0 ) iWidth = ( w * iHeight ) / h;
+				else if ( iHeight <= 0 ) iHeight = ( h * iWidth ) / w;
 
 				if ( System.IO.File.Exists( tofile ) ) System.IO.File.Delete( tofile );
 
 				// r1 is the target aspect ratio and r2 is the source's. Whichever dimension is
 				// relatively too large is resized to fit, and the overflow is then cropped evenly
 				// from both sides.
-				double r1 = System.Convert.ToDouble( iWidth ) / System.Convert.ToDouble( iHeight );
-				double r2 = System.Convert.ToDouble( w ) / System.Convert.ToDouble( h );
+				double r1 = (double)iWidth / iHeight;
+				double r2 = (double)w / h;
 				if ( r1 > r2 )
 				{
 					if ( System.IO.File.Exists( newtofile ) ) System.IO.File.Delete( newtofile );
@@ -213,7 +213,7 @@ namespace DORLERO
 					// half. For example, 800x600 to 400x200: scaled to 400x300, so iCropY =
 					// (300-200)/2 = 50 and iCropH = 50+200-1 = 249, which is the last row rather
 					// than a height.
-					iCropY = System.Convert.ToInt32( ( ( ( h * iWidth ) / w ) - iHeight ) / 2 );
+					iCropY = ( ( ( h * iWidth ) / w ) - iHeight ) / 2;
 					iCropW = iWidth;
 					iCropH = iCropY + iHeight - 1;
 					m_image.Crop( newtofile, tofile, iCropX, iCropY, iCropW, iCropH );
@@ -228,7 +228,7 @@ namespace DORLERO
 					int iCropW, iCropH, iCropX, iCropY;
 					// This mirrors the branch above on the horizontal axis. iCropW is the last
 					// column (start + width - 1), not a width.
-					iCropX = System.Convert.ToInt32( ( ( ( w * iHeight ) / h ) - iWidth ) / 2 );
+					iCropX = ( ( ( w * iHeight ) / h ) - iWidth ) / 2;
 					iCropY = 1;
 					iCropW = iCropX + iWidth - 1;
 					iCropH = iHeight;
@@ -272,8 +272,8 @@ namespace DORLERO
 				int h = m_image.GetImageHeight( fromfile );
 
 				if ( iWidth <= 0 && iHeight <= 0 ) { iWidth = w; iHeight = h; }
-				else if ( iWidth <= 0 ) iWidth = System.Convert.ToInt32( ( w * iHeight ) / h );
-				else if ( iHeight <= 0 ) iHeight = System.Convert.ToInt32( ( h * iWidth ) / w );
+				else if ( iWidth <= 0 ) iWidth = ( w * iHeight ) / h;
+				else if ( iHeight <= 0 ) iHeight = ( h * iWidth ) / w;
 
 				if ( System.IO.File.Exists( tofile ) ) System.IO.File.Delete( tofile );
 
@@ -337,62 +337,62 @@ namespace DORLERO
 			// 0.
 			switch ( ftype )
 			{
-				case 2: return 1;
-				case 3: return 1;
-				case 16: return 1;
-				case 17: return 1;
-				case 18: return 1;
-				case 19: return 1;
-				case 20: return 1;
-				case 21: return 1;
+				case 2: return (int)eDBFldType.Integer;
+				case 3: return (int)eDBFldType.Integer;
+				case 16: return (int)eDBFldType.Integer;
+				case 17: return (int)eDBFldType.Integer;
+				case 18: return (int)eDBFldType.Integer;
+				case 19: return (int)eDBFldType.Integer;
+				case 20: return (int)eDBFldType.Integer;
+				case 21: return (int)eDBFldType.Integer;
 			}
 
 			switch ( ftype )
 			{
-				case 4: return 7;
-				case 5: return 7;
-				case 6: return 7;
-				case 131: return 7;
-				case 139: return 7;
+				case 4: return (int)eDBFldType.Float;
+				case 5: return (int)eDBFldType.Float;
+				case 6: return (int)eDBFldType.Float;
+				case 131: return (int)eDBFldType.Float;
+				case 139: return (int)eDBFldType.Float;
 			}
 
 			switch ( ftype )
 			{
-				case 7: return 2;
-				case 133: return 2;
-				case 134: return 2;
-				case 135: return 2;
-				case 145: return 2;
-				case 146: return 2;
+				case 7: return (int)eDBFldType.DateTime;
+				case 133: return (int)eDBFldType.DateTime;
+				case 134: return (int)eDBFldType.DateTime;
+				case 135: return (int)eDBFldType.DateTime;
+				case 145: return (int)eDBFldType.DateTime;
+				case 146: return (int)eDBFldType.DateTime;
 			}
 
 
 			switch ( ftype )
 			{
-				case 129: return 3;
-				case 130: return 3;
-				case 141: return 3;
-				case 200: return 3;
-				case 201: return 3;
-				case 202: return 3;
-				case 203: return 3;
+				case 129: return (int)eDBFldType.String;
+				case 130: return (int)eDBFldType.String;
+				case 141: return (int)eDBFldType.String;
+				case 200: return (int)eDBFldType.String;
+				case 201: return (int)eDBFldType.String;
+				case 202: return (int)eDBFldType.String;
+				case 203: return (int)eDBFldType.String;
 			}
 
 			switch ( ftype )
 			{
-				case 11: return 4;
+				case 11: return (int)eDBFldType.Boolean;
 			}
 
 			switch ( ftype )
 			{
-				case 72: return 5;
+				case 72: return (int)eDBFldType.GUID;
 			}
 
 			switch ( ftype )
 			{
-				case 128: return 6;
-				case 204: return 6;
-				case 205: return 6;
+				case 128: return (int)eDBFldType.Binary;
+				case 204: return (int)eDBFldType.Binary;
+				case 205: return (int)eDBFldType.Binary;
 			}
 
 			return 0;
@@ -412,21 +412,20 @@ namespace DORLERO
 		internal static string strfieldName( string str, string pfx )
 		{
 			string newField = string.Empty;
-			string doublequote = string.Empty;
-			string lastquote = string.Empty;
+			string firstChars = string.Empty;
+			string validChars = string.Empty;
 			string tmp = str;
 
 			if ( str.Length == 0 ) return str;
 
-			string uder = string.Empty;
-			uder = "_";
+			string underscore = "_";
 
 			// "_" is added repeatedly until the name is no longer a reserved keyword.
 			while ( PROJ.Keyword.IsKeyword( tmp ) )
-				tmp = uder + tmp;
+				tmp = underscore + tmp;
 
-			doublequote = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
-			lastquote = doublequote + "0123456789 _";
+			firstChars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+			validChars = firstChars + "0123456789 _";
 
 			for ( int i = 0; i < tmp.Length; i++ )
 			{
@@ -435,17 +434,17 @@ namespace DORLERO
 				// becomes its hex code, for example '#' becomes "23".
 				if ( letter == '.' || letter == ' ' || letter == '-' )
 					newField += "_";
-				else if ( lastquote.IndexOf( letter ) >= 0 )
+				else if ( validChars.IndexOf( letter ) >= 0 )
 					newField += letter.ToString();
 				else
 					newField += ( (int)letter ).ToString( "X" );
 			}
 
-			doublequote += uder;
+			firstChars += underscore;
 
 			// A name must start with a letter or "_", so for example "2nd-col" becomes "_2nd_col".
-			if ( doublequote.IndexOf( newField.Substring( 0, 1 ) ) < 0 )
-				newField = uder + newField;
+			if ( firstChars.IndexOf( newField.Substring( 0, 1 ) ) < 0 )
+				newField = underscore + newField;
 
 			return pfx + newField;
 		}
