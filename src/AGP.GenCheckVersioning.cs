@@ -19,7 +19,7 @@ namespace DORLERO
                 Project.AppRootFolder = Project.Destination;
             AGPVars.GenAllFiles = GetVBoolean("GenAll");
             string sStatus = "Preparing for generation";
-            AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
+            AGPVars.STATUS.ShowStatus(lhWnd, sStatus);
             AGPVars.STATUS.DispStatus("Please wait...");
             SetDefaultLogo();
             /* setup git */
@@ -77,7 +77,7 @@ namespace DORLERO
                 AGPVars.p_bKeep = (iChk == 0);
                 if (iChk == 1)
                 {
-                    int iAns = AGPVars.STATUS.ShowStatus3("Template changed", "Do you want to keep the existing files in the template folder or overwrite from the zip file?", "Keep,Overwrite");
+                    int iAns = AGPVars.STATUS.ShowQuestion("Template changed", "Do you want to keep the existing files in the template folder or overwrite from the zip file?", "Keep,Overwrite");
                     AGPVars.p_bKeep = (iAns == 0);
                     AGPVars.p_UserKeep = AGPVars.p_bKeep;
                 }
@@ -485,7 +485,7 @@ namespace DORLERO
                 if (cnt <= 0)
                     cnt = 20;
                 string sStatus = "Getting project versions";
-                AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
+                AGPVars.STATUS.ShowStatus(lhWnd, sStatus);
                 AGPVars.STATUS.DispStatus("Please wait...");
                 string sProjName = common.GetFileNameWithoutExtension(projFile);
                 string sProjExt = common.GetFileExtension(projFile);
@@ -580,7 +580,7 @@ namespace DORLERO
                     return false;
                 }
                 string sStatus = "Restoring project";
-                AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
+                AGPVars.STATUS.ShowStatus(lhWnd, sStatus);
                 AGPVars.STATUS.DispStatus("Please wait...");
                 using (var repo = new Repository(sBkupDir))
                 {
@@ -646,7 +646,7 @@ namespace DORLERO
             try
             {
                 string sStatus = "Saving project version";
-                AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
+                AGPVars.STATUS.ShowStatus(lhWnd, sStatus);
                 AGPVars.STATUS.DispStatus("Please wait...");
                 string sBkupDir = AGPVars.BackupFolder.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 common.ForceFolder(sBkupDir);
@@ -715,7 +715,7 @@ namespace DORLERO
                 if (System.IO.File.Exists(projFile))
                 {
                     string sStatus = "Backing up project " + common.GetFileName(projFile);
-                    AGPVars.STATUS.ShowStatus2(lhWnd, sStatus);
+                    AGPVars.STATUS.ShowStatus(lhWnd, sStatus);
                     AGPVars.STATUS.DispStatus("Please wait...");
                     common.ForceFolder(backupFolder);
                     // rename existing backups

@@ -374,7 +374,7 @@ namespace DORLERO
             if (!okExt)
             {
                 //Prompt user whether to continue
-                int result = AGPVars.STATUS.ShowStatus3("Error in loading extensions", "Extensions " + String.Join(", ", notokExt) + " are disabled due to error in loading the extensions. Do you want to continue generation?", "Yes,No");
+                int result = AGPVars.STATUS.ShowQuestion("Error in loading extensions", "Extensions " + String.Join(", ", notokExt) + " are disabled due to error in loading the extensions. Do you want to continue generation?", "Yes,No");
                 // Any answer other than the first button ("Yes") aborts. The cache is saved first
                 // so the removed extensions are recorded.
                 if (result != 0)

@@ -518,7 +518,7 @@ namespace DORLERO
                 Project.DB.DBProviderName = Project.DBSchema.DBProviderName;
 
                 const string m = "Synchronizing Tables and Views";
-                AGPVars.STATUS.ShowStatus2(lhWnd, m);
+                AGPVars.STATUS.ShowStatus(lhWnd, m);
                 AGPVars.STATUS.DispStatus("Please wait...");
 
             }
@@ -609,7 +609,7 @@ namespace DORLERO
                                 // Display a message if the keys are different
                                 if(common.SortKey(dt.TblKey) != common.SortKey(SchemaTbl.TblKey))
                                 {
-                                    var iRet=AGPVars.STATUS.ShowStatus3("Primary key for '" + dt.TblName + "' has been modified",
+                                    var iRet=AGPVars.STATUS.ShowQuestion("Primary key for '" + dt.TblName + "' has been modified",
                                                 "Do you want to keep or update the primary key?",
                                                 "Keep,Update");
                                     // update
@@ -846,7 +846,7 @@ namespace DORLERO
         {
             const string m = "Synchronizing Custom Views";
 
-            AGPVars.STATUS.ShowStatus2(lhWnd, m);
+            AGPVars.STATUS.ShowStatus(lhWnd, m);
             AGPVars.STATUS.DispStatus("Please wait...");
 
             foreach (AGPTable Tbl in Project.DB._Tables)
@@ -973,7 +973,7 @@ namespace DORLERO
         private void SyncAllLinkTables()
         {
             string strMessage = "Synchronizing Link Tables";
-            AGPVars.STATUS.ShowStatus2(lhWnd, strMessage);
+            AGPVars.STATUS.ShowStatus(lhWnd, strMessage);
             AGPVars.STATUS.DispStatus("Please wait...");
 
             // Split LinkTables to different databases

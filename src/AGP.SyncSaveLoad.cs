@@ -252,7 +252,7 @@ namespace DORLERO
 		private void SyncAllReports()
 		{
 			string sStatusTitle = "Synchronizing Reports";
-			AGPVars.STATUS.ShowStatus2(lhWnd, sStatusTitle);
+			AGPVars.STATUS.ShowStatus(lhWnd, sStatusTitle);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			foreach (AGPTable TblItem in Project.DB._Tables) {
 				if (TblItem.TblType == "REPORT")
@@ -501,7 +501,7 @@ namespace DORLERO
 			XmlSerializer projSerializer = new XmlSerializer(typeof(AGPProject));
 			try {
 				string TitleStr = "Saving project";
-				AGPVars.STATUS.ShowStatus2(lhWnd, TitleStr);
+				AGPVars.STATUS.ShowStatus(lhWnd, TitleStr);
 				AGPVars.STATUS.DispStatus("Please wait...");
 
 				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
@@ -802,7 +802,7 @@ namespace DORLERO
 
 				// Load project
 				string TitleStr = "Loading " + common.GetFileName(sProjFile);
-				AGPVars.STATUS.ShowStatus2(lhWnd, TitleStr);
+				AGPVars.STATUS.ShowStatus(lhWnd, TitleStr);
 				AGPVars.STATUS.DispStatus("Please wait...");
 				bool bSuccess = LoadProject(sProjFile);
 				AGPVars.STATUS.CloseStatus();					
@@ -820,7 +820,7 @@ namespace DORLERO
 				// 1) loads as is.
 				if (iVersion < -1) {
 					TitleStr = "Converting project file to new version (" + AGPVars.ProductFullMetaVersion + ")";
-					AGPVars.STATUS.ShowStatus2(lhWnd, TitleStr);
+					AGPVars.STATUS.ShowStatus(lhWnd, TitleStr);
 					AGPVars.STATUS.DispStatus("Please wait...");
 					ewconvert.EWConverter.Converter cvrt = new ewconvert.EWConverter.Converter();
 					string convFile = cvrt.ConvertProject(sProjFile, AGPVars.ProductCode, AGPVars.ProductFullVersion);
@@ -869,7 +869,7 @@ namespace DORLERO
 						if (R != 0) { // DB Changed, ask user to sync
 							// Choosing "Keep" (button 0) leaves the saved definitions. Any other
 							// answer runs a full resync.
-							AGPVars.p_bKeep = (AGPVars.STATUS.ShowStatus3("Database changed", "Do you want to keep old definition or update to new definition?", "Keep,Update")==0);
+							AGPVars.p_bKeep = (AGPVars.STATUS.ShowQuestion("Database changed", "Do you want to keep old definition or update to new definition?", "Keep,Update")==0);
 							if (!AGPVars.p_bKeep) {
 								SynchronizeDB(true);
 							}
@@ -880,7 +880,7 @@ namespace DORLERO
 							// The user is offered an abort only when the failing database is the
 							// main one. Link database errors are cleared and loading continues.
 							if (Project.DB.DBID == Project.ProjErrDb) {
-								if (AGPVars.STATUS.ShowStatus3("Load database failed", Project.ProjErr + "\r\n\r\nDo you want to continue loading project?", "Yes,No")==1) {
+								if (AGPVars.STATUS.ShowQuestion("Load database failed", Project.ProjErr + "\r\n\r\nDo you want to continue loading project?", "Yes,No")==1) {
 									DeleteProj();
 									// ProjErrDb is set to the error text here, unlike elsewhere
 									// where it holds a database id.

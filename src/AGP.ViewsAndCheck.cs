@@ -90,7 +90,7 @@ namespace DORLERO
 
 			// Load new table/view
 			sMsg = "Loading " + sTableName;
-			AGPVars.STATUS.ShowStatus2(this.lhWnd, sMsg);
+			AGPVars.STATUS.ShowStatus(this.lhWnd, sMsg);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			System.Windows.Forms.Application.DoEvents(); // force UI update
 			e = Project.DB.LoadCustomView(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath, Project.DB.DBUseServerMapPath,
@@ -431,7 +431,7 @@ namespace DORLERO
 
 			// Load new report
 			Msg = "Loading " + sTableName;
-			AGPVars.STATUS.ShowStatus2(this.lhWnd, Msg);
+			AGPVars.STATUS.ShowStatus(this.lhWnd, Msg);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			Application.DoEvents(); // force UI update
 			if (Project.DB.AddTable(sTableName)) { // Successfully added
@@ -576,7 +576,7 @@ namespace DORLERO
 				bool bAllTables = String.IsNullOrEmpty(TableName);
 				if (bAllTables) {
 					var Msg = "Checking Database";
-					AGPVars.STATUS.ShowStatus2(this.lhWnd, Msg);
+					AGPVars.STATUS.ShowStatus(this.lhWnd, Msg);
 					AGPVars.STATUS.DispStatus("Please wait...");
 				}
 				int TnCnt = 0, TnCntC = 0, TblKeyCntC = 0, TblCntM = 0, TblFldCntI = 0, TblFldCntC = 0,
@@ -750,7 +750,7 @@ namespace DORLERO
 		/// </summary>
 		private int ChkAllCustoms() {
 			var Msg = "Checking Custom View";
-			AGPVars.STATUS.ShowStatus2(this.lhWnd, Msg);
+			AGPVars.STATUS.ShowStatus(this.lhWnd, Msg);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			int Cnt = 0;
 			foreach (AGPTable Tbl in Project.DB._Tables) {
@@ -826,7 +826,7 @@ namespace DORLERO
 		/// </summary>
 		private int ChkAllLinkTables() {
 			var Msg = "Checking Link Table";
-			AGPVars.STATUS.ShowStatus2(this.lhWnd, Msg);
+			AGPVars.STATUS.ShowStatus(this.lhWnd, Msg);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			int Cnt = 0;
 			Dictionary<string, Dictionary<string, string>> DBs = new Dictionary<string, Dictionary<string, string>>();
@@ -970,7 +970,7 @@ namespace DORLERO
 		/// </summary>
 		private int ChkAllReports() {
 			var Msg = "Checking Report";
-			AGPVars.STATUS.ShowStatus2(this.lhWnd, Msg);
+			AGPVars.STATUS.ShowStatus(this.lhWnd, Msg);
 			AGPVars.STATUS.DispStatus("Please wait...");
 			int Cnt = 0;
 			foreach (AGPTable Tbl in Project.DB._Tables) {

@@ -225,7 +225,7 @@ namespace DORLERO
 				prop.Type = proptype;
 				Project.Properties.Add(prop);
 			}
-			prop.Value = common.cData2(Value, proptype);
+			prop.Value = common.cDataOrEmpty(Value, proptype);
 		}
 
 		private void SetProperty_Loaded(string Name, Object Value)
@@ -243,7 +243,7 @@ namespace DORLERO
 				prop.Type = proptype;
 				AGPVars.Properties_Loaded.Add(prop);
 			}
-			prop.Value = common.cData2(Value, proptype);
+			prop.Value = common.cDataOrEmpty(Value, proptype);
 		}
 
 		//Read/Write Functions
@@ -990,7 +990,7 @@ namespace DORLERO
 					// Lets the window repaint before the status display and the blocking load.
 					System.Windows.Forms.Application.DoEvents();
 					string prodmsg = "Loading " + sTableName;
-					AGPVars.STATUS.ShowStatus2(this.lhWnd, prodmsg);
+					AGPVars.STATUS.ShowStatus(this.lhWnd, prodmsg);
 					AGPVars.STATUS.DispStatus("Please wait...");
 					
 					int lErr = Project.DB.LoadDb(Project.DB.DBName, Project.DB.DBType, Project.DB.DBPath, Project.DB.DBPhyPath, Project.DB.DBUseServerMapPath, Project.DB.DBConnstr, Project.DB.DBSchema, Project.DB.DBHost, Project.DB.DBPort, Project.DB.DBUID, Project.DB.DBPwd, Project.DB.DBSID, Project.DB.DBConnectionMethod, Project.DB.DBURL, Project.DB.DBEncoding, sTableName, string.Empty);

@@ -72,7 +72,7 @@ namespace DORLERO
 				AGPProject.AGProperty prop = new AGPProject.AGProperty();
 				prop.Id = sId;
 				prop.Type = string.IsNullOrEmpty(common.GetNodeAtt(Node, "type")) ? "String" : common.GetNodeAtt(Node, "type");
-				prop.Value = common.cData2(common.GetNodeAtt(Node, "value"), prop.Type);
+				prop.Value = common.cDataOrEmpty(common.GetNodeAtt(Node, "value"), prop.Type);
 				Properties.Add(prop);
 			}
 		}

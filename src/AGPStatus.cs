@@ -45,7 +45,7 @@ namespace DORLERO
 			}
 		}
 
-		internal void ShowStatus2(int hWnd, string sTitle)
+		internal void ShowStatus(int hWnd, string sTitle)
 		{
 			m_Cancelled = false;
 			CreateForm();
@@ -97,7 +97,7 @@ namespace DORLERO
 		/// Asks sMessage with one button per entry of the comma-separated sButtons and returns the
 		/// index of the button pressed, e.g. "Keep,Update" gives 0 or 1.
 		/// </summary>
-		internal int ShowStatus3(string sTitle, string sMessage, string sButtons)
+		internal int ShowQuestion(string sTitle, string sMessage, string sButtons)
 		{
 			int iResult = 0;
 			using (Form dlg = new Form()) {

@@ -254,7 +254,7 @@ namespace DORLERO
 		/// <summary>
 		/// As cData, but a value that does not convert gives the type's empty value.
 		/// </summary>
-		internal static object cData2(object Value, string sType)
+		internal static object cDataOrEmpty(object Value, string sType)
 		{
 			try {
 				return cData(Value, sType);

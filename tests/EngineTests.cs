@@ -89,7 +89,7 @@ public class EngineTests
 	public void StatusWindowOpensShowsTextAndCloses()
 	{
 		AGP agp = Host.Start();
-		AGPVars.STATUS.ShowStatus2(0, "Loading test");
+		AGPVars.STATUS.ShowStatus(0, "Loading test");
 		AGPVars.STATUS.DispStatus("Please wait...");
 		AGPVars.STATUS.SendMessage("first line\r\n");
 		agp.BringToFront();
