@@ -500,7 +500,6 @@ namespace DORLERO {
                     // A file including itself directly is skipped here.
                     if (sIncFile != sFile && FileCacheList.Find(s => s == sID + "|" + sIncFile) == null) {
                         int iResult = CheckFileCache(sID, sIncFile, sFolder, Dt);  // recursive
-                        FileCacheList.Add(sID + "|" + sIncFile);
                         if (iResult != 0) return iResult;
                     }
                 }
